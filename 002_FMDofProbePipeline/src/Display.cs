@@ -43,7 +43,7 @@ public static class Display
     {
         // The whole string goes back unchanged when it is not the exact "d Mon yyyy" shape after
         // trimming.
-        if (Translator.Lang == "en" || en == null) return en;
+        if (Tr.Lang == "en" || en == null) return en;
         var m = EnDate.Match(en.Trim());
         return m.Success
             ? PanelExport.DisplayDate($"{m.Groups[3].Value}-{Array.IndexOf(Months, m.Groups[2].Value) + 1:00}-{int.Parse(m.Groups[1].Value):00}")
@@ -52,7 +52,7 @@ public static class Display
 
     private static string Map((Regex Re, string Key)[] table, string en)
     {
-        if (Translator.Lang == "en" || string.IsNullOrEmpty(en)) return en;
+        if (Tr.Lang == "en" || string.IsNullOrEmpty(en)) return en;
         foreach (var (re, key) in table)
         {
             var m = re.Match(en);
@@ -64,7 +64,7 @@ public static class Display
                 .Where(g => !int.TryParse(g, out _))
                 .Select(g => (g, (object)(g == "date" || g == "until" ? Date(m.Groups[g].Value) : m.Groups[g].Value)))
                 .ToArray();
-            return Translator.Translate(key, args);
+            return Tr.T(key, args);
         }
 
         return en; // unknown shape: English, diagnosable, never blank
@@ -110,16 +110,16 @@ public static class Display
     /// </summary>
     public static string Reason(string en)
     {
-        if (Translator.Lang != "en" && en != null)
+        if (Tr.Lang != "en" && en != null)
         {
             var m = Discipline.Match(en);
             if (m.Success)
             {
-                var cards = Translator.TranslatePlural("squad.yellows", long.Parse(m.Groups["y"].Value))
-                            + (m.Groups["r"].Success ? Translator.Translate("list.sep") + Translator.TranslatePlural("squad.reds", long.Parse(m.Groups["r"].Value)) : "");
+                var cards = Tr.N("squad.yellows", long.Parse(m.Groups["y"].Value))
+                            + (m.Groups["r"].Success ? Tr.T("list.sep") + Tr.N("squad.reds", long.Parse(m.Groups["r"].Value)) : "");
                 return m.Groups["g"].Success
-                    ? Translator.Translate("reason.discipline_games", ("cards", cards), ("g", m.Groups["g"].Value))
-                    : Translator.Translate("reason.discipline", ("cards", cards));
+                    ? Tr.T("reason.discipline_games", ("cards", cards), ("g", m.Groups["g"].Value))
+                    : Tr.T("reason.discipline", ("cards", cards));
             }
         }
 
@@ -185,7 +185,7 @@ public static class Display
 
     /// <summary>Wraps the error sentence, translated where its shape is known.</summary>
     public static string ChatError(string en) =>
-        Translator.Translate("chat.error", ("error", Translator.Lang == "en" ? en : Map(ChatErrors, en)));
+        Tr.T("chat.error", ("error", Tr.Lang == "en" ? en : Map(ChatErrors, en)));
 
     // --- Templates' fee/wage notes -------------------------------------------
 
@@ -213,23 +213,23 @@ public static class Display
 
     public static string TemplateNote(string en)
     {
-        if (Translator.Lang == "en" || string.IsNullOrEmpty(en)) return en;
+        if (Tr.Lang == "en" || string.IsNullOrEmpty(en)) return en;
 
         // These two fixed notes are compared as exact strings before any pattern is tried.
-        if (en == "the template's default: no budget read yet") return Translator.Translate("tpl.no_budget");
-        if (en == "the template's default: no wages read yet") return Translator.Translate("tpl.no_wages");
+        if (en == "the template's default: no budget read yet") return Tr.T("tpl.no_budget");
+        if (en == "the template's default: no wages read yet") return Tr.T("tpl.no_wages");
 
         var fee = FeeNote.Match(en);
         if (fee.Success)
-            return Translator.Translate("tpl.fee." + ShareKey(fee), ("pct", fee.Groups["pct"].Value), ("money", fee.Groups["money"].Value));
+            return Tr.T("tpl.fee." + ShareKey(fee), ("pct", fee.Groups["pct"].Value), ("money", fee.Groups["money"].Value));
 
         var wage = WageNote.Match(en);
         if (wage.Success)
         {
             if (!wage.Groups["top"].Success)
-                return Translator.Translate("tpl.wage." + ShareKey(wage), ("pct", wage.Groups["pct"].Value),
+                return Tr.T("tpl.wage." + ShareKey(wage), ("pct", wage.Groups["pct"].Value),
                     ("name", wage.Groups["name"].Value), ("money", wage.Groups["money"].Value));
-            return Translator.Translate("tpl.wage_top." + ShareKey(wage), ("pct", wage.Groups["pct"].Value), ("money", wage.Groups["money"].Value));
+            return Tr.T("tpl.wage_top." + ShareKey(wage), ("pct", wage.Groups["pct"].Value), ("money", wage.Groups["money"].Value));
         }
 
         return en;
@@ -259,7 +259,7 @@ public static class Display
         if (en == null || !PosWords.TryGetValue(en, out var code)) return en;
         // Codes are lowercased for the key, so "centre-back" looks up "plan.pos.cb". Words outside
         // the table pass through as given.
-        return Translator.Translate("plan.pos." + code.ToLowerInvariant());
+        return Tr.T("plan.pos." + code.ToLowerInvariant());
     }
 
     /// <summary>
@@ -267,17 +267,17 @@ public static class Display
     /// locale casing rules apply.
     /// </summary>
     private static string Cap(string s) =>
-        string.IsNullOrEmpty(s) ? s : s.Substring(0, 1).ToUpper(Translator.Culture) + s.Substring(1);
+        string.IsNullOrEmpty(s) ? s : s.Substring(0, 1).ToUpper(Tr.Culture) + s.Substring(1);
 
     /// <summary>
     /// Group-name prefixes choose how a capture is rendered, and the prefix is dropped from the
-    /// argument name. f_ goes through TranslateWord, b_ through Bucket and w_ through PosWord. So
+    /// argument name. f_ goes through Tr.Fm, b_ through Bucket and w_ through PosWord. So
     /// "w_pos" capturing "striker" reaches the locale string as "pos" holding the translated ST
     /// word. Returns null rather than English so each caller picks its own fallback.
     /// </summary>
     private static string MapPlan((Regex Re, string Key)[] table, string en)
     {
-        if (Translator.Lang == "en" || string.IsNullOrEmpty(en)) return en;
+        if (Tr.Lang == "en" || string.IsNullOrEmpty(en)) return en;
         foreach (var (re, key) in table)
         {
             var m = re.Match(en);
@@ -287,14 +287,14 @@ public static class Display
                 .Select(g =>
                 {
                     var v = m.Groups[g].Value;
-                    if (g.StartsWith("f_")) return (g.Substring(2), (object)Translator.TranslateWord(v));
-                    var (name, value) = g.StartsWith("b_") ? (g.Substring(2), Translator.Bucket(v))
+                    if (g.StartsWith("f_")) return (g.Substring(2), (object)Tr.Fm(v));
+                    var (name, value) = g.StartsWith("b_") ? (g.Substring(2), Tr.Bucket(v))
                         : g.StartsWith("w_") ? (g.Substring(2), PosWord(v))
                         : (g, g == "date" ? Date(v) : v);
                     return (name, (object)value);
                 })
                 .ToArray();
-            return Translator.Translate(key, args);
+            return Tr.T(key, args);
         }
         return null;
     }
@@ -342,7 +342,7 @@ public static class Display
     /// tried again with a lowercase first letter.</summary>
     public static string PlanWhy(string en)
     {
-        if (Translator.Lang == "en" || string.IsNullOrEmpty(en)) return en;
+        if (Tr.Lang == "en" || string.IsNullOrEmpty(en)) return en;
         var mapped = MapPlan(PlanWhys, en);
         if (mapped != null) return mapped;
         var flag = Flag(en);
@@ -356,7 +356,7 @@ public static class Display
 
     public static string SaleWhy(string en)
     {
-        if (Translator.Lang == "en" || string.IsNullOrEmpty(en)) return en;
+        if (Tr.Lang == "en" || string.IsNullOrEmpty(en)) return en;
         // A sale reason can list several causes joined by ", ". Each piece is mapped on its own,
         // and a piece matching no shape stays in English inside the joined result. "His contract
         // ends 6 Dec 2026, barely playing" becomes two translated pieces.
@@ -367,24 +367,24 @@ public static class Display
     /// An unmatched note stays English, because MapPlan signals a miss with null.
     /// </summary>
     public static string PlanNote(string en) =>
-        Translator.Lang == "en" ? en : MapPlan(PlanNotes, en) ?? en;
+        Tr.Lang == "en" ? en : MapPlan(PlanNotes, en) ?? en;
 
     public static string Grade(string en) =>
-        Translator.Lang == "en" ? en : MapPlan(Grades, en) ?? en;
+        Tr.Lang == "en" ? en : MapPlan(Grades, en) ?? en;
 
     public static string PlanBudget(string en)
     {
-        if (Translator.Lang == "en" || en == null) return en;
+        if (Tr.Lang == "en" || en == null) return en;
         var m = Budget.Match(en);
         if (!m.Success) return en;
         var text = m.Groups["money"].Success
-            ? Translator.Translate("plan.budget.money", ("money", m.Groups["money"].Value))
-            : Translator.Translate("plan.budget.none");
+            ? Tr.T("plan.budget.money", ("money", m.Groups["money"].Value))
+            : Tr.T("plan.budget.none");
         if (m.Groups["name"].Success)
-            text += Translator.Translate("plan.budget.sale", ("name", m.Groups["name"].Value));
+            text += Tr.T("plan.budget.sale", ("name", m.Groups["name"].Value));
         // The closing "." is appended only in the no-fee case, which implies the plan.budget.fee
         // text supplies its own ending.
-        return text + (m.Groups["fee"].Success ? Translator.Translate("plan.budget.fee", ("fee", m.Groups["fee"].Value)) : ".");
+        return text + (m.Groups["fee"].Success ? Tr.T("plan.budget.fee", ("fee", m.Groups["fee"].Value)) : ".");
     }
 
     /// <summary>
@@ -393,10 +393,10 @@ public static class Display
     /// </summary>
     public static string PlanDropped(string en)
     {
-        if (Translator.Lang == "en" || en == null) return en;
+        if (Tr.Lang == "en" || en == null) return en;
         var m = Dropped.Match(en);
         if (!m.Success) return en;
-        return Translator.Translate("plan.dropped",
+        return Tr.T("plan.dropped",
             ("pos", PosWord(m.Groups["pos"].Value)), ("why", PlanWhy(m.Groups["why"].Value)));
     }
 }

@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace FMDofProbe.Pipeline;
 
-public static class Translator
+public static class Tr
 {
         static readonly (string sub, string code, string native)[] Codes =
         {
@@ -130,7 +130,7 @@ public static class Translator
             return _tables.GetOrAdd(lang, static l => {
                 try
                 {
-                    using var stream = typeof(Translator).Assembly.GetManifestResourceStream($"strings.{l}.json");
+                    using var stream = typeof(Tr).Assembly.GetManifestResourceStream($"strings.{l}.json");
                     if (stream == null) return new Dictionary<string, string>();
                     using var rd = new StreamReader(stream, Encoding.UTF8);
                     return Parse(rd.ReadToEnd());
@@ -152,8 +152,8 @@ public static class Translator
         }
 
         // The active table, else strings/en.json, else the key itself (logged once).
-        // Never throws out of Translate: this is called from overlay refresh.
-        public static string Translate(string key)
+        // Never throws out of T: this is called from overlay refresh.
+        public static string T(string key)
         {
             var s = Cur;
             // An empty entry in the active table counts as untranslated and falls through to
@@ -166,10 +166,10 @@ public static class Translator
             return key;
         }
 
-        public static string Translate(string key, params (string slot, object value)[] slots) => Fill(Translate(key), slots);
+        public static string T(string key, params (string slot, object value)[] slots) => Fill(T(key), slots);
 
         // Picks key.one or key.other for the active language; {n} is filled with the count.
-        public static string TranslatePlural(string key, long n, params (string slot, object value)[] slots)
+        public static string N(string key, long n, params (string slot, object value)[] slots)
         {
             // Example: in "fr", n = 0 selects key.one; in "de", n = 0 selects key.other.
             var form = One(Cur.Lang, n) ? ".one" : ".other";
@@ -177,7 +177,7 @@ public static class Translator
             // The count goes first as slot "n", so it is always available; a caller slot also
             // named "n" is never reached, because the first match wins.
             all[0] = ("n", n); Array.Copy(slots, 0, all, 1, slots.Length);
-            return Fill(Translate(key + form), all);
+            return Fill(T(key + form), all);
         }
 
         // fr and pt treat 0 as singular (French's own rule).
@@ -185,7 +185,7 @@ public static class Translator
             lang == "fr" || lang == "pt" ? n == 0 || n == 1 : n == 1;
 
         // FM's own word for an English term, in FM's language.
-        public static string TranslateWord(string english)
+        public static string Fm(string english)
         {
             if (english == null) return null;
             return Cur.Words != null && Cur.Words.TryGetValue(english, out var w) && !string.IsNullOrEmpty(w)
@@ -197,12 +197,12 @@ public static class Translator
             if (string.IsNullOrEmpty(codes) || Cur.Words == null) return codes;
             // Every run of two or three capitals is replaced, so "AMC/ST" becomes two lookups; a
             // code without an FM word stays as it is.
-            return Regex.Replace(codes, @"[A-Z]{2,3}", m => TranslateWord(m.Value));
+            return Regex.Replace(codes, @"[A-Z]{2,3}", m => Fm(m.Value));
         }
 
         public static string Bucket(string bucket) =>
             Cur.Words != null && bucket != null && BucketCodes.TryGetValue(bucket, out var c)
-                ? TranslateWord(c) : bucket;
+                ? Fm(c) : bucket;
 
         /// <summary>
         /// Maps our bucket names to FM position codes before the word lookup, e.g. "CB" to "DC",
@@ -221,10 +221,10 @@ public static class Translator
             if (string.IsNullOrEmpty(english)) return english;
             var k = TitleKey(english);
             // Has checks English only, so a title translates only when en.json defines its key.
-            return Has(k) ? Translate(k) : english;
+            return Has(k) ? T(k) : english;
         }
 
-        public static string ToUpperCulture(string s) => s?.ToUpper(Cur.Culture);
+        public static string Up(string s) => s?.ToUpper(Cur.Culture);
         public static CultureInfo Culture => Cur.Culture;
 
         /// <summary>
