@@ -17,10 +17,17 @@ public partial class Plugin : BasePlugin
     private static float _pillRight = 24f;
     private static float _pillBottom = 12f;
     private static float _pillTop = -1f;
+    /// <summary>
+    /// Tick stamps start negative so that the first toggle and position checks pass any "enough
+    /// ticks since last" test straight away.
+    /// </summary>
     private static long _panelLastToggleTick = -30L;
     private static long _panelKeyCheckedTick = -600L;
     private static string _panelTitle = "FM-DoF";
     private static readonly HashSet<string> _foldSeen = new HashSet<string>();
+    /// <summary>
+    /// -1 appears to mean that the value is unset and the other edge or size applies instead.
+    /// </summary>
     private static float _panelTop = 90f;
     private static float _panelRight = -1f;
     private static float _panelWidthPct = 97f;
@@ -28,6 +35,10 @@ public partial class Plugin : BasePlugin
     private static float _panelBottom = 24f;
     private static long _panelPosCheckedTick = -600L;
     private static readonly HashSet<string> _foldedSections = new HashSet<string>();
+    /// <summary>
+    /// Holds strong references to the callbacks registered with UI elements so that they stay alive
+    /// as long as the panel does.
+    /// </summary>
     private static readonly List<object> _panelCallbacks = new List<object>();
     private static readonly List<object> _chatCallbacks = new List<object>();
     private static readonly HashSet<string> _pollErrorsLogged = new HashSet<string>();
@@ -46,6 +57,8 @@ public partial class Plugin : BasePlugin
     /// <summary>
     /// Only "Overview" and "Squad" have a layout here. Each pairs one list of section titles with a
     /// second list.
+    /// Tab name mapped to section title prefixes for the left and right columns. The order inside
+    /// each array sets the display order through SectionOrdering.RankSection.
     /// </summary>
     private static readonly Dictionary<string, (string[], string[])> Layouts = new Dictionary<string, (string[], string[])>
     {
@@ -60,6 +73,10 @@ public partial class Plugin : BasePlugin
     /// </summary>
     private static readonly HashSet<string> _pendingDrops = new HashSet<string>(StringComparer.Ordinal);
     private static readonly HashSet<string> _pendingRestores = new HashSet<string>(StringComparer.Ordinal);
+    /// <summary>
+    /// Row clicks are ignored until this time, so a click that has just triggered another control
+    /// does not also open the row. MinValue means no suppression.
+    /// </summary>
     private static DateTime _rowClickSuppressUntil = DateTime.MinValue;
 
     private static readonly Color COL_ACCENT = Hex(0xEDEDED, 1f);
@@ -80,13 +97,19 @@ public partial class Plugin : BasePlugin
     private static readonly Color COL_REJECT = Hex(0x9E9E9E, 1f);
     private static readonly Color COL_RISK = Hex(0xD98C8C, 1f);
 
-    private static List<(string, string, string)> _panelDismissed = new List<(string, string, string)>();
     private static long _managerFaceTick = -100000L;
     private static string _chatDraft = "";
     private static int _chatLastKeyFrame = -1;
+    /// <summary>
+    /// Text typed between frames is buffered here. Access must hold _pendingLock, because input
+    /// callbacks may arrive outside the frame that drains it.
+    /// </summary>
     private static readonly StringBuilder _pendingText = new StringBuilder();
     private static readonly object _pendingLock = new object();
     private static string _imeComposition = "";
+    /// <summary>
+    /// Upper bound on the chat draft length.
+    /// </summary>
     private static int _typingMax = 300;
     private static readonly HashSet<string> _setupExpanded = new HashSet<string>();
 
@@ -229,7 +252,7 @@ public partial class Plugin : BasePlugin
     private static readonly float[] DealCols = { 34f, 0f, 86f, 80f };
     private static readonly string[] DealHeads = { "", "Player", "Move", "Fee" };
 
-    private static readonly List<(SI.UI.Image, DateTime, VisualElement, string)> _picChecks = new List<(SI.UI.Image, DateTime, VisualElement, string)>();
+    private static readonly List<(SI.UI.Image img, DateTime due, VisualElement frame, string key)> _picChecks = new List<(SI.UI.Image, DateTime, VisualElement, string)>();
     private static readonly HashSet<string> _newgenUids = new HashSet<string>();
     private static readonly Dictionary<FmFontKind, FontDefinition> _fmFonts = new Dictionary<FmFontKind, FontDefinition>();
     private static DateTime _fmFontsScan = DateTime.MinValue;

@@ -104,18 +104,21 @@ public partial class Plugin : BasePlugin
 
     private static string ChatOpeningLine()
     {
-        // A pending handover takes priority over every other opening line.
+        // A handover message takes priority over everything else, and the predecessor is named
+        // only when known.
         if (!string.IsNullOrEmpty(_handoverTo))
             return string.IsNullOrEmpty(_handoverFrom)
                 ? Tr.T("chat.open.handover_new", ("name", _handoverTo))
                 : Tr.T("chat.open.handover_from", ("name", _handoverTo), ("from", _handoverFrom));
         if (_dofName == null) return Tr.T("chat.open.dof_intro");
+        // Name what is actually loaded, so the card never offers a question it cannot answer.
         var s2 = _lastSections;
         // Without a "Squad" section nothing has been read from the save yet, so the Director asks
         // for a save first.
         if (s2 == null || !s2.Any(x => x.title == "Squad")) return Tr.T("chat.open.save_first");
         // The opening line mentions the squad, any filled shortlists and the transfer budget.
         var notices = new List<string>();
+        // "?" counts as an unknown club, the same as empty.
         if (!string.IsNullOrEmpty(_panelClub) && _panelClub != "?") notices.Add(Tr.T("chat.open.club_squad", ("club", _panelClub)));
         else notices.Add(Tr.T("chat.open.the_squad"));
 
@@ -169,7 +172,8 @@ public partial class Plugin : BasePlugin
                     card.Add(more);
                 }
 
-                // A date rule whenever the day changes.
+                // A date rule goes in only when the day changes; messages with no date keep
+                // the current day.
                 string lastDay = null;
                 for (var ci = hide; ci < thread.Count; ci++)
                 {
@@ -198,6 +202,7 @@ public partial class Plugin : BasePlugin
                 }
                 catch { }
                 card.Add(think);
+                // Asynchronous replies: show the queued question so the reader knows what is being answered
                 try
                 {
                     var qf = Path.Combine(ModDir, "question.txt");
@@ -217,6 +222,8 @@ public partial class Plugin : BasePlugin
             }
 
             // Bottom dock: the input row and a help/quota line.
+            // The dock is created once and kept in _chatDock. Each rebuild clears it and refills
+            // the same element, so anything that already holds the reference stays valid.
             var dock = _chatDock ?? (_chatDock = new VisualElement { name = "fmdof-chat-dock" });
             dock.Clear();
             try
@@ -275,6 +282,8 @@ public partial class Plugin : BasePlugin
                 AddPanelLine(helpRow, _chatTyping ? Tr.T("chat.help.typing")
                     : quota != null ? Tr.T("chat.help.quota", ("quota", quota))
                     : Tr.T("chat.help.idle"), true);
+                // The archive action is hidden while typing and when the thread is empty. The
+                // first click only arms it and rebuilds; only a click on the armed label archives.
                 if (thread != null && thread.Count > 0 && !_chatTyping)
                 {
                     // Archiving takes two clicks: the first only arms it and redraws, and the
@@ -290,6 +299,7 @@ public partial class Plugin : BasePlugin
                 }
                 dock.Add(helpRow);
             }
+            // Re-add the dock even when no input row was built this rebuild.
             // Detached first so that a rebuild never adds the dock to the panel twice.
             try { dock.RemoveFromHierarchy(); } catch { }
             _panel?.Add(dock);
@@ -318,6 +328,7 @@ public partial class Plugin : BasePlugin
                 box.style.whiteSpace = new StyleEnum<WhiteSpace>(WhiteSpace.Normal);
             }
             catch { }
+            // Click = start typing mode
             try
             {
                 Action<ClickEvent> click = _ => StartChatTyping();
@@ -344,6 +355,8 @@ public partial class Plugin : BasePlugin
         catch { return false; }
     }
 
+    // ---- Editable squad/contact fields: click -> edit in the shared edit box (Enter saves, Esc cancels) ----
+
     /// <summary>Put a field into typing mode.
     /// `current` is shown and edited as-is; Enter commits, Escape cancels.</summary>
     private static void StartFieldTyping(string fieldId, Label label, string current, Action<string> commit, Action cancel)
@@ -363,6 +376,8 @@ public partial class Plugin : BasePlugin
             _chatDraftStash = _chatDraft;
             _chatDraft = current ?? "";
             _typingLabel = label; _typingCommit = commit; _typingCancel = cancel; _typingFieldId = fieldId;
+            // Field edits use FIELD_MAX_DRAFT; StopChatTyping and StartChatTyping reset the limit
+            // to CHAT_MAX_DRAFT.
             _typingMax = FIELD_MAX_DRAFT; _chatTyping = true;
             // Cursor at the end, and all held-key counters reset, so no key repeat carries over
             // from the earlier session.
@@ -379,6 +394,7 @@ public partial class Plugin : BasePlugin
         catch (Exception e) { Log.LogWarning($"SETUP edit start error: {e.Message}"); }
     }
 
+    // ---- Chat likeness: text events ----
     /// <summary>Hook the keyboard's text events (characters and input-method composition)
     /// for typing mode. A new keyboard device is wired with a new generation, so the
     /// earlier handler no longer types.</summary>
@@ -390,10 +406,15 @@ public partial class Plugin : BasePlugin
         try
         {
             var kb = Keyboard.current;
+            // No generation bump and no hook here, so the key-map path is used until a later call
+            // finds a keyboard.
             if (kb == null) { _textEventMode = false; return; }
             // A handler is hooked only once per device. A wrapper for the same native keyboard is
             // treated as the same device, so characters don't arrive twice.
             if (ReferenceEquals(_textEventKb, kb)) return;
+            // Two managed wrappers can point at the same unmanaged keyboard. Comparing Pointer
+            // rather than references stops a second handler being added to a device that
+            // already has one, which would type every character twice.
             var same = false;
             try { same = _textEventKb != null && _textEventKb.Pointer == kb.Pointer; } catch { }
             if (same) { _textEventKb = kb; return; }

@@ -41,6 +41,9 @@ public partial class Plugin : BasePlugin
         if (c < ' ' || c == '\u007f' /* DEL */) return;
         // The buffer is shared with ChatTypingStep, which drains it under the same lock, so an
         // append can never fall between its read and its clear.
+        // Characters are only queued here under _pendingLock; TextEventsOn clears the same buffer
+        // under the lock, so leftover text from a previous session is never applied to a new
+        // draft.
         lock (_pendingLock)
         {
             _pendingText.Append(c);
@@ -157,6 +160,8 @@ public partial class Plugin : BasePlugin
         // after typing state is fully restored, so a callback that reopens typing starts from a
         // consistent state.
         var cancel = _typingCancel;
+        // Only a field edit, or a target other than the chat box, restores the stash. Ending plain
+        // chat typing keeps the draft exactly as typed.
         // A setup-panel field was open: restore the parked chat draft, drop the field's callbacks
         // and give the chat box back its full 300-char budget.
         if (_typingCommit != null || _typingLabel != _chatInput)
@@ -204,6 +209,8 @@ public partial class Plugin : BasePlugin
         catch { }
     }
 
+    // One typing-mode tick: idle timeout, Escape, the panel key, mouse clicks (Ask button / tabs),
+    // Enter (send or commit), editing keys, paste, then characters from the text event or the key map.
     /// <summary>One frame of typing mode, driven from Update: idle release / Escape / panel key /
     /// clicks / Enter commit or send / edit keys / paste / character keys.</summary>
     private static void ChatTypingStep(UnityEngine.InputSystem.Keyboard kb)
@@ -211,6 +218,8 @@ public partial class Plugin : BasePlugin
         try
         {
             // Idle release: two minutes without a key gives the keyboard back to the game.
+            // The idle check runs before the frame guard and null check, so the keyboard is
+            // released even when no keyboard device is present.
             if (Environment.TickCount64 - _chatTypingLastKeyMs > CHAT_TYPING_IDLE_MS)
             {
                 Log.LogInfo("CHATKB: typing-mode idle timeout (2 min since the last key) — releasing the keyboard back to FM");
@@ -219,7 +228,11 @@ public partial class Plugin : BasePlugin
             }
             if (kb == null) return;                       // no keyboard this frame: wait, idle timer keeps counting
             // One pass per frame.
+            // frame mutex: only the first caller in a frame handles keys
+            // Several callers may run this step in one frame; without the guard each keystroke
+            // would be applied once per caller.
             { int f = Time.frameCount; if (f == _chatLastKeyFrame) return; _chatLastKeyFrame = f; }
+            // Any held key, not just a new press, keeps typing mode alive.
             if (kb.anyKey.isPressed) _chatTypingLastKeyMs = Environment.TickCount64;
 
             // An IME composition in flight owns the keys; the frame after it ends is held too.
@@ -256,6 +269,9 @@ public partial class Plugin : BasePlugin
                 {
                     // The Ask button only sends while the chat box itself is the active field; in
                     // a setup field, any click commits the edit instead.
+                    // Ask only sends for the plain ask box (no commit callback) and only on a left
+                    // click; a right click or an editor field falls through to commit and tab
+                    // handling.
                     if (_typingCommit == null && AskButtonClicked())
                     {
                         Log.LogInfo("CHAT: Ask clicked while typing — sending");
@@ -320,6 +336,8 @@ public partial class Plugin : BasePlugin
             // The cursor is clamped again because the draft may have changed since the last
             // display update, and every edit below indexes with it.
             if (_chatCursor > _chatDraft.Length) _chatCursor = _chatDraft.Length;
+            // Each editing key uses its own held flag, so holding two keys auto-repeats both
+            // independently.
             // Edit keys, repeating while held. The caret rides the display:
             // UpdateChatDraftDisplay inserts it at _chatCursor.
             if (RepeatFire(kb.backspaceKey.isPressed, ref _chatBsHeld) && _chatCursor > 0)
@@ -345,6 +363,8 @@ public partial class Plugin : BasePlugin
             }
             if (kb.homeKey.wasPressedThisFrame) { _chatCursor = 0; render = true; }
             if (kb.endKey.wasPressedThisFrame) { _chatCursor = _chatDraft.Length; render = true; }
+            // Command keys count as Ctrl so paste works on macOS; while any modifier is down
+            // no typed characters are inserted, which keeps Ctrl+V from adding a 'v'.
             var ctrlHeld = kb.leftCtrlKey.isPressed || kb.rightCtrlKey.isPressed ||
                            kb.leftCommandKey.isPressed || kb.rightCommandKey.isPressed;
             // Paste: the clipboard text goes in at the caret, newlines become spaces, clipped to
@@ -374,7 +394,10 @@ public partial class Plugin : BasePlugin
 
             // Character input: the text events when they deliver, the polled UK key map as the
             // fallback.
+            // characters delivered by the host text event (filled on another thread)
             string g = null;
+            // The text event fills _pendingText on another thread, so reading and clearing
+            // must share the lock or characters could be lost between ToString and Clear.
             lock (_pendingLock)
             {
                 if (_pendingText.Length > 0) { g = _pendingText.ToString(); _pendingText.Clear(); }
@@ -388,6 +411,8 @@ public partial class Plugin : BasePlugin
                 g = null;      // the triggering press was already typed from the key map
                 Log.LogInfo("CHATKB: the text event delivers after the fallback — the key map stands down");
             }
+            // Pending text is dropped while a modifier is held and is also dropped, not
+            // queued, when the draft is full.
             if (g != null && !ctrlHeld)
             {
                 _textEventSeen = true; _textEventMissed = 0;
@@ -423,6 +448,8 @@ public partial class Plugin : BasePlugin
                         // through; it is reset whenever the text path delivers, so the fallback
                         // needs three misses with no delivery in between.
                         if (++_textEventMissed < 3) continue;
+                        // The third press that trips the fallback is itself inserted below, so one
+                        // character survives while the first two are lost.
                         _textEventMode = false;
                         Log.LogWarning("CHATKB: no character behind three key presses — falling back to the UK key map");
                     }
@@ -477,6 +504,8 @@ public partial class Plugin : BasePlugin
             {
                 // Release failures are swallowed, so StopChatTyping always goes on to restore the
                 // field.
+                // Each release step is attempted separately, so one failing call does not skip the
+                // other.
                 try { im.IsExclusiveInputActive = false; } catch { }
                 try { if (_chatBlockKey != null) im.UnblockInput(_chatBlockKey); } catch { }
                 _chatInputBlocked = false;
@@ -497,6 +526,8 @@ public partial class Plugin : BasePlugin
     {
         try
         {
+            // The editor field taking keys wins over the ask box; with neither present nothing
+            // is styled.
             var target = _typingLabel ?? _chatInput;
             if (target == null) return;
             // The rest state is a fully transparent colour together with zero width, so an idle

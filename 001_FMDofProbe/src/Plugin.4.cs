@@ -17,11 +17,14 @@ namespace FMDofProbe;
 
 public partial class Plugin : BasePlugin
 {
+    // UK layout: key, plain character, shifted character. Rebuilt only when the keyboard device changes.
     // key -> the char it types (unshifted, shifted). Rebuilt when the
     // InputSystem keyboard instance changes.
     static (KeyControl key, char lower, char upper)[] ChatKeyMap(Keyboard kb)
     {
         // Matched by reference, so a new Keyboard instance rebuilds the table.
+        // The cache is tied to the device instance; a reconnected or different keyboard gets a
+        // fresh map because KeyControls belong to one device.
         if (_chatKeyMap != null && ReferenceEquals(_chatKeyMapKb, kb))
             return _chatKeyMap;
         _chatKeyMapKb = kb;
@@ -69,6 +72,7 @@ public partial class Plugin : BasePlugin
         }
     }
 
+    // Hit-test in panel space; falls back to a flipped-Y screen position if the conversion throws.
     static bool MouseOver(VisualElement el)
     {
         try
@@ -106,12 +110,15 @@ public partial class Plugin : BasePlugin
         return null;
     }
 
+    // The question is appended to question.txt in the mod folder.
     static void SendChatQuestion()
     {
         try
         {
             if (_chatTyping)
                 StopChatTyping();
+            // Only trimmed text is sent; an empty or whitespace draft is kept and nothing is
+            // written.
             string question = _chatDraft?.Trim();
             if (string.IsNullOrEmpty(question))
             {
@@ -125,6 +132,8 @@ public partial class Plugin : BasePlugin
                 File.AppendAllText(path, "\n\n" + question);
             else
                 File.WriteAllText(path, question);
+            // The draft is cleared only after the write succeeds; if the file write throws,
+            // the text is kept for another try.
             _chatDraft = "";
             _chatCursor = 0;
             UpdateChatDraftDisplay();
@@ -158,7 +167,11 @@ public partial class Plugin : BasePlugin
                 _chatParsed = null;
                 return null;
             }
+            // The mtime is recorded before the cache check so ArchiveChatThread can reset it
+            // to default and force the next open to re-parse.
             _answerJsonMtime = File.GetLastWriteTimeUtc(_answerJsonPath);
+            // The cached parse is reused only when path and write time both match, so
+            // switching saves or an external write forces a fresh read.
             if (_chatParsed != null && _chatParsedPath == _answerJsonPath && _chatParsedMtime == _answerJsonMtime)
             {
                 pending = _chatParsedPending;
@@ -166,6 +179,8 @@ public partial class Plugin : BasePlugin
             }
             using var doc = JsonDocument.Parse(File.ReadAllText(_answerJsonPath));
             var root = doc.RootElement;
+            // A missing "pending" key leaves pending false; a non-boolean value throws and the
+            // whole load returns null through the catch.
             if (root.TryGetProperty("pending", out var pendingEl))
                 pending = pendingEl.GetBoolean();
             var messages = new List<(string who, string text, string date)>();
@@ -196,6 +211,8 @@ public partial class Plugin : BasePlugin
         }
     }
 
+    // "--- Sun 8 Mar 2026 ---" date rule between chat days, formatted with the
+    // game language's culture (Tr.Culture).
     static void AddChatDateRule(VisualElement parent, string iso)
     {
         VisualElement Rule() => new VisualElement
@@ -266,6 +283,8 @@ public partial class Plugin : BasePlugin
                 };
                 _chatRouteNudge = noRoute ? Tr.T("chat.no_route") : null;
             }
+            // A nudge always wins over the quota line, so the quota shows only when the hosted
+            // route has a token.
             if (_chatRouteNudge != null)
                 return _chatRouteNudge;
             // Quota text applies only to the hosted provider.
@@ -280,6 +299,7 @@ public partial class Plugin : BasePlugin
         }
     }
 
+    // Small dim clickable action word.
     static Label ChatAction(string text, Action onClick)
     {
         var label = new Label { text = text };
@@ -298,6 +318,8 @@ public partial class Plugin : BasePlugin
                     Log.LogWarning($"CHAT action failed: {e.Message}");
                 }
             };
+            // UI Toolkit on IL2CPP needs an EventCallback built by DelegateSupport; a plain
+            // managed Action cannot be registered directly.
             // Both the managed delegate and its IL2CPP wrapper are kept in _panelCallbacks so
             // neither is collected while the label still holds the callback.
             var callback = DelegateSupport.ConvertDelegate<EventCallback<ClickEvent>>(handler);
@@ -311,11 +333,14 @@ public partial class Plugin : BasePlugin
         return label;
     }
 
+    // Clearing the chat archives the whole thread (timestamp in the file name), so
+    // the next talk opens on a fresh thread.
     static void ArchiveChatThread(bool silent = false)
     {
         string path = _answerJsonPath ?? ChatThreadPath();
         if (path == null || !File.Exists(path))
         {
+            // Disarm even when there is nothing to archive, so the confirm state never sticks.
             _chatArchiveArmed = false;
             if (!silent)
                 RebuildPanelBody();
@@ -331,19 +356,24 @@ public partial class Plugin : BasePlugin
         // the first.
         File.Move(path, dest, true);
         _chatArchiveArmed = false;
+        // Reset so a fresh thread opens collapsed and a later clear needs arming again.
         _chatShowAll = false;
-        _answerJsonMtime = default;
+        _answerJsonMtime = default; // force re-parse next open
         Log.LogInfo($"CHAT: thread archived to {Path.GetFileName(dest)}");
         if (!silent)
             RebuildPanelBody();
     }
 
+    // setup.json is the engine's resolved config. Read-only here: the mtime check
+    // makes it cheap per repaint.
     // setup.json is mtime-watched; null when absent or not an object.
     static void LoadSetupJson()
     {
         try
         {
             _setupJsonPath ??= Path.Combine(ModDir, "setup.json");
+            // Resetting the mtime to default makes SetupJsonChanged report a change as soon as
+            // the file reappears.
             if (!File.Exists(_setupJsonPath))
             {
                 _panelConfig = null;
@@ -370,6 +400,7 @@ public partial class Plugin : BasePlugin
         }
     }
 
+    // Cheap repaint gate, mtime only; the actual parse happens on rebuild.
     static bool SetupJsonChanged()
     {
         try
@@ -384,6 +415,7 @@ public partial class Plugin : BasePlugin
         }
     }
 
+    // Money display in the game's currency, shortened to K / M.
     static string MoneyText(JsonNode n)
     {
         if (n == null)
@@ -407,6 +439,7 @@ public partial class Plugin : BasePlugin
         }
     }
 
+    // Hard floors, checked on save (never clamped).
     static bool SetupInRange(string key, double d, out string why)
     {
         why = null;

@@ -11,6 +11,9 @@ namespace FMDofProbe {
 	public partial class Plugin : BasePlugin {
 
 		// -- The setup tab: route status, the approach card, and the open page ------
+		// ---- Setup tab. Reads the engine's resolved setup.json and writes via
+		// Core.LiveSetConfig. Every value is typeable; the hard floors are enforced
+		// on save, never clamped.
 
 		// Built only when uiprobe.txt sits beside the mod: checks hover events, a label's
 		// background image and a scroll view nested inside the panel.

@@ -182,8 +182,10 @@ public partial class Plugin
             ? Tr.T("setup.source.save") : Tr.T("setup.source.defaults", ("file", file)), wrap: true);
     }
 
+    // Confirm twice: the first click arms, the second resets.
     private static void SetupResetLine(VisualElement card, string section)
     {
+        // The reset line shows only for a save's own values; defaults have nothing to reset.
         if (SetupSource(section) != "save") return;
         // Reset takes two clicks: the first arms this section, the second clears its saved config.
         // Arming another section replaces the armed one, so only one can be armed at a time.
@@ -206,6 +208,11 @@ public partial class Plugin
         });
     }
 
+    /// <summary>
+    /// Cached list of setup templates, re-read from the live config directory at most every ten
+    /// seconds. Without the pipeline's directory it returns an empty list and leaves the cache
+    /// untouched.
+    /// </summary>
     private static List<Entry> SetupTemplates()
     {
         var dir = Core.LiveConfigDir;
@@ -215,25 +222,34 @@ public partial class Plugin
         // The template list is re-read at most once every 10 seconds, since the panel body is
         // rebuilt on every click. A failed listing is cached as empty for the same period, so it
         // is not retried on each rebuild.
+        // A null cache forces a re-read; the save-as handler nulls it so a freshly written
+        // template appears on the next rebuild instead of up to ten seconds later.
         if (_setupTemplates == null || (DateTime.UtcNow - _setupTemplatesRead).TotalSeconds > 10)
         {
             try { _setupTemplates = Templates.List(dir); }
             catch (Exception ex)
             { Log.LogWarning($"SETUP: template listing failed: {ex.Message}"); _setupTemplates = new List<Entry>(); }
+            // The timestamp moves on success and failure alike; it marks the last attempt, not the
+            // last good read.
             _setupTemplatesRead = DateTime.UtcNow;
         }
         return _setupTemplates;
     }
 
+    /// <summary>The live chat settings file: config/chat.yml.  Null until the in-process
+    /// pipeline has located the plugin.</summary>
     private static string ChatYmlPath => Core.LiveConfigDir != null
         ? Path.Combine(Core.LiveConfigDir, "chat.yml") : null;
 
+    /// <summary>How the chat reaches a model: the route picker and the chosen route's fields.</summary>
     private static void BuildHostedCard(VisualElement col)
     {
         var builder = new ChatRouteBuilder();
         builder.card = new VisualElement();
         StyleCard(builder.card);
         AddPanelTitle(builder.card, Tr.T("setup.route.title"));
+        // Only notices raised by the route handlers show here; template notices set the route flag
+        // false and belong to the templates card.
         if (_setupNotice != null && _setupNoticeRoute)
         {
             var note = AddPanelLine(builder.card, _setupNotice, wrap: true);
@@ -254,7 +270,12 @@ public partial class Plugin
             ? builder.settings.Provider : "cli";
         // A route the user has clicked but not yet saved (_routeChoice) takes precedence over the
         // saved one, so the card can preview another route while the saved one stays in effect.
+        // The handlers reset the choice to null once they write chat.yml, so the card then follows
+        // the file again.
         builder.shown = _routeChoice ?? actual;
+
+        // Clicking a route only changes what is shown; nothing is written until that route's own
+        // check succeeds, or ChooseCli runs for the command-line route.
 
         AddPanelLine(builder.card, Tr.T("setup.route.pick"), wrap: true);
         builder.AddRouteButton("hosted", Tr.T("setup.route.opt.hosted"));
@@ -286,9 +307,12 @@ public partial class Plugin
         // earlier hosted setup while another route is active shows the link prompt instead.
         if (settings.Provider == "hosted" && !string.IsNullOrEmpty(settings.Token))
         {
+            // The route already chosen: status first, and the fields for changing or replacing it.
             // The last check result in memory takes precedence over the quota loaded from the
             // plugin directory.
             var quota = _hostedLast ?? Hosted.LoadQuota(Core.PluginDir);
+            // The name comes only from a check made this session, never from the stored quota, so
+            // it can be absent even when the quota line shows.
             var name = _hostedLast?.Name;
             var head = (name != null && name.Length > 0)
                 ? Tr.T("setup.hosted.linked_name", ("name", name)) : Tr.T("setup.hosted.linked");
@@ -299,6 +323,8 @@ public partial class Plugin
             var lastErr = _hostedLast?.Error;
             if (lastErr != null && lastErr.Length > 0)
                 AddPanelLine(card, Tr.T("setup.hosted.last_check", ("error", lastErr)), wrap: true);
+            // The field's initial text is the masked token; the link handler ignores any text
+            // containing the ellipsis, so submitting it unchanged starts no new check.
             SetupField(card, "hosted.code", Tr.T("setup.hosted.code"), Masked(settings.Token),
                 text => HostedLinkAsync(text));
             // Clicks while a check is already running are ignored, so only one request runs at a
@@ -366,6 +392,8 @@ public partial class Plugin
             text => { _openAiBase = text.Trim(); RebuildPanelBody(); });
         SetupField(card, "openai.model", Tr.T("setup.openai.model"), model,
             text => { _openAiModel = text.Trim(); RebuildPanelBody(); });
+        // When the saved key is shown, the masked value comes back on submit; Trim keeps the
+        // ellipsis, so the mask would then be stored as the key, not the saved one.
         SetupField(card, "openai.key", Tr.T("setup.openai.key"),
             _openAiKey != null ? Masked(_openAiKey) : Masked(settings.OpenAiKey),
             text => { _openAiKey = text.Trim(); RebuildPanelBody(); });

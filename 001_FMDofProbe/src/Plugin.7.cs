@@ -14,6 +14,7 @@ namespace FMDofProbe;
 
 public partial class Plugin : BasePlugin
 {
+    /// <summary>Ask the endpoint one short question; write the route once it answers.</summary>
     // openai-compatible route: url + model + optional key, one silent model check; the
     // accepted route is written to the chat config
     private static void OpenAiAsync(string baseUrl, string model, string key)
@@ -32,6 +33,8 @@ public partial class Plugin : BasePlugin
         // alone may stay empty.
         if (baseUrl.Length == 0 || model.Length == 0) { _openAiError = Tr.T("setup.openai.both"); RebuildPanelBody(); return; }
 
+        // The flag goes up before the thread starts so the rebuild below already shows "Checking…"
+        // and blocks repeat clicks.
         _hostedChecking = true;
         _setupNoticeRoute = true;
         _setupNotice = Tr.T("setup.openai.asking", ("model", model), ("url", baseUrl));
@@ -49,6 +52,8 @@ public partial class Plugin : BasePlugin
                 if (error == null)
                 {
                     Hosted.UseOpenAi(yml, baseUrl, model, key);
+                    // On success the typed overrides are cleared so the card reads the newly
+                    // written settings rather than stale drafts.
 
                     _routeChoice = null;
                     _openAiKey = null;
@@ -67,6 +72,8 @@ public partial class Plugin : BasePlugin
             finally { _hostedChecking = false; _hostedDirty = true; }
         }) { IsBackground = true, Name = "fmdof-openai-check" }.Start();
 
+        // This rebuild runs right away on the calling thread, showing the "Asking…" notice before
+        // the worker answers.
         RebuildPanelBody();   // the card shows its waiting line right away
     }
 
@@ -107,6 +114,10 @@ public partial class Plugin : BasePlugin
         }
     }
 
+    /// <summary>
+    /// Writes the command-line route at once with no check; a missing tool only changes the notice,
+    /// the route is saved regardless.
+    /// </summary>
     private static void ChooseCli(string yml, ChatSettings settings)
     {
         try
@@ -127,6 +138,7 @@ public partial class Plugin : BasePlugin
         RebuildPanelBody();
     }
 
+    /// <summary>Check an Anthropic key in the background and write the api route if it is good.</summary>
     private static void ApiKeyAsync(string key, string model)
     {
         key = (key ?? "").Trim();
@@ -146,6 +158,8 @@ public partial class Plugin : BasePlugin
             try
             {
                 string error = Hosted.CheckApiKey(key, model);
+                // Errors are written from the worker thread, and the api card shows them on its
+                // next rebuild.
                 _apiKeyError = error;
                 if (error == null)
                 {
@@ -167,6 +181,10 @@ public partial class Plugin : BasePlugin
         RebuildPanelBody();
     }
 
+    /// <summary>
+    /// Style setters are wrapped because a failure in any one of them leaves the label plain rather
+    /// than breaking the panel build.
+    /// </summary>
     // an action row inside the route card: muted, quiet border
     private static void ButtonLook(Label l)
     {
@@ -196,6 +214,8 @@ public partial class Plugin : BasePlugin
         : secret.Length <= 8 ? "••••"
         : secret.Substring(0, 4) + "…" + secret.Substring(secret.Length - 4);
 
+    /// <summary>Check a hosted code in a background thread; the answer reports through the standing
+    /// notice and the next card rebuild shows the linked route.</summary>
     // the link-code question, asked for real against the gateway. Valid = the code is
     // linked into the chat config; invalid = nothing written, the card's line shows the
     // server's error
@@ -250,6 +270,10 @@ public partial class Plugin : BasePlugin
         RebuildPanelBody();   // the card shows its "checking…" line right away
     }
 
+    /// <summary>
+    /// Rechecks an already linked code with no duplicate-check guard and no write to chat.yml; the
+    /// caller's button checks the flag before calling.
+    /// </summary>
     // check a code without committing it: nothing is written
     private static void HostedCheckAsync(string code, string baseUrl)
     {
@@ -298,6 +322,7 @@ public partial class Plugin : BasePlugin
     // second applies it live; the field saves the live shape as a new template
     private static void BuildTemplatesCard(VisualElement body)
     {
+        // The pipeline's own template directory, or none — the card is hidden without the pipeline.
         if (Core.LiveConfigDir == null) return;   // no live config yet
         List<Templates.Entry> entries = SetupTemplates();
 
@@ -330,6 +355,7 @@ public partial class Plugin : BasePlugin
                 name.style.color = new StyleColor(armed ? COL_RISK : COL_TEXT);
                 name.style.fontSize = new StyleLength(13f);
                 name.style.unityFontStyleAndWeight = new StyleEnum<FontStyle>(FontStyle.Bold);
+                // Column-aligned like the note column: the Label's preferred width is its own text.
                 name.style.minWidth = new StyleLength(230f);
                 name.style.maxWidth = new StyleLength(230f);
                 name.style.whiteSpace = new StyleEnum<WhiteSpace>(WhiteSpace.Normal);
@@ -361,6 +387,8 @@ public partial class Plugin : BasePlugin
                 RebuildPanelBody();
             });
             row.Add(name);
+            // flex-basis 0 so the blurb takes the rest of the row instead of the Label's own
+            // longest word-chain.
             Label blurb = new Label { text = TemplateBlurb(t) ?? "" };
             try
             {
@@ -377,6 +405,7 @@ public partial class Plugin : BasePlugin
             card.Add(row);
         }
 
+        // Save-as: one more row under the list; writes the live setup to config/templates.
         SetupField(card, "templates.+save", Tr.T("setup.templates.save_as"), "", text =>
         {
             string nm = (text ?? "").Trim();
@@ -389,6 +418,8 @@ public partial class Plugin : BasePlugin
             {
                 _setupNoticeRoute = false;
                 _setupNotice = Tr.T("setup.templates.written", ("name", nm));
+                // Nulling the cache skips the ten-second wait so the new template lists on the
+                // next rebuild.
                 _setupTemplates = null;   // the new card shows on the next scan
                 Log.LogInfo($"SETUP: template dump '{nm}' -> pipeline");
             }
@@ -398,6 +429,7 @@ public partial class Plugin : BasePlugin
         body.Add(card);
     }
 
+    /// <summary>The position-group label the profile list is bucketed under.</summary>
     // positions bucketed into the groups the profiles card bands by
     private static string ProfileGroup(string position)
     {
@@ -419,6 +451,9 @@ public partial class Plugin : BasePlugin
         return "Other";
     }
 
+    // the profiles card. A profile is a set of stat weights, and each active one costs tokens in every chat,
+    // so only the active ones are scored. Clicking the box switches a profile on or off, clicking the name
+    // opens its fields under it.
     // profiles card: the active profiles (the first SetupMaxActive are live), or every
     // profile banded by position group
     private static void BuildProfilesCard(VisualElement col)

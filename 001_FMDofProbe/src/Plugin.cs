@@ -26,22 +26,53 @@ namespace FMDofProbe
     [BepInDependency("app.torverex.core", BepInDependency.DependencyFlags.HardDependency)]
     public partial class Plugin : BasePlugin
     {
+        /// <summary>
+        /// This is the name passed to Core.PanelOpening when this panel opens.
+        /// </summary>
         internal const string ModName = "director";
         internal const string ModFolder = "FMDofProbe";
-        internal const string PanelFile = "panel.json";
-        internal const string DefaultPanelKey = "f7";
+        internal const string PanelFile = "panel.json";   // the DoF's own section overrides (merge wins)
+        internal const string DefaultPanelKey = "f7";      // override via panel_key.txt
 
         const int PANEL_POLL_TICKS = 60;
 
-        const double CHAT_POLL_SECONDS = 2.0;
+        const double CHAT_POLL_SECONDS = 2.0;   // answer.json watch (chat thread)
+        /// <summary>
+        /// This text also appears as the pill's label.
+        /// </summary>
         internal const string PersonRole = "Director of Football";
         internal const int PillOrder = 0;
 
         // ---- chat poller (its own thread, 2s) ----
 
-        private static Thread _chatThread;
-        private static bool _chatOffLogged;
+        static System.Threading.Thread _chatThread;     // ChatPollThread's slot
+        static bool _chatOffLogged;                     // log the chat watch going off, once
         internal static ManualLogSource Log;
+
+        // Entry point: BepInEx calls this once. The static Log is set first, since every
+        // path logs through it.
+        public override void Load()
+        {
+            Log = base.Log;
+            TorveRex.Health.LoaderHealth.Start(Log);
+            AddComponent<DirectorTicker>();
+        }
+
+        // The per-frame driver. ChatTypingStep handles the panel key itself (without
+        // stamping the debounce), so it and CheckPanelHotkey never run in the same frame.
+        private class DirectorTicker : MonoBehaviour
+        {
+            public DirectorTicker(IntPtr ptr) : base(ptr) { }
+
+            private void Update()
+            {
+                var kb = Keyboard.current;
+                if (_chatTyping) ChatTypingStep(kb); else CheckPanelHotkey(kb);
+                PicturePoll();
+                // The heartbeat and the slower file polls run every PANEL_POLL_TICKS ticks.
+                if (Core._tick % PANEL_POLL_TICKS == 0) { PanelPoll(); InterviewPoll(); ReadVerdicts(); }
+            }
+        }
 
         /// <summary>
         /// Runs per frame; any exception is logged and swallowed so input handling keeps going.
@@ -50,8 +81,11 @@ namespace FMDofProbe
         {
             try
             {
+                // With no keyboard present, there is nothing to check.
                 if (kb == null) return;
                 var k = PanelKeyControl(kb);
+                // wasPressedThisFrame fires only on the press itself, so holding the key does not
+                // repeat the toggle.
                 if (k == null || !k.wasPressedThisFrame) return;
                 // Presses less than 30 ticks after the last toggle are dropped, so one press
                 // cannot open and close the panel in quick succession.
@@ -65,7 +99,10 @@ namespace FMDofProbe
             }
         }
 
-        // The panel toggle key defaults to "f7"; panel_key.txt overrides it.
+        // The panel key defaults to F7, but any supported F-key can be bound by writing
+        // its name into panel_key.txt in the mod folder — a bad or absent file just leaves
+        // the default. Re-reads on a slow tick so editing the file takes effect without
+        // a restart.
         // Re-read panel_key.txt every 600 ticks (~10s at 60 FPS) and cache the result.
         private static KeyControl PanelKeyControl(Keyboard kb)
         {
@@ -80,12 +117,13 @@ namespace FMDofProbe
                     var p = System.IO.Path.Combine(ModDir, "panel_key.txt");
                     if (System.IO.File.Exists(p))
                     {
+                        // Trimming and lowercasing let "F6" or "f6\n" match the switch cases in
+                        // KeyFor. An empty or whitespace-only file keeps the default.
                         var body = System.IO.File.ReadAllText(p).Trim().ToLowerInvariant();
-                        // An empty or whitespace-only file keeps the default key.
                         if (body.Length > 0) desired = body;
                     }
                 }
-                catch { }
+                catch { /* unreadable -> default */ }
                 // The log line is written only when the key actually changes, not on every
                 // recheck.
                 if (desired != _panelKeyName)
@@ -96,9 +134,12 @@ namespace FMDofProbe
             }
             // An unknown or unsupported name in panel_key.txt falls back to the default key, so
             // the toggle never goes dead; KeyFor returns null for it.
+            // _panelKeyName keeps whatever text the file held. A name KeyFor cannot map is looked
+            // up again on every call and falls back to the default key each time.
             return KeyFor(kb, _panelKeyName) ?? KeyFor(kb, PANEL_DEFAULT_KEY);
         }
 
+        // Map a panel-key name to its InputSystem key control.
         /// <summary>
         /// Only these names map to keys; anything else, including "f10" and "f11", yields null, and
         /// the caller then uses the default.
@@ -117,7 +158,7 @@ namespace FMDofProbe
                 case "f8": return kb.f8Key;
                 case "f9": return kb.f9Key;
                 case "f12": return kb.f12Key;
-                default: return null;
+                default:    return null;   // unsupported -> caller falls back to default
             }
         }
 
@@ -129,16 +170,17 @@ namespace FMDofProbe
         private static VisualElement _panelBody;
         private static bool _panelVisible;
 
+        // Minimise-to-pill lifecycle.
         private static bool _panelMinimised;               // pill while true
         private static VisualElement _pill;                // our pill (right tray)
-        private static int _panelReattaches;
+        static int _panelReattaches;     // screen navigation detaches the panel — we re-add it
         /// <summary>
         /// At 60 FPS, 30 ticks is about 0.5s; at other frame rates the time changes with the tick
         /// rate.
         /// </summary>
         private const int PANEL_TOGGLE_DEBOUNCE_TICKS = 30;  // ~0.5s at 60 FPS
 
-        private static string _panelJsonPath;
+        static string _panelJsonPath;    // DoF's optional section overrides
         private static DateTime _panelJsonMtime = DateTime.MinValue;
 
         // Fixed default F7; panel_key.txt (f1..f12) overrides it.
@@ -147,6 +189,7 @@ namespace FMDofProbe
         /// At 60 FPS, 600 ticks is about 10s between reads of panel_key.txt.
         /// </summary>
         private const int PANEL_KEY_RECHECK_TICKS = 600;   // ~10s at 60 FPS
+        // Panel key is rebindable via panel_key.txt (one key name, e.g. "f6" or "f12").
         private static string _panelKeyName = PANEL_DEFAULT_KEY;
 
         private static VisualElement _panelBodyWrap;
@@ -156,24 +199,26 @@ namespace FMDofProbe
         private static string _panelBadgePath = "";
         private static string _dofPicPath = "";
         private static string _panelClub = "";
-        private static string _dofName = "";
+        static string _dofName;
         private static string _dofRole = "";
         private static string _panelBrief = "";
 
         private static string _dofUid = "";
 
-        private static VisualElement _chatDock;
-        private const string CHAT_SECTION = "Ask the DoF";
+        static VisualElement _chatDock;            // persistent bottom dock: transcript + draft + send
+        const string CHAT_SECTION = "Ask the DoF"; // a special section: live model chat, not guide text
         private const string CHAT_TAB_KEY = "tab.ask_dof";
-        private static Label _chatInput;
-        private static string _answerJsonPath;
+        static Label _chatInput;                   // draft display (typing/paste listener attaches to the panel)
+        static string _answerJsonPath;             // the chat thread's answer file — polled by the panel
         private static DateTime _answerJsonMtime = DateTime.MinValue;
-        private static bool _chatAwaitingAnswer;
-        private static bool _chatKeyLogged;
+        static bool _chatAwaitingAnswer;           // a question is waiting for its answer
+        static bool _chatKeyLogged;                // one-shot keyboard-state diagnostic
+        // The screen-dim behind the panel: one full-screen flat bar of near-black,
+        // added under the panel whenever it is shown. It ignores picking.
         private static VisualElement _backdrop;        // full-screen dim veil behind the panel
         private static int _trVersion = -1;
-        private static VisualElement _panelTabsBand;
-        private static List<PanelSection> _lastSections;
+        static VisualElement _panelTabsBand;       // panel-level tab strip: one row above every tab
+        static List<PanelSection> _lastSections;   // last parsed sections
         private const string SETUP_TAB = "Setup";
         private static Vector2 _panelScrollKeep;
         private static int _panelScrollRestoreTicks;
@@ -219,6 +264,9 @@ namespace FMDofProbe
         private static List<PanelSection> _knownFrom;
 
         // ---- chat typing ----
+        /// <summary>
+        /// 120000 ms is two minutes.
+        /// </summary>
         private const long CHAT_TYPING_IDLE_MS = 120000L;
         private const int CHAT_MAX_DRAFT = 300;
         private static bool _chatTyping;
@@ -248,7 +296,7 @@ namespace FMDofProbe
         private static Label _chatAskBtn;
         private static string _chatParsedPath;
         private static DateTime _chatParsedMtime;
-        private static List<(string, string, string)> _chatParsed;
+        static List<(string role, string text, string agent)> _chatParsed;   // role, text, responding agent alias
         private static bool _chatParsedPending;
         private static bool _chatNudgeRecheck;
         private const int ChatShown = 40;
@@ -257,6 +305,7 @@ namespace FMDofProbe
 
         private static void TogglePanel()
         {
+            // Every branch ends chat typing first, whichever way the panel goes.
             if (_chatTyping) StopChatTyping();
             // When minimised, the toggle key dismisses the pill outright rather than restoring the
             // panel; only clicking the pill restores it.
@@ -272,6 +321,8 @@ namespace FMDofProbe
             }
             if (_panelVisible)
             {
+                // The panel is only detached, never discarded, so the next show reuses it without
+                // a rebuild.
                 try { _panel?.RemoveFromHierarchy(); }
                 catch { }
                 try { _backdrop?.RemoveFromHierarchy(); }
@@ -292,6 +343,7 @@ namespace FMDofProbe
                 if (_panel == null && !BuildPanel())
                     return;
                 // Core is told the panel is opening before the panel is attached.
+                // Single panel guard — demote any other live panel first.
                 Core.PanelOpening(ModName);
                 try { Core._runner?.RequestCommit("panel", false); }
                 catch { }
@@ -330,6 +382,8 @@ namespace FMDofProbe
                 var veil = new VisualElement { name = "fmdof-backdrop", pickingMode = PickingMode.Ignore };
                 var s = veil.style;
                 s.position = new StyleEnum<Position>(Position.Absolute);
+                // Zero insets on an absolutely positioned element stretch it over the whole
+                // parent.
                 var zero = new StyleLength(0f);
                 s.top = zero;
                 s.left = zero;
@@ -352,6 +406,7 @@ namespace FMDofProbe
             // pill for a panel that was never opened.
             if (!_panelVisible || _panel == null) return;
             if (_chatTyping) StopChatTyping();
+            // The tooltip is hidden so it does not stay on screen after the panel is removed.
             try { HideTooltip(); } catch { }
             try { _panel.RemoveFromHierarchy(); }
             catch { }
@@ -396,6 +451,7 @@ namespace FMDofProbe
             }
         }
 
+        // While minimised: keep the pill built and handed to the shared pill tray.
         private static void PillPoll()
         {
             // While the top-bar chip is attached, the pill stays off.
@@ -412,6 +468,8 @@ namespace FMDofProbe
                 var pill = GetPill();
                 if (pill == null)
                     return;
+                // This is called on every poll while minimised. GetPill returns the cached
+                // element, so the tray receives the same pill each time.
                 Core.ShowPill(pill, PillOrder);
             }
             catch (Exception ex)
@@ -456,6 +514,8 @@ namespace FMDofProbe
 
                 // The badge is added only when its texture loads, so a missing badge image leaves
                 // just the role text and the brand mark.
+                // Because the pill is built once, a badge that fails to load at this moment stays
+                // absent for the pill's lifetime.
                 if (LoadTexture(_panelBadgePath) != null)
                     pill.Add(Avatar(_panelBadgePath, _panelClub, 18f, false));
                 var nameLabel = new Label { name = "fmdof-pill-text", text = PersonRole };
@@ -491,9 +551,111 @@ namespace FMDofProbe
             return _pill;
         }
 
+        // Hand the pill tray the latest right/bottom/top.
         private static void ApplyPillGeometry()
         {
             Core.SetPillTrayPlace(_pillRight, _pillBottom, _pillTop);
+        }
+
+        // Heartbeat: re-attach after a detach, keep the panel topmost, and reload
+        // panel.json, the Setup files and the chat answer when they change.
+        static void PanelPoll()
+        {
+            // While minimised, only the pill is maintained; none of the reloads below run.
+            if (_panelMinimised) { PillPoll(); return; }
+            if (!_panelVisible || _panel == null) return;
+            try
+            {
+                ReadPanelPos(log: false);
+                // Font adoption is retried on every poll until it succeeds.
+                if (!_fontAdopted) { var r0 = Core.FindMainRoot(); if (r0 != null) AdoptFmFont(r0); }
+                // A null panel property means the element is no longer attached to any UI panel.
+                if (_panel.panel == null)
+                {
+                    // Navigation rebuilds the screen and drops our panel — re-add it so it
+                    // really lives on the current page.
+                    var root = Core.FindMainRoot();
+                    if (root == null) return;
+                    var backdrop = GetBackdrop();
+                    // The backdrop is detached and re-added before the panel, so it lands directly
+                    // beneath the panel, not wherever it was left.
+                    if (backdrop != null) { try { backdrop.RemoveFromHierarchy(); } catch { } root.Add(backdrop); }
+                    root.Add(_panel);
+                    _panelReattaches++;
+                    // This throttles the log: the first 20 reattaches are logged, then only every
+                    // 50th (50, 100, 150 and so on).
+                    if (_panelReattaches <= 20 || _panelReattaches % 50 == 0)
+                        Log.LogInfo($"PANEL: reattached after detach #{_panelReattaches} (screen navigation)");
+                }
+                else
+                {
+                    // Other widgets can attach on top of us — keep the panel topmost so
+                    // the tabs stay clickable.
+                    var par = _panel.parent;
+                    // The panel is reordered only when it is not already the last child.
+                    if (par != null && par.IndexOf(_panel) != par.childCount - 1)
+                    {
+                        // The backdrop goes to the front first and the panel second. The final
+                        // order is backdrop, then panel on top.
+                        try { _backdrop?.BringToFront(); } catch { }   // backdrop under panel
+                        _panel.BringToFront();
+                    }
+                }
+                // The path is resolved once and then reused.
+                if (_panelJsonPath == null) _panelJsonPath = Path.Combine(ModDir, PanelFile);
+                if (File.Exists(_panelJsonPath))
+                {
+                    var mtime = File.GetLastWriteTimeUtc(_panelJsonPath);
+                    // The stored mtime starts at default, so the first poll that finds the file
+                    // always loads it. A deleted file is simply skipped, and the old mtime is
+                    // kept.
+                    if (mtime != _panelJsonMtime)
+                    {
+                        _panelJsonMtime = mtime;
+                        // Setup state is refreshed before the body is rebuilt, so the rebuild
+                        // draws from the reloaded values.
+                        SetupOnPanelReloaded();
+                        RebuildPanelBody();
+                        Log.LogInfo("PANEL: panel.json (re)loaded");
+                    }
+                }
+                // The Setup tab reads its own files rather than panel.json — pick up
+                // an edit without a restart.
+                if (_activeTab == SETUP_TAB && SetupJsonChanged())
+                {
+                    SetupOnPanelReloaded();
+                    RebuildPanelBody();
+                }
+                // A hosted quota arrived after the tab was drawn — redraw once.
+                if (_hostedDirty) { _hostedDirty = false; RebuildPanelBody(); }
+                // The conversation this folder points at changed — follow it.
+                var wantPath = ChatThreadPath();
+                // When the thread path changes, the stored mtime is reset to default. An existing
+                // file at the new path then counts as changed and loads in this same poll, and a
+                // question still waiting on the old thread stops waiting.
+                if (wantPath != _answerJsonPath)
+                {
+                    _answerJsonPath = wantPath;
+                    _answerJsonMtime = default;
+                    _chatAwaitingAnswer = false;
+                    RebuildPanelBody();
+                    Log.LogInfo($"CHAT: thread is {Path.GetFileName(wantPath)}");
+                }
+                // Answers land in a file; when it changes, redraw and scroll to the end.
+                if (File.Exists(_answerJsonPath))
+                {
+                    var mtime = File.GetLastWriteTimeUtc(_answerJsonPath);
+                    if (mtime != _answerJsonMtime)
+                    {
+                        _answerJsonMtime = mtime;
+                        _chatAwaitingAnswer = false;
+                        RebuildPanelBody();
+                        ChatScrollToEnd();
+                        Log.LogInfo("CHAT: answer.json (re)loaded");
+                    }
+                }
+            }
+            catch (Exception ex) { Log.LogWarning($"PANEL poll error: {ex.Message}"); }
         }
 
         // ---- top bar chip ----
@@ -550,7 +712,7 @@ namespace FMDofProbe
         private static JsonElement? _panelConfig;
         private static string _setupJsonPath;
         private static DateTime _setupJsonMtime;
-        private static string _setupNotice = "";
+        static string _setupNotice;
         private static string _setupResetArmed = "";
         private static string _setupTemplateArmed = "";
         private static bool _setupShowAllProfiles;

@@ -15,9 +15,11 @@ namespace FMDofProbe
     {
         // One native draw row for the compact profile cards: on/off toggle, name
         // (click to expand), and summary.
+        // one activation row, plus its fields when its name is opened
         static void ProfileRow(VisualElement card, string name, System.Text.Json.Nodes.JsonObject p, bool on, bool scored)
         {
             var row = SetupRow(card);
+            // the box, green when the DoF scores with it; a click switches the profile on or off
             var toggle = new Label { text = on ? "[x]" : "[  ]" };
             // Style setters are wrapped because a failure here should leave an unstyled label
             // rather than abort building the whole card.
@@ -95,6 +97,7 @@ namespace FMDofProbe
                 p["max_age"] != null ? NumText(p["max_age"]) : "",
                 text => WriteProfileField(name, "max_age", text, true));
             if (metrics != null)
+                // over a copy of the names, since a weight of zero removes a metric from this object
                 foreach (var kv in metrics.ToList()) // snapshot: OnSubmit -> Write -> RebuildPanelBody -> ProfileRow mutates the live collection
                 {
                     var metric = kv.Key;
@@ -114,6 +117,8 @@ namespace FMDofProbe
         // existing profile already uses.
         static HashSet<string> KnownMetrics(System.Text.Json.Nodes.JsonObject profiles)
         {
+            // Built fresh on each add, so a metric removed from every profile drops out of the pool
+            // unless it is an attribute.
             var known = new HashSet<string>(StringComparer.Ordinal);
             foreach (var g in Pipeline.SavePersons.AttrOrder)
                 known.Add("attr_" + g);
@@ -125,6 +130,8 @@ namespace FMDofProbe
             return known;
         }
 
+        // a metric name off the panel: trimmed, lower case, and the spaces a label is read with back to the
+        // underscores the stat names use
         /// <summary>
         /// Lowercases and joins words with underscores: " Pass Accuracy-Long " becomes
         /// "pass_accuracy_long". Whitespace-only text becomes empty, which every caller treats as
@@ -134,11 +141,13 @@ namespace FMDofProbe
             string.Join("_", (text ?? "").Trim().ToLowerInvariant().Split(new[] { ' ', '-', '\t' },
                 StringSplitOptions.RemoveEmptyEntries));
 
+        // add a metric to a profile, at weight 1: a stat any profile already uses, or attr_<attribute>
         static void AddProfileMetric(string name, string text)
         {
             var profiles = SetupSectionNode("profiles");
             if (profiles[name] is not System.Text.Json.Nodes.JsonObject p) return;
             var metric = SetupSlug(text);
+            // Input that is blank or only separators slugs to empty and is ignored silently.
             if (metric.Length == 0) return;
             // Create the metrics object on demand so a profile with no "metrics" key can still
             // gain one.
@@ -178,6 +187,7 @@ namespace FMDofProbe
             if (profiles[name] is not System.Text.Json.Nodes.JsonObject p) return;
             var dest = SetupSlug(text);
             if (dest.Length == 0) return;
+            // Keys compare after slugging, so "Deep Lying" collides with an existing deep_lying.
             // Refuse an existing key, including the source's own name, so a duplicate never
             // replaces a profile.
             if (profiles.ContainsKey(dest))
@@ -189,6 +199,8 @@ namespace FMDofProbe
             }
             // Deep copy through a JSON round trip so that edits to the copy's metrics or lists
             // never reach the source profile.
+            // A round trip through JSON text gives a deep copy; adding the same node object under a
+            // second key would throw, since a JsonNode can have only one parent.
             var copy = System.Text.Json.Nodes.JsonNode.Parse(p.ToJsonString())
                 as System.Text.Json.Nodes.JsonObject;
             if (copy == null) return;
@@ -203,6 +215,7 @@ namespace FMDofProbe
             SetupWrite("profiles", profiles, Pipeline.Tr.T("setup.profile.copied", ("name", dest), ("from", name)));
         }
 
+        // switch a profile on or off; switching one on is refused once the maximum are already active
         static void ToggleProfile(string name)
         {
             try
@@ -217,6 +230,7 @@ namespace FMDofProbe
                     // Count only when switching on: turning a profile off never hits the cap. A
                     // profile with no "active" key counts as on, matching the default read above.
                     int actives = profiles.Count(kv => kv.Value is System.Text.Json.Nodes.JsonObject o && (o["active"]?.GetValue<bool>() ?? true));
+                    // With a cap of 5 and 5 already on, the sixth is refused and nothing is written.
                     if (actives >= SetupMaxActive)
                     {
                         _setupNoticeRoute = false;
@@ -231,6 +245,8 @@ namespace FMDofProbe
             catch (Exception e) { Log.LogWarning($"SETUP: toggle {name} failed: {e.Message}"); }
         }
 
+        // the label, the position pattern and the minute and age floors of a profile. Numbers go through the
+        // same bounds as everything else
         static void WriteProfileField(string name, string key, string text, bool number)
         {
             var profiles = SetupSectionNode("profiles");
@@ -247,6 +263,8 @@ namespace FMDofProbe
                 }
                 else if (SetupParseNumber(text, out var v))
                 {
+                    // Range check is by key name, so min_minutes and max_age each get their own bounds
+                    // from SetupInRange.
                     if (!SetupInRange(key, v, out var rangeErr))
                     {
                         _setupNoticeRoute = false;
@@ -282,6 +300,7 @@ namespace FMDofProbe
             SetupWrite("profiles", profiles, name + "." + key);
         }
 
+        // a metric's weight: blank or 0 removes the metric (and its lower_is_better mark), a bad number writes nothing
         static void WriteProfileMetric(string name, string metric, string text)
         {
             var profiles = SetupSectionNode("profiles");
@@ -325,6 +344,8 @@ namespace FMDofProbe
             SetupWrite("profiles", profiles, name + "." + metric);
         }
 
+        // the recruitment policy card: the caps and the bar, one field each; a blank field removes its key.
+        // Money fields take 25M, 60K or a plain number.
         static void BuildPolicyCard(VisualElement col)
         {
             var card = new VisualElement();
@@ -373,6 +394,8 @@ namespace FMDofProbe
                     {
                         // A blank number box removes the key, so the value falls back to whatever
                         // applies when it is unset.
+                        // A blank number field removes the key so the default takes over, unlike
+                        // profile fields where a blank minutes floor is refused.
                         if (text.Length == 0) { pol.Remove(key); }
                         else if (SetupParseNumber(text, out var v))
                         {
@@ -407,6 +430,8 @@ namespace FMDofProbe
             col.Add(card);
         }
 
+        // the club philosophy: free-text fields the DoF argues from, each stacked with its hint; a field left
+        // empty is removed
         // Philosophy fields: plain text, or lists separated by comma, semicolon or
         // middle dot.
         static void BuildPhilosophyCard(VisualElement col)
@@ -441,6 +466,8 @@ namespace FMDofProbe
                             // Separators are comma, semicolon and middle dot; entries that are
                             // blank after trimming are dropped, so "a,, b ;" gives ["a","b"]. The
                             // display joins with ", ", so the list survives a save unchanged.
+                            // Splits on comma, semicolon and middle dot, so an item containing a comma
+                            // becomes two items.
                             foreach (var s in text.Split(new[] { ',', ';', '·' }, StringSplitOptions.RemoveEmptyEntries))
                                 if (s.Trim().Length > 0) items.Add(s.Trim());
                             phil[key] = items;
@@ -453,6 +480,7 @@ namespace FMDofProbe
             col.Add(card);
         }
 
+        // a horizontal row the width of the card, its items aligned to the top
         static VisualElement SetupRow(VisualElement parent)
         {
             var row = new VisualElement();
