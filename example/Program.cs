@@ -1,0 +1,96 @@
+// A console host for the plug-in, on the stand-ins of stubs/: it does the game's and the loader's part
+// and no more. Usage: Example <game folder> [<save database>]
+//   BepInEx folders: <game>/BepInEx/plugins and <game>/BepInEx/config; the core's folder is
+//   plugins/TorveRex.Core with the pipeline's config/ in it. Then commands on standard input:
+//   frames N | key f7 | click <text> | type <text> | show
+
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using SI.Core;
+using SI.Input;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+var game = Path.GetFullPath(args.Length > 0 ? args[0] : ".");
+Paths.GameRootPath = game;
+Paths.PluginPath = Path.Combine(game, "BepInEx", "plugins");
+Paths.ConfigPath = Path.Combine(game, "BepInEx", "config");
+Core.PluginDir = Path.Combine(Paths.PluginPath, "TorveRex.Core");
+Core.LiveConfigDir = Path.Combine(Core.PluginDir, "config");
+Core.CurrentDbPath = args.Length > 1 ? Path.GetFullPath(args[1]) : null;
+
+// The game's screen: a panel whose tree holds the PanelManager container the mods attach to.
+var screen = new RuntimePanel();
+var root = new VisualElement { name = "PanelManager-container root" };
+screen.visualTree.Add(root);
+Core.MainRoot = root;
+var kb = Keyboard.current = new Keyboard();
+var mouse = Mouse.current = new Mouse();
+ManualSingleton<InputManager>.Instance = new InputManager();
+
+new FMDofProbe.Plugin().Load();
+
+void Frame()
+{
+    Time.frameCount++;
+    Core._tick++;
+    BasePlugin.UpdateComponents();
+    kb.EndFrame();
+    mouse.EndFrame();
+}
+
+// Hidden by its own style (display none or visibility hidden).
+static bool Hidden(VisualElement e) => e.resolvedStyle.display == DisplayStyle.None || e.resolvedStyle.visibility == Visibility.Hidden;
+
+static IEnumerable<VisualElement> Shown(VisualElement e) =>
+    Hidden(e) ? Enumerable.Empty<VisualElement>() : new[] { e }.Concat(e.Children().SelectMany(Shown));
+
+static void Show(VisualElement e, int depth)
+{
+    var text = e is TextElement t && !string.IsNullOrEmpty(t.text) ? $" \"{t.text.Replace("\n", "\\n")}\"" : "";
+    Console.WriteLine($"{new string(' ', depth * 2)}{(e.name is { Length: > 0 } n ? n : e.GetType().Name)}{text}{(Hidden(e) ? " (hidden)" : "")}");
+    foreach (var c in e.Children()) Show(c, depth + 1);
+}
+
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    var parts = line.Trim().Split(' ', 2);
+    var arg = parts.Length > 1 ? parts[1] : "";
+    try
+    {
+        switch (parts[0])
+        {
+            case "frames":
+                for (int i = int.Parse(arg); i > 0; i--) Frame();
+                break;
+            case "key":
+                var key = kb.FindKey(arg);
+                if (key == null) { Console.WriteLine($"no key '{arg}'"); break; }
+                key.Press();
+                Frame();
+                key.Release();
+                break;
+            case "click":
+                var el = Shown(screen.visualTree).FirstOrDefault(e => e.name == arg || (e as TextElement)?.text == arg);
+                if (el == null) { Console.WriteLine($"nothing shown is '{arg}'"); break; }
+                el.Click();
+                Frame();
+                break;
+            case "type":
+                kb.SendText(arg);
+                Frame();
+                break;
+            case "show":
+                Show(screen.visualTree, 0);
+                break;
+            case "":
+                break;
+            default:
+                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show");
+                break;
+        }
+    }
+    catch (Exception e) { Console.WriteLine($"{parts[0]}: {e.GetType().Name}: {e.Message}"); }
+}
