@@ -402,6 +402,13 @@ namespace UnityEngine.UIElements
         public override bool tricklesDown => true;
     }
 
+    /// <summary>Never sent: there is no layout pass.</summary>
+    public class GeometryChangedEvent : EventBase<GeometryChangedEvent>
+    {
+        public override bool bubbles => false;
+        public override bool tricklesDown => false;
+    }
+
     // ---------------------------------------------------------------- panel and elements
 
     public interface IPanel
