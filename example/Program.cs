@@ -3,6 +3,8 @@
 //   BepInEx folders: <game>/BepInEx/plugins and <game>/BepInEx/config; the core's folder is
 //   plugins/TorveRex.Core with the pipeline's config/ in it. Then commands on standard input:
 //   frames N | key f7 | click <text> | type <text> | show
+//   | navigate <page> (the game changes page: the root's children give way to that page)
+//   | save on|off (a save loaded or not: FindMainRoot gives the root or null) | wait <ms> (real time passes)
 
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -85,10 +87,21 @@ while ((line = Console.ReadLine()) != null)
             case "show":
                 Show(screen.visualTree, 0);
                 break;
+            case "navigate":
+                root.Clear();
+                root.Add(new VisualElement { name = arg });
+                Frame();
+                break;
+            case "save":
+                Core.MainRoot = arg == "off" ? null : root;
+                break;
+            case "wait":
+                Thread.Sleep(int.Parse(arg));
+                break;
             case "":
                 break;
             default:
-                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show");
+                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show | navigate <page> | save on|off | wait <ms>");
                 break;
         }
     }
