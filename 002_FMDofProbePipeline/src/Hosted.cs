@@ -27,7 +27,7 @@ public static class Hosted
     private static readonly JsonSerializerOptions Wire = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, IncludeFields = true };
 
     /// <summary>The Anthropic API, or ANTHROPIC_BASE_URL when that is set.</summary>
-    private static string AnthropicBase =>
+    internal static string AnthropicBase =>
         Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL") is { Length: > 0 } b ? b.TrimEnd('/') : "https://api.anthropic.com";
 
     /// <summary>
