@@ -3,6 +3,7 @@
 //   BepInEx folders: <game>/BepInEx/plugins and <game>/BepInEx/config; the core's folder is
 //   plugins/TorveRex.Core with the pipeline's config/ in it. Then commands on standard input:
 //   frames N | key f7 | click <text> | type <text> | show
+//   | profile <uid> <name> | profile close | picture <key> | write <file> <text>
 
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -53,6 +54,9 @@ static void Show(VisualElement e, int depth)
     foreach (var c in e.Children()) Show(c, depth + 1);
 }
 
+// The game's player profile page while one is open: its report body and its heading.
+var profilePage = new List<VisualElement>();
+
 string line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -85,10 +89,37 @@ while ((line = Console.ReadLine()) != null)
             case "show":
                 Show(screen.visualTree, 0);
                 break;
+            case "profile":
+                // The page as the game lays it out: the report under ReportBody, the name in the
+                // MenuTitle heading; the game remembers the profile it opened last.
+                foreach (var e in profilePage) e.RemoveFromHierarchy();
+                profilePage.Clear();
+                if (arg == "close") break;
+                var who = arg.Split(' ', 2);
+                Core.LastProfileDref = long.Parse(who[0]);
+                var body = new VisualElement { name = "ReportBody" };
+                body.Add(new VisualElement { name = "PlayerReport", layout = new Rect(0, 0, 1200, 800) });
+                var heading = new VisualElement { name = "MenuTitle" };
+                heading.Add(new Label { name = "PlayerName", text = who[1], layout = new Rect(0, 0, 300, 30) });
+                profilePage.AddRange(new[] { body, heading });
+                foreach (var e in profilePage) root.Add(e);
+                Frame();
+                break;
+            case "picture":
+                // The game has a picture under this key ("person_123", "newgen_123").
+                SI.UI.Image.Pictures[arg] = new Texture2D(64, 64) { name = arg };
+                break;
+            case "write":
+                // The core's pipeline writes a file of the mod folder (panel.json, verdicts.json, …).
+                var file = arg.Split(' ', 2);
+                var modDir = Path.Combine(Paths.PluginPath, "FMDofProbe");
+                Directory.CreateDirectory(modDir);
+                File.WriteAllText(Path.Combine(modDir, file[0]), file.Length > 1 ? file[1] : "");
+                break;
             case "":
                 break;
             default:
-                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show");
+                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show | profile <uid> <name> | profile close | picture <key> | write <file> <text>");
                 break;
         }
     }

@@ -324,6 +324,26 @@ public partial class Plugin : BasePlugin
         try { _tooltip?.RemoveFromHierarchy(); } catch { }
     }
 
+    // The tip lines of something in the panel, in a raised box just under it; one tip at a time.
+    private static void ShowTooltip(VisualElement anchor, List<string> lines)
+    {
+        HideTooltip();
+        if (_panel == null) return;
+        var tip = new VisualElement { name = "fmdof-tooltip", pickingMode = PickingMode.Ignore };
+        var s = tip.style;
+        s.position = Position.Absolute;
+        s.left = anchor.worldBound.x - _panel.worldBound.x;
+        s.top = anchor.worldBound.yMax - _panel.worldBound.y + 4f;
+        s.maxWidth = 320f;
+        s.backgroundColor = new StyleColor(COL_RAISED);
+        s.paddingTop = s.paddingBottom = 6f;
+        s.paddingLeft = s.paddingRight = 8f;
+        Rounded(s, 4f);
+        foreach (var line in lines) AddPanelLine(tip, line, true);
+        _panel.Add(tip);
+        _tooltip = tip;
+    }
+
     // The chip leaves the profile page, and its callbacks go with it; the next poll decides
     // whether a page still wants one.
     private static void HideProfileChip()

@@ -162,42 +162,7 @@ public partial class Plugin : BasePlugin
             if (onSetup) { BuildSetupTab(); return; }
             if (_activeTab == CHAT_SECTION) { BuildChatCard(); return; }
 
-            // Overview and Squad draw their Layouts sections (left column, right column) in
-            // SectionOrderer's order; Targets draws every section no layout claims.
-            var hasLayout = Layouts.TryGetValue(_activeTab, out var groups);
-            var claimed = Layouts.Values.Select(g => new SectionOrderer { Groups = g }).ToList();
-            var orderer = new SectionOrderer { Groups = hasLayout ? groups : (new string[0], new string[0]) };
-            var ranked = (_lastSections ?? new List<PanelSection>())
-                .Select(orderer.CreateRankedSection)
-                .Where(r => hasLayout ? r.Item2 < 1000 : claimed.All(o => o.GetSectionRank(r.Item1) == 1000))
-                .OrderBy(r => r.Item2).ThenBy(r => r.Item3)
-                .ToList();
-            if (ranked.Count == 0)
-            {
-                AddPanelLine(_panelBody, Tr.T("panel.no_data"), true);
-                return;
-            }
-            var left = new VisualElement();
-            var right = new VisualElement();
-            foreach (var col in new[] { left, right })
-            {
-                col.style.flexGrow = 1f;
-                col.style.flexBasis = 0f;
-                col.style.minWidth = 0f;
-            }
-            _panelBody.Add(left);
-            if (hasLayout) { left.style.marginRight = 12f; _panelBody.Add(right); }
-            foreach (var (section, rank, _) in ranked)
-            {
-                var card = new VisualElement();
-                StyleCard(card);
-                AddPanelTitle(card, DisplayTitle(section.title));
-                foreach (var line in section.lines) AddPanelLine(card, line, true);
-                foreach (var e in section.entries)
-                    AddPanelLine(card, string.Join(" · ", new[] { e.badge != null ? BadgeLabel(e.badge) : null, e.title, e.big, e.label, e.sub, e.right }
-                        .Where(x => !string.IsNullOrEmpty(x))), true);
-                (hasLayout && rank >= 100 ? right : left).Add(card);
-            }
+            BuildSectionTab();
         }
         catch (Exception ex) { Log.LogWarning($"PANEL: body rebuild failed: {ex.Message}"); }
     }
@@ -322,9 +287,11 @@ public partial class Plugin : BasePlugin
         RebuildPanelBody();
     }
 
-    // The heartbeat saw panel.json or setup.json change: a notice waiting for that reload goes.
+    // The heartbeat saw panel.json or setup.json change: panel.json is read again (when it was
+    // the one), and a notice waiting for that reload goes.
     private static void SetupOnPanelReloaded()
     {
+        ReadPanelJson();
         if (!_setupNoticeClearOnReload) return;
         _setupNoticeClearOnReload = false;
         _setupNotice = null;

@@ -303,6 +303,34 @@ namespace FMDofProbe
             Log.LogInfo("PROFILECHIP: asked from a player's profile");
         }
 
+        /// <summary>Each heartbeat: on an open player profile the verdict card sits at the
+        /// report's top right, built once per player (and again when verdicts.json changes);
+        /// when the page closes the card goes with it.</summary>
+        private static void ProfileChipPoll()
+        {
+            try
+            {
+                var root = Core.FindMainRoot();
+                var report = root != null ? OpenPlayerReport(root) : null;
+                var crumb = report != null ? Breadcrumb(root) : null;
+                if (crumb == null)
+                {
+                    if (_profileChip != null) HideProfileChip();
+                    return;
+                }
+                var (uid, name) = WhoIsOpen(crumb);
+                var key = uid ?? crumb;
+                if (_profileChip != null && _profileChipFor == key && _profileChip.parent == report) return;
+                HideProfileChip();
+                var chip = BuildProfileChip(uid, name ?? crumb);
+                if (chip == null) return;
+                report.Add(chip);
+                _profileChip = chip;
+                _profileChipFor = key;
+            }
+            catch (System.Exception ex) { Log.LogWarning($"PROFILECHIP: poll failed: {ex.Message}"); }
+        }
+
         /// <summary>The club template the interview's first three answers point to.</summary>
         private static string InterviewTemplate()
         {

@@ -70,7 +70,7 @@ namespace FMDofProbe
                 if (_chatTyping) ChatTypingStep(kb); else CheckPanelHotkey(kb);
                 PicturePoll();
                 // The heartbeat and the slower file polls run every PANEL_POLL_TICKS ticks.
-                if (Core._tick % PANEL_POLL_TICKS == 0) { PanelPoll(); InterviewPoll(); ReadVerdicts(); }
+                if (Core._tick % PANEL_POLL_TICKS == 0) { PanelPoll(); InterviewPoll(); ReadVerdicts(); ProfileChipPoll(); }
             }
         }
 
