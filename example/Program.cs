@@ -5,6 +5,7 @@
 //   frames N | key f7 | click <text> | type <text> | show
 //   | navigate <page> (the game changes page: the root's children give way to that page)
 //   | save on|off (a save loaded or not: FindMainRoot gives the root or null) | wait <ms> (real time passes)
+//   | profile <uid> <name> | profile close | picture <key> | write <file> <text>
 
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -55,6 +56,9 @@ static void Show(VisualElement e, int depth)
     foreach (var c in e.Children()) Show(c, depth + 1);
 }
 
+// The game's player profile page while one is open: its report body and its heading.
+var profilePage = new List<VisualElement>();
+
 string line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -98,10 +102,37 @@ while ((line = Console.ReadLine()) != null)
             case "wait":
                 Thread.Sleep(int.Parse(arg));
                 break;
+            case "profile":
+                // The page as the game lays it out: the report under ReportBody, the name in the
+                // MenuTitle heading; the game remembers the profile it opened last.
+                foreach (var e in profilePage) e.RemoveFromHierarchy();
+                profilePage.Clear();
+                if (arg == "close") break;
+                var who = arg.Split(' ', 2);
+                Core.LastProfileDref = long.Parse(who[0]);
+                var body = new VisualElement { name = "ReportBody" };
+                body.Add(new VisualElement { name = "PlayerReport", layout = new Rect(0, 0, 1200, 800) });
+                var heading = new VisualElement { name = "MenuTitle" };
+                heading.Add(new Label { name = "PlayerName", text = who[1], layout = new Rect(0, 0, 300, 30) });
+                profilePage.AddRange(new[] { body, heading });
+                foreach (var e in profilePage) root.Add(e);
+                Frame();
+                break;
+            case "picture":
+                // The game has a picture under this key ("person_123", "newgen_123").
+                SI.UI.Image.Pictures[arg] = new Texture2D(64, 64) { name = arg };
+                break;
+            case "write":
+                // The core's pipeline writes a file of the mod folder (panel.json, verdicts.json, …).
+                var file = arg.Split(' ', 2);
+                var modDir = Path.Combine(Paths.PluginPath, "FMDofProbe");
+                Directory.CreateDirectory(modDir);
+                File.WriteAllText(Path.Combine(modDir, file[0]), file.Length > 1 ? file[1] : "");
+                break;
             case "":
                 break;
             default:
-                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show | navigate <page> | save on|off | wait <ms>");
+                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show | navigate <page> | save on|off | wait <ms> | profile <uid> <name> | profile close | picture <key> | write <file> <text>");
                 break;
         }
     }
