@@ -1,8 +1,9 @@
 // A console host for the plug-in, on the stand-ins of stubs/: it does the game's and the loader's part
 // and no more. Usage: Example <game folder> [<save database>]
 //   BepInEx folders: <game>/BepInEx/plugins and <game>/BepInEx/config; the core's folder is
-//   plugins/TorveRex.Core with the pipeline's config/ in it. Then commands on standard input:
-//   frames N | key f7 | click <text> | type <text> | show
+//   plugins/TorveRex.Core with the pipeline's config/ in it (the shipped files it lacks are copied
+//   in). Then commands on standard input:
+//   frames N | key f7 | click <text> | field <label> | type <text> | show | pipeline off|on
 
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -19,6 +20,15 @@ Paths.ConfigPath = Path.Combine(game, "BepInEx", "config");
 Core.PluginDir = Path.Combine(Paths.PluginPath, "TorveRex.Core");
 Core.LiveConfigDir = Path.Combine(Core.PluginDir, "config");
 Core.CurrentDbPath = args.Length > 1 ? Path.GetFullPath(args[1]) : null;
+// The pipeline's shipped config (templates/): what the core's config folder lacks is copied in.
+var shipped = Path.Combine(AppContext.BaseDirectory, "config");
+if (Directory.Exists(shipped))
+    foreach (var f in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+    {
+        var to = Path.Combine(Core.LiveConfigDir, Path.GetRelativePath(shipped, f));
+        Directory.CreateDirectory(Path.GetDirectoryName(to));
+        if (!File.Exists(to)) File.Copy(f, to);
+    }
 
 // The game's screen: a panel whose tree holds the PanelManager container the mods attach to.
 var screen = new RuntimePanel();
@@ -36,6 +46,7 @@ void Frame()
     Time.frameCount++;
     Core._tick++;
     BasePlugin.UpdateComponents();
+    Core.LiveStep();
     kb.EndFrame();
     mouse.EndFrame();
 }
@@ -73,7 +84,14 @@ while ((line = Console.ReadLine()) != null)
                 key.Release();
                 break;
             case "click":
+            case "field":
+                // field <label>: a click on the value box beside the label. The plug-in sees the
+                // press for a frame; the click event comes on release, on what is shown then.
+                mouse.leftButton.isPressed = mouse.leftButton.wasPressedThisFrame = true;
+                Frame();
+                mouse.leftButton.isPressed = false;
                 var el = Shown(screen.visualTree).FirstOrDefault(e => e.name == arg || (e as TextElement)?.text == arg);
+                if (el != null && parts[0] == "field") el = el.parent.ElementAt(el.parent.IndexOf(el) + 1);
                 if (el == null) { Console.WriteLine($"nothing shown is '{arg}'"); break; }
                 el.Click();
                 Frame();
@@ -85,10 +103,14 @@ while ((line = Console.ReadLine()) != null)
             case "show":
                 Show(screen.visualTree, 0);
                 break;
+            case "pipeline":
+                // The in-process pipeline off (no config folder) or back on.
+                Core.LiveConfigDir = arg == "off" ? null : Path.Combine(Core.PluginDir, "config");
+                break;
             case "":
                 break;
             default:
-                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show");
+                Console.WriteLine("commands: frames N | key f7 | click <text> | field <label> | type <text> | show | pipeline off|on");
                 break;
         }
     }

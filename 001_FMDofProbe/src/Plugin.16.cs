@@ -154,9 +154,11 @@ public partial class Plugin : BasePlugin
             }
 
             // The interview takes the page, large; on the Setup tab it is a card above the Setup
-            // cards. A step under way (4 and 5 included) keeps it up until it is closed.
+            // cards. A step under way (4 and 5 included) keeps it up until it is closed; a save
+            // that wants the interview starts it at the first question.
             var onSetup = _activeTab == SETUP_TAB;
-            if (_activeTab != CHAT_SECTION && (_interviewStep >= 0 || InterviewPending())
+            if (_activeTab != CHAT_SECTION && _interviewStep < 0 && InterviewPending()) _interviewStep = 0;
+            if (_activeTab != CHAT_SECTION && _interviewStep >= 0
                 && BuildInterview(!onSetup) && !onSetup)
                 return;
             if (onSetup) { BuildSetupTab(); return; }
@@ -322,9 +324,16 @@ public partial class Plugin : BasePlugin
         RebuildPanelBody();
     }
 
-    // The heartbeat saw panel.json or setup.json change: a notice waiting for that reload goes.
+    // The heartbeat saw panel.json or setup.json change: the save panel.json is for ("save"; a
+    // new one is asked about the interview at once), and a notice waiting for that reload goes.
     private static void SetupOnPanelReloaded()
     {
+        try
+        {
+            var save = JsonNode.Parse(File.ReadAllText(_panelJsonPath))?["save"]?.GetValue<string>();
+            if (save != null && save != _deskSave) { _deskSave = save; _interviewPendingAt = DateTime.MinValue; }
+        }
+        catch { }
         if (!_setupNoticeClearOnReload) return;
         _setupNoticeClearOnReload = false;
         _setupNotice = null;

@@ -1,12 +1,16 @@
 // Plain stand-in for the TorveRex core plug-in's Core, not the core itself: the frame tick, the game's
 // screen root, the shared pill tray, and the host's plain part of the live pipeline calls (they write
-// the mod folder's setup.json and the template files; nothing re-plans). Everything a host would know
-// (tick, root, folders, the last profile opened) is a settable static.
+// the mod folder's setup.json and the template files, config/templates/<slug>.yml; nothing re-plans).
+// Everything a host would know (tick, root, folders, the last profile opened) is a settable static.
 // Core sits in the global namespace so that every plug-in file finds it whatever TorveRex using it has.
 
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using UnityEngine.UIElements;
+using YamlDotNet.Core;
+using YamlDotNet.RepresentationModel;
+using YamlDotNet.Serialization;
 
 namespace TorveRex.Core
 {
@@ -150,40 +154,91 @@ public static class Core
         return true;
     }
 
+    static readonly List<string> _applying = new();
+
     /// <summary>
-    /// Copies the sections and the name of templates/&lt;slug&gt;.json into setup.json. A template that
-    /// isn't there changes nothing (the call is still taken, as the pipeline would queue it).
+    /// Queues templates/&lt;slug&gt;.yml for the pipeline's next turn (LiveStep), as the pipeline
+    /// stores an applied template after the call returns.
     /// </summary>
     public static bool LiveApplyTemplate(string slug)
     {
         if (LiveConfigDir == null) return false;
-        var path = Path.Combine(TemplatesDir, slug + ".json");
-        if (!File.Exists(path)) return true;
-        var template = (JsonObject)JsonNode.Parse(File.ReadAllText(path));
-        var setup = ReadSetup();
-        foreach (var section in Sections)
-        {
-            if (template[section] == null) continue;
-            setup[section] = template[section].DeepClone();
-            Source(setup)[section] = "save";
-        }
-        setup["template"] = new JsonObject { ["name"] = template["name"]?.GetValue<string>() ?? slug };
-        WriteSetup(setup);
+        lock (_applying) _applying.Add(slug);
         return true;
     }
 
-    /// <summary>Writes setup.json's sections as templates/&lt;slug of name&gt;.json.</summary>
+    /// <summary>
+    /// Host side, once a frame: the pipeline's turn. Each template applied since copies its sections
+    /// and its name into setup.json; a template that isn't there changes nothing.
+    /// </summary>
+    public static void LiveStep()
+    {
+        string[] slugs;
+        lock (_applying) { slugs = _applying.ToArray(); _applying.Clear(); }
+        foreach (var slug in slugs)
+        {
+            var path = LiveConfigDir == null ? null : Path.Combine(TemplatesDir, slug + ".yml");
+            if (path == null || !File.Exists(path)) continue;
+            var yaml = new YamlStream();
+            using (var reader = new StreamReader(path)) yaml.Load(reader);
+            if (yaml.Documents.Count == 0 || ToJson(yaml.Documents[0].RootNode) is not JsonObject template) continue;
+            var setup = ReadSetup();
+            foreach (var section in Sections)
+            {
+                if (template[section] == null) continue;
+                setup[section] = template[section].DeepClone();
+                Source(setup)[section] = "save";
+            }
+            setup["template"] = new JsonObject { ["name"] = template["name"]?.ToString() ?? slug };
+            WriteSetup(setup);
+        }
+    }
+
+    /// <summary>Writes setup.json's sections as templates/&lt;slug of name&gt;.yml.</summary>
     public static bool LiveDumpTemplate(string name)
     {
         if (LiveConfigDir == null) return false;
         var setup = ReadSetup();
-        var template = new JsonObject { ["name"] = name };
+        var template = new Dictionary<string, object> { ["name"] = name };
         foreach (var section in Sections)
-            if (setup[section] != null) template[section] = setup[section].DeepClone();
+            if (setup[section] != null) template[section] = Plain(setup[section]);
         Directory.CreateDirectory(TemplatesDir);
-        File.WriteAllText(Path.Combine(TemplatesDir, Slug(name) + ".json"), template.ToJsonString(Indented));
+        File.WriteAllText(Path.Combine(TemplatesDir, Slug(name) + ".yml"),
+            new SerializerBuilder().WithQuotingNecessaryStrings().Build().Serialize(template));
         return true;
     }
+
+    // YAML as JSON: a plain scalar is a number, true/false or null when it reads as one, else text.
+    static JsonNode ToJson(YamlNode n) => n switch
+    {
+        YamlMappingNode m => new JsonObject(m.Children.Select(kv => KeyValuePair.Create(((YamlScalarNode)kv.Key).Value, ToJson(kv.Value)))),
+        YamlSequenceNode s => new JsonArray(s.Select(ToJson).ToArray()),
+        YamlScalarNode { Style: ScalarStyle.Plain, Value: var v } => v switch
+        {
+            null or "" or "~" or "null" => null,
+            "true" => true,
+            "false" => false,
+            _ => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : v,
+        },
+        YamlScalarNode sc => sc.Value,
+        _ => null,
+    };
+
+    // JSON as the plain values the YAML serializer writes.
+    static object Plain(JsonNode n) => n switch
+    {
+        JsonObject o => o.ToDictionary(kv => kv.Key, kv => Plain(kv.Value)),
+        JsonArray a => a.Select(Plain).ToList(),
+        JsonValue v => v.GetValueKind() switch
+        {
+            JsonValueKind.String => v.GetValue<string>(),
+            JsonValueKind.Number => v.GetValue<double>(),
+            JsonValueKind.True => true,
+            JsonValueKind.False => false,
+            _ => null,
+        },
+        _ => null,
+    };
 
     /// <summary>Keeps the last window-plan edit in the mod folder's window_edit.json.</summary>
     public static bool LiveEditWindowPlan(string editsJson)
