@@ -154,9 +154,11 @@ public partial class Plugin : BasePlugin
             }
 
             // The interview takes the page, large; on the Setup tab it is a card above the Setup
-            // cards. A step under way (4 and 5 included) keeps it up until it is closed.
+            // cards. A step under way (4 and 5 included) keeps it up until it is closed; a save
+            // that wants the interview starts it at the first question.
             var onSetup = _activeTab == SETUP_TAB;
-            if (_activeTab != CHAT_SECTION && (_interviewStep >= 0 || InterviewPending())
+            if (_activeTab != CHAT_SECTION && _interviewStep < 0 && InterviewPending()) _interviewStep = 0;
+            if (_activeTab != CHAT_SECTION && _interviewStep >= 0
                 && BuildInterview(!onSetup) && !onSetup)
                 return;
             if (onSetup) { BuildSetupTab(); return; }
@@ -288,10 +290,13 @@ public partial class Plugin : BasePlugin
     }
 
     // The heartbeat saw panel.json or setup.json change: panel.json is read again (when it was
-    // the one), and a notice waiting for that reload goes.
+    // the one; a new save is asked about the interview at once), and a notice waiting for that
+    // reload goes.
     private static void SetupOnPanelReloaded()
     {
+        var save = _deskSave;
         ReadPanelJson();
+        if (_deskSave != save) _interviewPendingAt = DateTime.MinValue;
         if (!_setupNoticeClearOnReload) return;
         _setupNoticeClearOnReload = false;
         _setupNotice = null;
