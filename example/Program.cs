@@ -2,9 +2,11 @@
 // and no more. Usage: Example <game folder> [<save database>]
 //   BepInEx folders: <game>/BepInEx/plugins and <game>/BepInEx/config; the core's folder is
 //   plugins/TorveRex.Core with the pipeline's config/ in it. Then commands on standard input:
-//   frames N | key f7 | click <text> | type <text> | show
+//   frames N | key f7 (down for one frame; names as Keyboard's: enter, escape, leftArrow, home…;
+//   a chord: key leftCtrl+v) | click <text> | type <text> | show
 //   | navigate <page> (the game changes page: the root's children give way to that page)
 //   | save on|off (a save loaded or not: FindMainRoot gives the root or null) | wait <ms> (real time passes)
+//   | clipboard <text> (what a paste takes)
 
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -68,14 +70,14 @@ while ((line = Console.ReadLine()) != null)
                 for (int i = int.Parse(arg); i > 0; i--) Frame();
                 break;
             case "key":
-                var key = kb.FindKey(arg);
-                if (key == null) { Console.WriteLine($"no key '{arg}'"); break; }
-                key.Press();
+                var keys = arg.Split('+').Select(kb.FindKey).ToList();
+                if (keys.Contains(null)) { Console.WriteLine($"no key '{arg}'"); break; }
+                keys.ForEach(k => k.Press());
                 Frame();
-                key.Release();
+                keys.ForEach(k => k.Release());
                 break;
             case "click":
-                var el = Shown(screen.visualTree).FirstOrDefault(e => e.name == arg || (e as TextElement)?.text == arg);
+                var el = Shown(screen.visualTree).FirstOrDefault(e => e.name == arg || (e as TextElement)?.text?.Trim() == arg);
                 if (el == null) { Console.WriteLine($"nothing shown is '{arg}'"); break; }
                 el.Click();
                 Frame();
@@ -98,10 +100,13 @@ while ((line = Console.ReadLine()) != null)
             case "wait":
                 Thread.Sleep(int.Parse(arg));
                 break;
+            case "clipboard":
+                GUIUtility.systemCopyBuffer = arg;
+                break;
             case "":
                 break;
             default:
-                Console.WriteLine("commands: frames N | key f7 | click <text> | type <text> | show | navigate <page> | save on|off | wait <ms>");
+                Console.WriteLine("commands: frames N | key f7|leftCtrl+v | click <text> | type <text> | show | navigate <page> | save on|off | wait <ms> | clipboard <text>");
                 break;
         }
     }

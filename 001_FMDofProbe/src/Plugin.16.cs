@@ -275,7 +275,7 @@ public partial class Plugin : BasePlugin
     private static Label SetupValueBox(string id, string value, Action<string> commit)
     {
         var shown = value ?? "";
-        var box = new Label { text = shown };
+        var box = new Label { name = id, text = shown };
         try
         {
             box.style.color = new StyleColor(COL_TEXT);

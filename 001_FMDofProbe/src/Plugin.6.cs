@@ -326,7 +326,7 @@ public partial class Plugin
             // The field's initial text is the masked token; the link handler ignores any text
             // containing the ellipsis, so submitting it unchanged starts no new check.
             SetupField(card, "hosted.code", Tr.T("setup.hosted.code"), Masked(settings.Token),
-                text => HostedLinkAsync(text));
+                text => HostedLinkAsync(text, settings.BaseUrl));
             // Clicks while a check is already running are ignored, so only one request runs at a
             // time.
             var actions = ChatAction(Tr.T(_hostedChecking ? "setup.checking" : "setup.hosted.check"), () =>
@@ -335,15 +335,15 @@ public partial class Plugin
         }
         else
         {
-            AddPanelLine(card, Tr.T("setup.hosted.get", ("url", "https://api.hostedcoach.example".Replace("https://", "") + "/link")), wrap: true);
+            AddPanelLine(card, Tr.T("setup.hosted.get", ("url", settings.BaseUrl.Replace("https://", "") + "/link")), wrap: true);
             var bad = _hostedLast?.Error;
             if (bad != null && bad.Length > 0)
                 AddPanelLine(card, Tr.T("setup.hosted.bad_code", ("error", bad)), wrap: true);
             SetupField(card, "hosted.code", Tr.T("setup.hosted.paste"),
-                _hostedChecking ? Tr.T("setup.checking_lower") : null, text => HostedLinkAsync(text));
+                _hostedChecking ? Tr.T("setup.checking_lower") : null, text => HostedLinkAsync(text, settings.BaseUrl));
             var open = ChatAction(Tr.T("setup.hosted.open"), () =>
             {
-                try { Application.OpenURL("https://api.hostedcoach.example/link"); }
+                try { Application.OpenURL(settings.BaseUrl + "/link"); }
                 catch (Exception ex) { Log.LogWarning($"HOSTED: OpenURL failed: {ex.Message}"); }
             });
             ButtonLook(open);
@@ -392,11 +392,11 @@ public partial class Plugin
             text => { _openAiBase = text.Trim(); RebuildPanelBody(); });
         SetupField(card, "openai.model", Tr.T("setup.openai.model"), model,
             text => { _openAiModel = text.Trim(); RebuildPanelBody(); });
-        // When the saved key is shown, the masked value comes back on submit; Trim keeps the
-        // ellipsis, so the mask would then be stored as the key, not the saved one.
+        // When the saved key is shown, the masked value comes back on submit; like the other
+        // routes' masked copies it is not taken as a key, so the key in place stays.
         SetupField(card, "openai.key", Tr.T("setup.openai.key"),
             _openAiKey != null ? Masked(_openAiKey) : Masked(settings.OpenAiKey),
-            text => { _openAiKey = text.Trim(); RebuildPanelBody(); });
+            text => { if (!text.Contains("…")) _openAiKey = text.Trim(); RebuildPanelBody(); });
         // The action sends the values merged at build time; since each edit triggers a rebuild,
         // these hold the latest edits.
         var use = ChatAction(Tr.T(_hostedChecking ? "setup.checking" : "setup.openai.use"), () =>

@@ -219,7 +219,7 @@ public partial class Plugin : BasePlugin
     // the link-code question, asked for real against the gateway. Valid = the code is
     // linked into the chat config; invalid = nothing written, the card's line shows the
     // server's error
-    private static void HostedLinkAsync(string code)
+    private static void HostedLinkAsync(string code, string baseUrl)
     {
         code = (code ?? "").Trim();
         // The same masked-copy rule as the API key. A code shown as "ABCD…WXYZ" is the display
@@ -237,7 +237,7 @@ public partial class Plugin : BasePlugin
         {
             try
             {
-                Hosted.Quota quota = Hosted.Check("https://api.director-chat.example", code);
+                Hosted.Quota quota = Hosted.Check(baseUrl, code);
                 _hostedLast = quota;
                 // The code is remembered on every answer, good or bad, together with the time it
                 // was checked.
@@ -247,7 +247,7 @@ public partial class Plugin : BasePlugin
                 {
                     // The chat config is written only after the gateway reports Ok. A rejected
                     // code leaves the current route as it was.
-                    Hosted.Link(yml, "https://api.director-chat.example", code);
+                    Hosted.Link(yml, baseUrl, code);
 
                     _routeChoice = null;
                     _setupNoticeRoute = true;

@@ -56,6 +56,44 @@ namespace FMDofProbe
             Log = base.Log;
             TorveRex.Health.LoaderHealth.Start(Log);
             AddComponent<DirectorTicker>();
+            _chatThread = new Thread(ChatPollThread) { IsBackground = true, Name = "fmdof-chat" };
+            _chatThread.Start();
+        }
+
+        // The chat poller: every CHAT_POLL_SECONDS, a question waiting in question.txt goes to the
+        // responder on this thread (it blocks while the model answers). The answer lands in the
+        // thread file, which the heartbeat watches. Without a config folder or a chat.yml there is
+        // no route, and the question waits.
+        private static void ChatPollThread()
+        {
+            while (true)
+            {
+                // Counted from the start of the last check, so a slow answer is not followed by a
+                // full extra wait.
+                var wait = _chatLastCheck.AddSeconds(CHAT_POLL_SECONDS) - DateTime.UtcNow;
+                if (wait > TimeSpan.Zero) Thread.Sleep(wait);
+                _chatLastCheck = DateTime.UtcNow;
+                try
+                {
+                    var yml = ChatYmlPath;
+                    var off = yml == null ? "no config folder (the in-process pipeline is off)"
+                        : !File.Exists(yml) ? "no route in config/chat.yml" : null;
+                    if (off != null)
+                    {
+                        if (!_chatOffLogged) { _chatOffLogged = true; Log.LogInfo($"CHAT: watch off: {off}; questions wait in question.txt"); }
+                        continue;
+                    }
+                    if (_chatOffLogged) { _chatOffLogged = false; Log.LogInfo("CHAT: watch on again: config/chat.yml names a route"); }
+                    var qf = Path.Combine(ModDir, "question.txt");
+                    var question = File.Exists(qf) ? File.ReadAllText(qf).Trim() : "";
+                    if (question.Length == 0) continue;
+                    Log.LogInfo($"CHAT: answering ({question.Length} chars)");
+                    var error = Responder.Answer(ModDir, Core.LiveConfigDir, Core.PluginDir, Core.LiveCurrentDbPath(), Persona, question);
+                    if (error == null) Log.LogInfo("CHAT: answered");
+                    else Log.LogWarning($"CHAT: not answered: {error}");
+                }
+                catch (Exception ex) { Log.LogWarning($"CHAT poll error: {ex.Message}"); }
+            }
         }
 
         // The per-frame driver. ChatTypingStep handles the panel key itself (without
