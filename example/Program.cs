@@ -3,10 +3,12 @@
 //   BepInEx folders: <game>/BepInEx/plugins and <game>/BepInEx/config; the core's folder is
 //   plugins/TorveRex.Core with the pipeline's config/ in it (the shipped files it lacks are copied
 //   in). Then commands on standard input:
-//   frames N | key f7 | click <text> | field <label> | type <text> | show | pipeline off|on
+//   frames N | key f7 (down for one frame; names as Keyboard's: enter, escape, leftArrow, home…;
+//   a chord: key leftCtrl+v) | click <text> | field <label> | type <text> | show | pipeline off|on
 //   | navigate <page> (the game changes page: the root's children give way to that page)
 //   | save on|off (a save loaded or not: FindMainRoot gives the root or null) | wait <ms> (real time passes)
 //   | profile <uid> <name> | profile close | picture <key> | write <file> <text>
+//   | clipboard <text> (what a paste takes)
 
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -83,11 +85,11 @@ while ((line = Console.ReadLine()) != null)
                 for (int i = int.Parse(arg); i > 0; i--) Frame();
                 break;
             case "key":
-                var key = kb.FindKey(arg);
-                if (key == null) { Console.WriteLine($"no key '{arg}'"); break; }
-                key.Press();
+                var keys = arg.Split('+').Select(kb.FindKey).ToList();
+                if (keys.Contains(null)) { Console.WriteLine($"no key '{arg}'"); break; }
+                keys.ForEach(k => k.Press());
                 Frame();
-                key.Release();
+                keys.ForEach(k => k.Release());
                 break;
             case "click":
             case "field":
@@ -96,7 +98,7 @@ while ((line = Console.ReadLine()) != null)
                 mouse.leftButton.isPressed = mouse.leftButton.wasPressedThisFrame = true;
                 Frame();
                 mouse.leftButton.isPressed = false;
-                var el = Shown(screen.visualTree).FirstOrDefault(e => e.name == arg || (e as TextElement)?.text == arg);
+                var el = Shown(screen.visualTree).FirstOrDefault(e => e.name == arg || (e as TextElement)?.text?.Trim() == arg);
                 if (el != null && parts[0] == "field") el = el.parent.ElementAt(el.parent.IndexOf(el) + 1);
                 if (el == null) { Console.WriteLine($"nothing shown is '{arg}'"); break; }
                 el.Click();
@@ -151,10 +153,13 @@ while ((line = Console.ReadLine()) != null)
                 // The in-process pipeline off (no config folder) or back on.
                 Core.LiveConfigDir = arg == "off" ? null : Path.Combine(Core.PluginDir, "config");
                 break;
+            case "clipboard":
+                GUIUtility.systemCopyBuffer = arg;
+                break;
             case "":
                 break;
             default:
-                Console.WriteLine("commands: frames N | key f7 | click <text> | field <label> | type <text> | show | pipeline off|on | navigate <page> | save on|off | wait <ms> | profile <uid> <name> | profile close | picture <key> | write <file> <text>");
+                Console.WriteLine("commands: frames N | key f7|leftCtrl+v | click <text> | field <label> | type <text> | show | pipeline off|on | navigate <page> | save on|off | wait <ms> | profile <uid> <name> | profile close | picture <key> | write <file> <text> | clipboard <text>");
                 break;
         }
     }
