@@ -98,7 +98,7 @@ while ((line = Console.ReadLine()) != null)
                 mouse.leftButton.isPressed = mouse.leftButton.wasPressedThisFrame = true;
                 Frame();
                 mouse.leftButton.isPressed = false;
-                var el = Shown(screen.visualTree).FirstOrDefault(e => e.name == arg || (e as TextElement)?.text?.Trim() == arg);
+                var el = Shown(screen.visualTree).FirstOrDefault(e => e.name == arg || (e as TextElement)?.text?.Trim() == arg.Trim());
                 if (el != null && parts[0] == "field") el = el.parent.ElementAt(el.parent.IndexOf(el) + 1);
                 if (el == null) { Console.WriteLine($"nothing shown is '{arg}'"); break; }
                 el.Click();
