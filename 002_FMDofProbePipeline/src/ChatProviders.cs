@@ -15,13 +15,11 @@ public sealed class AnthropicProvider : IChatProvider
     {
         var key = settings.ApiKey ?? Environment.GetEnvironmentVariable("ANTHROPIC_API_KEY");
         if (string.IsNullOrWhiteSpace(key)) throw new InvalidOperationException("api mode needs `api_key:` in config/chat.yml or ANTHROPIC_API_KEY");
-        using var req = ChatHttp.Post(Hosted.AnthropicBase + "/v1/messages", new Dictionary<string, object>
+        using var req = ChatHttp.Anthropic(key.Trim(), new Dictionary<string, object>
         {
             ["model"] = settings.Model, ["max_tokens"] = settings.MaxTokens,
             ["system"] = Brief.StripCacheMarks(systemPack), ["messages"] = ChatHttp.Messages(turns, question),
         });
-        req.Headers.Add("x-api-key", key.Trim());
-        req.Headers.Add("anthropic-version", "2023-06-01");
         using var doc = JsonDocument.Parse(ChatHttp.Send(req, settings, "The Anthropic API"));
         var root = doc.RootElement;
         if (root.TryGetProperty("usage", out var u) && u.ValueKind == JsonValueKind.Object)
@@ -108,13 +106,22 @@ public sealed class ClaudeCliProvider : IChatProvider
     }
 }
 
-/// <summary>What the api and hosted routes share: the message list and one JSON request.</summary>
+/// <summary>What the api and hosted routes and their checks share: the message list and one JSON request.</summary>
 internal static class ChatHttp
 {
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     public static HttpRequestMessage Post(string url, object body) =>
         new(HttpMethod.Post, url) { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
+
+    /// <summary>A request to the Anthropic messages API (Hosted.AnthropicBase) with this key.</summary>
+    public static HttpRequestMessage Anthropic(string key, object body)
+    {
+        var req = Post(Hosted.AnthropicBase + "/v1/messages", body);
+        req.Headers.Add("x-api-key", key);
+        req.Headers.Add("anthropic-version", "2023-06-01");
+        return req;
+    }
 
     /// <summary>The turns and the question as alternating user/assistant messages that start
     /// with the user: a repeated role is merged into the message before it.</summary>

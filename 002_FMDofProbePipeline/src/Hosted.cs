@@ -36,8 +36,7 @@ public static class Hosted
     /// </summary>
     public static Quota Check(string baseUrl, string code)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, baseUrl.Trim().TrimEnd('/') + "/quota")
-            { Content = Json(new Dictionary<string, string> { ["code"] = code }) };
+        using var req = ChatHttp.Post(baseUrl.Trim().TrimEnd('/') + "/quota", new Dictionary<string, string> { ["code"] = code });
         using var resp = Http.Send(req);
         var text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
         return resp.IsSuccessStatusCode
@@ -90,17 +89,11 @@ public static class Hosted
     /// otherwise the API's reason.</summary>
     public static string? CheckApiKey(string key, string model)
     {
-        var req = new HttpRequestMessage(HttpMethod.Post, AnthropicBase + "/v1/messages")
+        return Refusal(ChatHttp.Anthropic(key, new Dictionary<string, object>
         {
-            Content = Json(new Dictionary<string, object>
-            {
-                ["model"] = model, ["max_tokens"] = 1,
-                ["messages"] = new[] { new Dictionary<string, string> { ["role"] = "user", ["content"] = "Hi" } },
-            }),
-        };
-        req.Headers.Add("x-api-key", key);
-        req.Headers.Add("anthropic-version", "2023-06-01");
-        return Refusal(req);
+            ["model"] = model, ["max_tokens"] = 1,
+            ["messages"] = new[] { new Dictionary<string, string> { ["role"] = "user", ["content"] = "Hi" } },
+        }));
     }
 
     /// <summary>One-token chat-completions request, shaped as OpenAiProvider sends it; null when
@@ -113,8 +106,6 @@ public static class Hosted
         if (!string.IsNullOrWhiteSpace(key)) req.Headers.Authorization = new("Bearer", key.Trim());
         return Refusal(req);
     }
-
-    private static StringContent Json(object body) => new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
 
     private static string? Refusal(HttpRequestMessage req)
     {
