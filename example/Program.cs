@@ -8,7 +8,7 @@
 //   | navigate <page> (the game changes page: the root's children give way to that page)
 //   | save on|off (a save loaded or not: FindMainRoot gives the root or null) | wait <ms> (real time passes)
 //   | profile <uid> <name> | profile close | picture <key> | write <file> <text>
-//   | clipboard <text> (what a paste takes)
+//   | clipboard <text> (what a paste takes) | language <FM's language setting>
 
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
@@ -156,10 +156,14 @@ while ((line = Console.ReadLine()) != null)
             case "clipboard":
                 GUIUtility.systemCopyBuffer = arg;
                 break;
+            case "language":
+                // FM's UI language setting as FM spells it ("German", "Portuguese (Brazil)").
+                FMDofProbe.Pipeline.Responder.FmLanguage = arg;
+                break;
             case "":
                 break;
             default:
-                Console.WriteLine("commands: frames N | key f7|leftCtrl+v | click <text> | field <label> | type <text> | show | pipeline off|on | navigate <page> | save on|off | wait <ms> | profile <uid> <name> | profile close | picture <key> | write <file> <text> | clipboard <text>");
+                Console.WriteLine("commands: frames N | key f7|leftCtrl+v | click <text> | field <label> | type <text> | show | pipeline off|on | navigate <page> | save on|off | wait <ms> | profile <uid> <name> | profile close | picture <key> | write <file> <text> | clipboard <text> | language <FM's language setting>");
                 break;
         }
     }

@@ -16,8 +16,8 @@ public partial class Plugin : BasePlugin
 {
     /// <summary>
     /// Reads panel.json (the core's pipeline writes it) when its write time has moved: the
-    /// sections, the header (title, subtitle, club, badge, the DoF, his brief), the save, the
-    /// handover, the window plan, the depth slots and the dismissed targets. All of it is parsed
+    /// sections, the header (title, club, badge, the DoF), the save, the handover, the window
+    /// plan and the depth slots. All of it is parsed
     /// first and swapped in whole, so a file that does not read keeps the last good panel. The
     /// stamp is taken before the parse, so a bad file is tried again only once it is rewritten.
     /// </summary>
@@ -58,13 +58,12 @@ public partial class Plugin : BasePlugin
                     sections.Add(section);
                 }
 
-            string dofName = null, dofUid = null, dofRole = "", dofPic = "";
+            string dofName = null, dofUid = null, dofPic = "";
             if (root.TryGetProperty("dof", out var d))
             {
                 var dh = new JsonEntryRef { Entries = d };
                 dofName = ReadNullableString("name", ref dh);
                 dofUid = ReadNullableString("uid", ref dh);
-                dofRole = ReadNullableString("role", ref dh) ?? "";
                 dofPic = ReadNullableString("pic", ref dh) ?? "";
             }
             var handover = root.TryGetProperty("handover", out var h)
@@ -82,33 +81,22 @@ public partial class Plugin : BasePlugin
                         slots = slot.TryGetProperty("slots", out var n) && n.TryGetInt32(out var k) ? k : 1,
                     });
                 }
-            var dismissed = new List<(string team, string id, string kind)>();
-            if (root.TryGetProperty("dismissed", out var ds))
-                foreach (var x in ds.EnumerateArray())
-                    dismissed.Add((ReadStringProperty(x, "team"), ReadStringProperty(x, "id"), ReadStringProperty(x, "kind")));
-            var face = LoadTexture(ReadStringOrEmpty("manager_face", ref top));
 
             // A file without a title keeps the panel's own.
             var title = ReadStringOrEmpty("title", ref top);
             if (title.Length > 0) _panelTitle = title;
-            _panelParsedSubtitle = ReadStringProperty(root, "subtitle");
             _panelClub = ReadStringOrEmpty("club", ref top);
             _panelBadgePath = ReadStringOrEmpty("badge", ref top);
-            _panelBrief = ReadStringOrEmpty("brief", ref top);
             _panelScreensRead = ReadStringProperty(root, "screens_read");
             _deskSave = ReadStringProperty(root, "save");
             _dofName = dofName;
             _chipDofName = dofName;
             _dofUid = dofUid;
-            _dofRole = dofRole;
             _dofPicPath = dofPic;
-            if (face != null) { _managerFace = new StyleBackground(face); _managerFaceSet = true; }
             _handoverFrom = handover?.From;
             _handoverTo = handover?.To;
             _window = window;
             _depth = depth;
-            _panelDismissed = dismissed;
-            _panelParsed = sections;
             _lastSections = sections;
             IndexNames();
             Log.LogInfo($"PANEL: {sections.Count} sections from {PanelFile}");

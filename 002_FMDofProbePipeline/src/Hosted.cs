@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using YamlDotNet.RepresentationModel;
 
@@ -96,15 +95,15 @@ public static class Hosted
         }));
     }
 
-    /// <summary>One-token chat-completions request, shaped as OpenAiProvider sends it; null when
-    /// the endpoint answers, otherwise its reason.</summary>
+    /// <summary>One-token chat-completions request, sent as OpenAiProvider sends it (its retries on a
+    /// 400 included); null when the endpoint answers, otherwise its reason.</summary>
     public static string? CheckOpenAi(string baseUrl, string model, string key)
     {
-        var body = OpenAiProvider.BuildBody("", [], "Hi", new ChatSettings { OpenAiModel = model }, false, null, 1);
-        var req = new HttpRequestMessage(HttpMethod.Post, OpenAiProvider.Endpoint(baseUrl))
-            { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-        if (!string.IsNullOrWhiteSpace(key)) req.Headers.Authorization = new("Bearer", key.Trim());
-        return Refusal(req);
+        var url = OpenAiProvider.Endpoint(baseUrl);
+        (int, bool) shape = (0, false);
+        try { OpenAiProvider.Send(url, url + "|" + model, ref shape, "", [], "Hi", new ChatSettings { OpenAiModel = model, OpenAiKey = key, TimeoutSeconds = 30 }, 1, []); }
+        catch (InvalidOperationException e) { return e.Message; }
+        return null;
     }
 
     private static string? Refusal(HttpRequestMessage req)

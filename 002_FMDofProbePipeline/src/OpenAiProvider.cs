@@ -107,7 +107,7 @@ public sealed class OpenAiProvider : IChatProvider
         }
     }
 
-    private static (string Text, string Finish) Send(string url, string known, ref (int What, bool CompletionTokens) shape, string systemPack, IReadOnlyList<(string, string)> turns, string question, ChatSettings settings, int maxTokens, Dictionary<string, object> usage)
+    internal static (string Text, string Finish) Send(string url, string known, ref (int What, bool CompletionTokens) shape, string systemPack, IReadOnlyList<(string, string)> turns, string question, ChatSettings settings, int maxTokens, Dictionary<string, object> usage)
     {
         string text;
         while (true)

@@ -56,7 +56,11 @@ public static class Responder
                 "hosted" => new HostedProvider(pluginDir),
                 _ => new ClaudeCliProvider(),
             };
-            messages.Add(Message("dof", provider.Ask(Briefing(modDir, persona), turns, question, settings, new Dictionary<string, object>())));
+            var usage = new Dictionary<string, object>();
+            var reply = Message("dof", provider.Ask(Briefing(modDir, persona), turns, question, settings, usage));
+            // usage_log: the answer's figures (tokens, reasoning effort, served model) kept with it.
+            if (settings.UsageLog) reply["usage"] = JsonSerializer.SerializeToNode(usage);
+            messages.Add(reply);
         }
         catch (Exception e)
         {

@@ -4,7 +4,7 @@
 // computed from its request (the question echoed with the briefing's word count and the number
 // of earlier turns); nothing is canned and no model runs.
 // The hosted part answers unpaid ({"ok":false,"error":"not a paying member"}) for every code
-// until a test's own call marks the code paid: POST /test/paid {"code"}. A model name that
+// until a test's own in-process call marks the code paid (MarkPaid). A model name that
 // contains "max_completion_tokens" gets the 400 that asks for that field while the request
 // sends max_tokens. Down (in-process) makes every service answer 503.
 //
@@ -47,6 +47,12 @@ public sealed class ChatService : IDisposable
         return new ChatService(port);
     }
 
+    /// <summary>Marks a hosted code paid, with 100 questions this month; only a test calls it.</summary>
+    public void MarkPaid(string code)
+    {
+        lock (_paid) _paid[code] = 100;
+    }
+
     public void Stop() => _listener.Close();
     public void Dispose() => Stop();
 
@@ -85,11 +91,6 @@ public sealed class ChatService : IDisposable
 
     (int, JsonNode) Answer(string path, System.Collections.Specialized.NameValueCollection headers, JsonObject body)
     {
-        if (path == "/test/paid")
-        {
-            lock (_paid) _paid[(string)body["code"]] = 100;
-            return (200, new JsonObject { ["ok"] = true });
-        }
         if (Down) return (503, new JsonObject { ["error"] = "service down" });
         if (path.EndsWith("/chat/completions")) return Completions(body);
         if (path == "/v1/messages") return Messages(headers["x-api-key"], body);

@@ -240,12 +240,19 @@ public static class Core
         _ => null,
     };
 
-    /// <summary>Keeps the last window-plan edit in the mod folder's window_edit.json.</summary>
+    /// <summary>Keeps the last window-plan edit in the mod folder's window_edit.json and, as the
+    /// core's next commit would, under panel.json's window.edits (no re-planning).</summary>
     public static bool LiveEditWindowPlan(string editsJson)
     {
         if (LiveConfigDir == null) return false;
         Directory.CreateDirectory(ModDir);
         File.WriteAllText(Path.Combine(ModDir, "window_edit.json"), editsJson);
+        var panel = Path.Combine(ModDir, "panel.json");
+        if (File.Exists(panel) && JsonNode.Parse(File.ReadAllText(panel)) is JsonObject p && p["window"] is JsonObject w)
+        {
+            w["edits"] = JsonNode.Parse(editsJson);
+            File.WriteAllText(panel, p.ToJsonString(Indented));
+        }
         return true;
     }
 

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Stubs;
 using Xunit;
 
@@ -27,6 +26,15 @@ public class ChatTests : IDisposable
     }
 
     [Fact]
+    public void TheRouteCardChecksAModelThatWantsMaxCompletionTokensAndWritesTheRoute()
+    {
+        host.Write("setup.json", "{}");
+        host.Run("key f7\nframes 40\nclick Setup\nclick ○ Another model: any OpenAI-compatible endpoint (OpenAI, OpenRouter, Ollama, LM Studio)\n"
+            + $"click openai.base\ntype {svc.Url}/v1\nclick openai.model\ntype o-max_completion_tokens\nclick Check and use this model\nwait 1500\nframes 10\n");
+        Assert.Contains("openai_model: o-max_completion_tokens", File.ReadAllText(Yml));
+    }
+
+    [Fact]
     public void AHostedCodeIsRefusedWhileUnpaidAndLinkedOncePaid()
     {
         var yml = $"chat:\n  base_url: {svc.Url}\n";
@@ -36,8 +44,7 @@ public class ChatTests : IDisposable
             + "click hosted.code\nclipboard PAT-1\nkey leftCtrl+v\nkey enter\nwait 1500\nframes 60\nshow\n";
         Assert.Contains("That code did not work: not a paying member", host.Run(paste));
         Assert.Equal(yml, File.ReadAllText(Yml));
-        using (var http = new HttpClient())
-            http.Send(new(HttpMethod.Post, svc.Url + "/test/paid") { Content = JsonContent.Create(new { code = "PAT-1" }) }).EnsureSuccessStatusCode();
+        svc.MarkPaid("PAT-1");
         Assert.Contains("Linked to Patron PAT-1's Patreon. 100 questions left this month.", host.Run(paste));
         Assert.Equal(["provider: hosted", "token: PAT-1"], File.ReadAllLines(Yml).Select(l => l.Trim()).Where(l => !l.StartsWith("base_url") && l != "chat:").Order());
     }

@@ -8,7 +8,7 @@ public class PanelTests
     // What the core's pipeline would write: one section a renderer, a window plan and the DoF.
     const string Panel = """
         {"title": "Leeds United", "dof": {"name": "Ana María Ruiz"},
-         "window": {"id": "w1", "name": "January", "items": [{"kind": "priority", "pos": "CB", "name": "John Smith", "status": "todo", "options": 1}]},
+         "window": {"id": "w1", "name": "January", "items": [{"kind": "priority", "pos": "CB", "name": "John Smith", "status": "todo", "options": 3}]},
          "sections": [
           {"title": "Recruitment team", "entries": [{"title": "Bob Scout", "row": {"uid": "5", "reports": 12, "ratings": ["Excellent", "Good", "Competent"]}}]},
           {"title": "Transfers", "entries": [{"id": "transfer_budget", "title": "Transfer budget", "big": "£22.0M", "label": "transfer budget remaining"}]},
@@ -49,12 +49,23 @@ public class PanelTests
     public void TargetsShowsTheConclusionAndTheWindowPlanWhoseLinksEditIt()
     {
         using var host = new Host();
-        var shown = Open(host, "click Targets\nshow\nclick Remove\n");
+        var shown = Open(host, "click Targets\nshow\nclick Other target\nframes 70\nclick Other target\n");
         foreach (var text in new[] { "John Smith is the one to sign.", "Vetted 2: 1 to sign and 1 rejected.", "January window plan", "SIGN: CB" })
             Assert.Contains($"\"{text}\"", shown);
-        var edit = JsonNode.Parse(File.ReadAllText(Path.Combine(host.ModDir, "window_edit.json")))!;
-        Assert.Equal("w1", (string)edit["id"]!);
-        Assert.Equal("CB", (string)edit["removed"]![0]!);
+        JsonNode Edit() => JsonNode.Parse(File.ReadAllText(Path.Combine(host.ModDir, "window_edit.json")))!;
+        // The second click starts from the first, which panel.json's window.edits carried back.
+        Assert.Equal(("w1", 2), ((string)Edit()["id"]!, (int)Edit()["target_skip"]!["CB"]!));
+        host.Run("key f7\nframes 70\nclick Targets\nclick Remove\n");
+        Assert.Equal("CB", (string)Edit()["removed"]![0]!);
+        Assert.Null(Edit()["target_skip"]!["CB"]);
+    }
+
+    [Fact]
+    public void InTheGamesGermanAShortlistShowsFmsGermanWordForItsRole()
+    {
+        using var host = new Host();
+        host.Write("panel.json", """{"sections": [{"title": "Shortlist — Poacher", "entries": [{"title": "John Smith", "row": {"kind": "target"}}]}]}""");
+        Assert.Contains("\"Shortlist — Knipser\"", host.Run("language German\nkey f7\nframes 70\nclick Targets\nshow\n"));
     }
 
     [Fact]

@@ -108,13 +108,6 @@ public class SetupTests
     }
 
     [Fact]
-    public void TheSevenTemplatesTheInterviewNamesAreShippedAndRead()
-    {
-        var names = FMDofProbe.Pipeline.Templates.List(Path.Combine(AppContext.BaseDirectory, "config")).Select(t => t.Name);
-        Assert.Equal(new[] { "High intensity", "Moneyball", "Possession and academy", "Survival", "Trading club", "Win now", "Youth development" }, names);
-    }
-
-    [Fact]
     public void TheTabSaysWhenThereIsNoSetupJsonAndShowsTheProbeCardWithUiprobeTxt()
     {
         using var host = new Host();

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Stubs;
@@ -12,7 +11,8 @@ public class ChatTests : IDisposable
     readonly ChatService svc = ChatService.Start();
     readonly string dir = Directory.CreateTempSubdirectory("fmdof-chat-").FullName;
     string Yml => Path.Combine(dir, "chat.yml");
-    string ThreadFile => Responder.ThreadPath(dir, null, "dof");
+    // The thread of the save career.db.
+    string ThreadFile => Path.Combine(dir, "career.dof.chat.json");
 
     public ChatTests()
     {
@@ -32,7 +32,7 @@ public class ChatTests : IDisposable
     JsonArray Ask(string q = "Who should we sign?")
     {
         File.WriteAllText(Path.Combine(dir, "question.txt"), q);
-        Responder.Answer(dir, dir, dir, null, "dof", q);
+        Responder.Answer(dir, dir, dir, Path.Combine(dir, "career.db"), "dof", q);
         var t = JsonNode.Parse(File.ReadAllText(ThreadFile));
         Assert.False((bool)t["pending"]);
         Assert.Equal("", File.ReadAllText(Path.Combine(dir, "question.txt")));
@@ -44,8 +44,10 @@ public class ChatTests : IDisposable
     [Fact]
     public void OpenAiRouteAnswersIntoTheThread()
     {
+        File.WriteAllText(Yml, "chat:\n  usage_log: true\n");
         Hosted.UseOpenAi(Yml, svc.Url + "/v1", "llama", "");
         var m = Ask();
+        Assert.Equal("llama", (string)m[1]["usage"]["served_model"]);
         Assert.Equal(("user", "Who should we sign?", "dof"), ((string)m[0]["who"], (string)m[0]["text"], (string)m[1]["who"]));
         var words = Regex.Match((string)m[1]["text"], @"^You asked: Who should we sign\? \(my briefing has (\d+) words, 0 earlier turns\)$");
         Assert.True(int.Parse(words.Groups[1].Value) > 40);   // panel.json's sections and the philosophy are in it
@@ -77,8 +79,7 @@ public class ChatTests : IDisposable
         var q = Hosted.Check(svc.Url, "CODE");
         Assert.Equal((false, "not a paying member"), (q.Ok, q.Error));
         Assert.False(File.Exists(Yml));
-        using (var http = new HttpClient())
-            http.Send(new(HttpMethod.Post, svc.Url + "/test/paid") { Content = JsonContent.Create(new { code = "CODE" }) }).EnsureSuccessStatusCode();
+        svc.MarkPaid("CODE");
         Assert.True(Hosted.Check(svc.Url, "CODE").Ok);
         Hosted.Link(Yml, svc.Url, "CODE");
         Assert.StartsWith("You asked: Who should we sign?", Reply());
@@ -110,7 +111,7 @@ public class ChatTests : IDisposable
     }
 
     [Fact]
-    public void NetworkChecksMakeOneTokenRequests()
+    public void NetworkChecksPassAGoodRouteAndGiveTheRefusalsReason()
     {
         Assert.Null(Hosted.CheckOpenAi(svc.Url + "/v1", "llama", "key"));
         Assert.Null(Hosted.CheckApiKey("sk-test", "claude-sonnet-4-5"));

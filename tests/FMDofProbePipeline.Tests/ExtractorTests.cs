@@ -53,11 +53,4 @@ public class ExtractorTests
         finally { Values.Rate = 1; }
         Assert.Equal(("2027-06-30", "2027-06-30", null), (Values.ParseDateIso("30/6/2027"), Values.ParseDateIso("6/30/2027"), Values.ParseDateIso("31/2/2027")));
     }
-
-    [Fact]
-    public void ThreadPathPerSave()
-    {
-        Assert.Equal(Path.Combine("mod", "career.dof.chat.json"), Responder.ThreadPath("mod", Path.Combine("db", "career.db"), "dof"));
-        Assert.Equal(Path.Combine("mod", "dof.chat.json"), Responder.ThreadPath("mod", null, "dof"));
-    }
 }

@@ -15,8 +15,7 @@ public class TrTests : IDisposable
     [Fact]
     public void KeyAndSlotsThroughTheEnglishTable()
     {
-        Assert.Equal(En("chat.error", ("error", "boom")), Display.ChatError("boom"));
-        if (Tr.Load("en").Count > 0) Assert.Contains("boom", Display.ChatError("boom"));   // once strings/en.json is embedded
+        Assert.Equal("The chat failed: boom", Display.ChatError("boom"));
         Assert.Equal("no such key", Tr.T("no such key"));
         Assert.False(Tr.Has("no such key"));
     }
@@ -65,11 +64,8 @@ public class TrTests : IDisposable
     }
 
     [Fact]
-    public void DatesThroughDisplayDate()
+    public void DatesFollowTheLanguage()
     {
-        Assert.Equal("6 Dec 2026", PanelExport.DisplayDate("2026-12-06"));
-        Assert.Null(PanelExport.DisplayDate("2026-13-01"));
-        Assert.Null(PanelExport.DisplayDate(null));
         Assert.Equal("28 Jun 2027", Display.Date("28 Jun 2027"));
         Responder.FmLanguage = "German";
         Assert.Equal(new DateTime(2026, 12, 6).ToString("d MMM yyyy", CultureInfo.GetCultureInfo("de")), Display.Date("6 Dec 2026"));
