@@ -4,12 +4,9 @@
 // Everything a host would know (tick, root, folders, the last profile opened) is a settable static.
 // Core sits in the global namespace so that every plug-in file finds it whatever TorveRex using it has.
 
-using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using UnityEngine.UIElements;
-using YamlDotNet.Core;
-using YamlDotNet.RepresentationModel;
 using YamlDotNet.Serialization;
 
 namespace TorveRex.Core
@@ -179,9 +176,9 @@ public static class Core
         {
             var path = LiveConfigDir == null ? null : Path.Combine(TemplatesDir, slug + ".yml");
             if (path == null || !File.Exists(path)) continue;
-            var yaml = new YamlStream();
-            using (var reader = new StreamReader(path)) yaml.Load(reader);
-            if (yaml.Documents.Count == 0 || ToJson(yaml.Documents[0].RootNode) is not JsonObject template) continue;
+            // Read as the pipeline reads its config files; an empty file has nothing to apply.
+            var template = (JsonObject)JsonSerializer.SerializeToNode(FMDofProbe.Pipeline.Config.LoadTree(path));
+            if (template.Count == 0) continue;
             var setup = ReadSetup();
             foreach (var section in Sections)
             {
@@ -207,22 +204,6 @@ public static class Core
             new SerializerBuilder().WithQuotingNecessaryStrings().Build().Serialize(template));
         return true;
     }
-
-    // YAML as JSON: a plain scalar is a number, true/false or null when it reads as one, else text.
-    static JsonNode ToJson(YamlNode n) => n switch
-    {
-        YamlMappingNode m => new JsonObject(m.Children.Select(kv => KeyValuePair.Create(((YamlScalarNode)kv.Key).Value, ToJson(kv.Value)))),
-        YamlSequenceNode s => new JsonArray(s.Select(ToJson).ToArray()),
-        YamlScalarNode { Style: ScalarStyle.Plain, Value: var v } => v switch
-        {
-            null or "" or "~" or "null" => null,
-            "true" => true,
-            "false" => false,
-            _ => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : v,
-        },
-        YamlScalarNode sc => sc.Value,
-        _ => null,
-    };
 
     // JSON as the plain values the YAML serializer writes.
     static object Plain(JsonNode n) => n switch
