@@ -31,6 +31,7 @@ public partial class Plugin : BasePlugin
             foreach (var n in _knownNames)
             {
                 var i = text.IndexOf(n, StringComparison.Ordinal);
+                while (i >= 0 && !WordAt(text, i, n.Length)) i = text.IndexOf(n, i + 1, StringComparison.Ordinal);
                 if (i >= 0 && WordAt(text, i, n.Length) && !hits.Any(f => f.name == n))
                     hits.Add((i, n));
             }
@@ -41,6 +42,7 @@ public partial class Plugin : BasePlugin
                 // each name appears once.
                 if (hits.Any(f => f.name == kv.Value)) continue;
                 var i = text.IndexOf(kv.Key, StringComparison.Ordinal);
+                while (i >= 0 && !WordAt(text, i, kv.Key.Length)) i = text.IndexOf(kv.Key, i + 1, StringComparison.Ordinal);
                 // A surname hit is recorded at the surname's position, so ordering is by where the
                 // person is first named either way.
                 if (i >= 0 && WordAt(text, i, kv.Key.Length)) hits.Add((i, kv.Value));

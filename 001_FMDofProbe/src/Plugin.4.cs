@@ -352,8 +352,9 @@ public partial class Plugin : BasePlugin
         // becomes "thread.chat.<yyyyMMdd-HHmm>.json".
         stem = stem.EndsWith(".chat") ? stem.Substring(0, stem.Length - 5) : stem;
         string dest = stem + ".chat." + stamp + ".json";
-        // The stamp has minute resolution, so a second archive within the same minute overwrites
-        // the first.
+        // The stamp has minute resolution, so a second archive within the same minute takes a
+        // counter rather than overwriting the first.
+        for (int n = 2; File.Exists(dest); n++) dest = stem + ".chat." + stamp + "-" + n + ".json";
         File.Move(path, dest, true);
         _chatArchiveArmed = false;
         // Reset so a fresh thread opens collapsed and a later clear needs arming again.

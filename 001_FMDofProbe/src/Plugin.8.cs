@@ -342,7 +342,7 @@ public partial class Plugin : BasePlugin
             bar.style.width = 6f; bar.style.height = h;
             bar.style.marginLeft = 2f;
             bar.style.backgroundColor = m <= 0 ? (StyleColor)COL_CARD_EDGE
-                : (StyleColor)(new Color(COL_TEXT.r, COL_TEXT.g, COL_TEXT.b, m >= PANEL_POLL_TICKS ? 0.8f : 0.45f));
+                : (StyleColor)(new Color(COL_TEXT.r, COL_TEXT.g, COL_TEXT.b, m >= 60 ? 0.8f : 0.45f));
             Rounded(bar.style, 1f);
             box.Add(bar);
         }

@@ -57,8 +57,8 @@ namespace FMDofProbe
                             Label = S(v, "label"),
                             Profile = S(v, "profile"),
                             Reason = S(v, "reason"),
-                            Score = v.TryGetProperty("score", out var s) && s.TryGetInt32(out var si) ? si : 0,
-                            Rank = v.TryGetProperty("rank", out var r) && r.TryGetInt32(out var ri) ? ri : (int?)null,
+                            Score = v.TryGetProperty("score", out var s) && s.ValueKind == System.Text.Json.JsonValueKind.Number && s.TryGetInt32(out var si) ? si : 0,
+                            Rank = v.TryGetProperty("rank", out var r) && r.ValueKind == System.Text.Json.JsonValueKind.Number && r.TryGetInt32(out var ri) ? ri : (int?)null,
                         };
                     }
                 // Both maps are swapped in whole only after a full parse, so readers never see a

@@ -64,6 +64,10 @@ public class ChatTests : IDisposable
         Assert.Contains("Ask your Director of Football anything", shows[2]);
         Assert.False(File.Exists(ThreadFile));
         Assert.Single(Directory.GetFiles(host.ModDir, "Director of Football.chat.*.json"));
+        // A second archive within the minute keeps the first.
+        File.WriteAllText(ThreadFile, """{"pending":false,"messages":[{"who":"user","text":"again"}]}""");
+        host.Run(OpenChat + "click New conversation\nclick Click again to archive this conversation and start a new one.\n");
+        Assert.Equal(2, Directory.GetFiles(host.ModDir, "Director of Football.chat.*.json").Length);
     }
 
     [Fact]

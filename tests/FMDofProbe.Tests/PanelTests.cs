@@ -91,7 +91,8 @@ public class PanelTests
     {
         using var host = new Host();
         host.Write("verdicts.json", """
-            {"players": {"123": {"name": "John Smith", "label": "SIGN", "profile": "Ball-playing CB", "score": 61, "rank": 2}}}
+            {"players": {"123": {"name": "John Smith", "label": "SIGN", "profile": "Ball-playing CB", "score": 61, "rank": 2},
+                         "9": {"name": "Al Unranked", "label": "WATCH", "score": null, "rank": null}}}
             """);
         var shows = host.Run("frames 60\nprofile 123 John Smith\nframes 60\nshow\nprofile 555 Nobody Known\nframes 60\nshow\nprofile close\nframes 60\nshow\n")
             .Split("rootVisualContainer");
