@@ -132,7 +132,7 @@ namespace FMDofProbe.Pipeline
                 ? battles.Select(b => new PanelExport.PitchDuel { Text = b.Text, Ask = b.Ask, Kind = b.Kind }).ToList()
                 : Pairs(ours, rivals).Select(p => new PanelExport.PitchDuel
                 {
-                    Text = p.Us.Name + " (our " + p.Us.Pos + ") against " + p.Them.Name + " (their " + p.Them.Pos + "). Ours: " + Rated(line.GetValueOrDefault(p.Us.Name)) + ", theirs: " + Rated(line.GetValueOrDefault(p.Them.Name)) + ".",
+                    Text = p.Us.Name + " (our " + p.Us.Pos + ") against " + p.Them.Name + " (their " + p.Them.Pos + "). Ours: " + Surname(p.Us.Name) + ", theirs: " + Rated(line.GetValueOrDefault(p.Them.Name)) + ".",
                     Ask = "Can " + Surname(p.Us.Name) + " take care of " + Surname(p.Them.Name) + "?",
                     Kind = p.Them.Pos
                 }).ToList();

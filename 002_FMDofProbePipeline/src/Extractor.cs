@@ -87,6 +87,8 @@ public sealed class Extractor
         Managers.Clear();
         Club.Clear();
         StaffClubDref = 0;
+        GameDate = null;
+        _loadDate = null;
         Log("club identity forgotten: the next capture belongs to another save");
     }
 

@@ -362,7 +362,7 @@ internal static class FmWords
             ["MR"] = "右中卫",
             ["AML"] = "左​边锋",
             ["AMC"] = "前腰",
-            ["AMR"] = "右翼卫",
+            ["AMR"] = "右​边锋",
             ["ST"] = "前​锋",
 
             // position roles — FM's own Chinese translations for the specific
@@ -1524,7 +1524,7 @@ internal static class FmWords
             ["MR"] = "ΔΜΕ",
             ["AML"] = "ΕΜΑ",
             ["AMC"] = "ΚΕΜ",
-            ["AMR"] = "ΔΜΕ",
+            ["AMR"] = "ΕΜΔ",
             ["ST"] = "ΕΠ",
 
             // position roles (Greek FM translations for the specific role a
@@ -4305,7 +4305,7 @@ internal static class FmWords
             ["DR"] = "DSĞ",
             ["WBL"] = "KBSL",
             ["WBR"] = "KBSĞ",
-            ["DM"] = "DM",
+            ["DM"] = "DOS",
             ["ML"] = "OSL",
             ["MC"] = "OM",
             ["MR"] = "OSĞ",

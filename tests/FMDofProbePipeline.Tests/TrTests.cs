@@ -43,6 +43,17 @@ public class TrTests : IDisposable
     }
 
     [Fact]
+    public void EachPositionTakesAWordOfItsOwn()
+    {
+        Responder.FmLanguage = "Turkish";
+        Assert.Equal(("DM", "DOS"), (Tr.Bucket("CB"), Tr.Bucket("DM")));
+        Responder.FmLanguage = "Greek";
+        Assert.Equal("ΔΜΕ/ΕΜΔ", Tr.Positions("MR/AMR"));
+        Responder.FmLanguage = "Chinese";
+        Assert.Equal(("左\u200B边锋", "右\u200B边锋"), (Tr.Bucket("LW"), Tr.Bucket("RW")));
+    }
+
+    [Fact]
     public void PluralFormFollowsTheLanguage()
     {
         Assert.Equal(En("squad.reds.other", ("n", 0L)), Tr.N("squad.reds", 0));
