@@ -32,7 +32,7 @@ public partial class Plugin : BasePlugin
             {
                 var i = text.IndexOf(n, StringComparison.Ordinal);
                 while (i >= 0 && !WordAt(text, i, n.Length)) i = text.IndexOf(n, i + 1, StringComparison.Ordinal);
-                if (i >= 0 && WordAt(text, i, n.Length) && !hits.Any(f => f.name == n))
+                if (i >= 0 && !hits.Any(f => f.name == n))
                     hits.Add((i, n));
             }
             // Surnames on their own count as the full name they belong to.
@@ -45,7 +45,7 @@ public partial class Plugin : BasePlugin
                 while (i >= 0 && !WordAt(text, i, kv.Key.Length)) i = text.IndexOf(kv.Key, i + 1, StringComparison.Ordinal);
                 // A surname hit is recorded at the surname's position, so ordering is by where the
                 // person is first named either way.
-                if (i >= 0 && WordAt(text, i, kv.Key.Length)) hits.Add((i, kv.Value));
+                if (i >= 0) hits.Add((i, kv.Value));
             }
         }
         catch { }
