@@ -1,6 +1,6 @@
 // Plain stand-in for Il2CppInterop.Runtime (not the real interop layer): managed objects with a fake
 // native pointer, delegate conversion as a plain C# delegate cast, and Il2CppSystem.Action<T>.
-// Only the members 001_FMDofProbe calls, plus the namespaces its usings name.
+// Only the members FMDofProbe calls, plus the namespaces its usings name.
 
 namespace Il2CppInterop.Runtime
 {
