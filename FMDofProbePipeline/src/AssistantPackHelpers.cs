@@ -16,9 +16,9 @@ public static partial class Assistant
         return Path.Combine(configDir ?? "", f);
     }
 
-    // A2 — per-formation entry for one candidate: the candidate, whether the
+    // Per-formation entry for one candidate: the candidate, whether the
     // slot is one of their families, and their minutes in that slot.
-    private static (Dictionary<string, object> entry, bool fam, double minutes) A2Entry(
+    private static (Dictionary<string, object> entry, bool fam, double minutes) CandidateSlotEntry(
         Dictionary<string, object> cand, string key)
     {
         Dictionary<string, object> pm;
@@ -37,8 +37,8 @@ public static partial class Assistant
         return (cand, Families(cand).Contains(key), minutes);
     }
 
-    // A3 — One opposition player, with the same unavailability suffix A1 uses.
-    private static (string, string) A3Opp(
+    // One opposition player, with the same unavailability suffix as our squad list.
+    private static (string, string) OppositionPlayer(
         SaveOpposition.PickInfo p, List<Dictionary<string, object>> squad,
         string gameDate)
     {
@@ -49,9 +49,9 @@ public static partial class Assistant
         return row == null ? (name, null) : (name, Unavailable(row, gameDate));
     }
 
-    // A3 — One of our players, verbatim from the captured match, marked
+    // One of our players, verbatim from the captured match, marked
     // "no longer at the club" when they are not among the current names.
-    private static string A3Render(
+    private static string OurPlayerLine(
         SaveOpposition.PlayerLine p, SaveOpposition.MatchReport lm,
         System.Collections.Generic.HashSet<string> ourNames)
     {
