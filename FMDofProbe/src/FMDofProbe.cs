@@ -209,4 +209,4 @@ public partial class Plugin : BasePlugin
 /// null string returns 0, and so does nothing else by design, so null and a string that happens to
 /// hash to 0 collide.
 /// </summary>
-internal sealed class StringHasher { internal static uint ComputeStringHash(string s) { uint hash = 0; if (s == null) return hash; unchecked { hash = (uint)0x811C9DC5; for (int i = 0; i < s.Length; i++) hash = ((uint)s[i] ^ hash) * 0x01000193; } return hash; } }
+internal sealed class StringHasher { internal static uint ComputeStringHash(string s) { uint hash = 0; if (s == null) return hash; unchecked { hash = 0x811C9DC5; for (int i = 0; i < s.Length; i++) hash = (s[i] ^ hash) * 0x01000193; } return hash; } }
