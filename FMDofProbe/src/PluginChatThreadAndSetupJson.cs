@@ -392,7 +392,7 @@ public partial class Plugin : BasePlugin
             using var doc = JsonDocument.Parse(File.ReadAllText(_setupJsonPath));
             // Clone is required because the document is disposed when this method returns.
             _panelConfig = doc.RootElement.ValueKind == JsonValueKind.Object
-                ? (JsonElement?)doc.RootElement.Clone()
+                ? doc.RootElement.Clone()
                 : null;
         }
         catch (Exception e)
@@ -451,7 +451,7 @@ public partial class Plugin : BasePlugin
             return true;
         // A translated hint takes precedence over the built-in one in range.Item3.
         string hint = Tr.Has("setup.range." + key) ? Tr.T("setup.range." + key) : range.Item3;
-        why = Tr.T("setup.range.needs", new (string, object)[] { ("hint", hint) });
+        why = Tr.T("setup.range.needs", ("hint", hint));
         return false;
     }
 
