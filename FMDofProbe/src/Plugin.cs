@@ -45,7 +45,7 @@ namespace FMDofProbe
 
         // ---- chat poller (its own thread, 2s) ----
 
-        static System.Threading.Thread _chatThread;     // ChatPollThread's slot
+        static Thread _chatThread;                      // ChatPollThread's slot
         static bool _chatOffLogged;                     // log the chat watch going off, once
         internal static ManualLogSource Log;
 
@@ -152,12 +152,12 @@ namespace FMDofProbe
                 string desired = PANEL_DEFAULT_KEY;
                 try
                 {
-                    var p = System.IO.Path.Combine(ModDir, "panel_key.txt");
-                    if (System.IO.File.Exists(p))
+                    var p = Path.Combine(ModDir, "panel_key.txt");
+                    if (File.Exists(p))
                     {
                         // Trimming and lowercasing let "F6" or "f6\n" match the switch cases in
                         // KeyFor. An empty or whitespace-only file keeps the default.
-                        var body = System.IO.File.ReadAllText(p).Trim().ToLowerInvariant();
+                        var body = File.ReadAllText(p).Trim().ToLowerInvariant();
                         if (body.Length > 0) desired = body;
                     }
                 }
