@@ -557,17 +557,16 @@ namespace FMDofProbe
                 if (LoadTexture(_panelBadgePath) != null)
                     pill.Add(Avatar(_panelBadgePath, _panelClub, 18f, false));
                 var nameLabel = new Label { name = "fmdof-pill-text", text = PersonRole };
-                var nameEl3 = nameLabel;
-                nameEl3.style.color = new StyleColor(Color.white);
-                nameEl3.style.fontSize = new StyleLength(12f);
-                nameEl3.style.marginLeft = 6;
-                nameEl3.style.unityFontStyleAndWeight = new StyleEnum<FontStyle>(FontStyle.Bold);
+                nameLabel.style.color = new StyleColor(Color.white);
+                nameLabel.style.fontSize = new StyleLength(12f);
+                nameLabel.style.marginLeft = 6;
+                nameLabel.style.unityFontStyleAndWeight = new StyleEnum<FontStyle>(FontStyle.Bold);
                 var nz = new StyleLength(0);
-                nameEl3.style.marginTop = nz;
-                nameEl3.style.marginBottom = nz;
-                nameEl3.style.paddingTop = nz;
-                nameEl3.style.paddingBottom = nz;
-                nameEl3.style.unityTextAlign = new StyleEnum<TextAnchor>(TextAnchor.MiddleLeft);
+                nameLabel.style.marginTop = nz;
+                nameLabel.style.marginBottom = nz;
+                nameLabel.style.paddingTop = nz;
+                nameLabel.style.paddingBottom = nz;
+                nameLabel.style.unityTextAlign = new StyleEnum<TextAnchor>(TextAnchor.MiddleLeft);
                 pill.Add(nameLabel);
                 var pillBrand = BrandMark(12f);
                 if (pillBrand != null) { pillBrand.style.marginLeft = 8; pill.Add(pillBrand); }
