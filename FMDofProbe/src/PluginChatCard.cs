@@ -114,20 +114,20 @@ public partial class Plugin : BasePlugin
                 : Tr.T("chat.open.handover_from", ("name", _handoverTo), ("from", _handoverFrom));
         if (_dofName == null) return Tr.T("chat.open.dof_intro");
         // Name what is actually loaded, so the card never offers a question it cannot answer.
-        var s2 = _lastSections;
+        var sections = _lastSections;
         // Without a "Squad" section nothing has been read from the save yet, so the Director asks
         // for a save first.
-        if (s2 == null || !s2.Any(x => x.title == "Squad")) return Tr.T("chat.open.save_first");
+        if (sections == null || !sections.Any(x => x.title == "Squad")) return Tr.T("chat.open.save_first");
         // The opening line mentions the squad, any filled shortlists and the transfer budget.
         var notices = new List<string>();
         // "?" counts as an unknown club, the same as empty.
         if (!string.IsNullOrEmpty(_panelClub) && _panelClub != "?") notices.Add(Tr.T("chat.open.club_squad", ("club", _panelClub)));
         else notices.Add(Tr.T("chat.open.the_squad"));
 
-        var openers = s2.Count(x => x.title != null && x.title.StartsWith("Shortlist — ")
+        var shortlists = sections.Count(x => x.title != null && x.title.StartsWith("Shortlist — ")
                                     && x.entries.Count > 0);
-        if (openers > 0) notices.Add(Tr.N("chat.open.shortlists", openers));
-        var budget = s2.FirstOrDefault(x => x.title == "Finances")
+        if (shortlists > 0) notices.Add(Tr.N("chat.open.shortlists", shortlists));
+        var budget = sections.FirstOrDefault(x => x.title == "Finances")
             ?.entries.FirstOrDefault(e => e.id == "transfer_budget"
                                           || (e.id == null && e.label != null
                                               && e.label.StartsWith("transfer budget")))?.big;
