@@ -20,7 +20,7 @@ public partial class Plugin : BasePlugin
     // UK layout: key, plain character, shifted character. Rebuilt only when the keyboard device changes.
     // key -> the char it types (unshifted, shifted). Rebuilt when the
     // InputSystem keyboard instance changes.
-    static (KeyControl key, char lower, char upper)[] ChatKeyMap(Keyboard kb)
+    static (KeyControl key, char plain, char shifted)[] ChatKeyMap(Keyboard kb)
     {
         // Matched by reference, so a new Keyboard instance rebuilds the table.
         // The cache is tied to the device instance; a reconnected or different keyboard gets a
