@@ -85,11 +85,11 @@ public partial class Plugin : BasePlugin
             kb.SetIMEEnabled(on);
             if (!on || _typingLabel == null || _typingLabel.panel == null) return;
             var wb = _typingLabel.worldBound;
-            float inv = _typingLabel.panel.visualTree.layout.height;
+            float layoutHeight = _typingLabel.panel.visualTree.layout.height;
             // This scales UI layout units to device pixels. For example, with a layout height of
             // 540 on a 1080-pixel screen, k is 2, so a label at xMin 100 puts the candidate window
             // at x 200. When the layout has no height yet, k falls back to 1.
-            float k = inv > 0 ? Screen.height / inv : 1f;     // UI layout -> device px
+            float k = layoutHeight > 0 ? Screen.height / layoutHeight : 1f;     // UI layout -> device px
             kb.SetIMECursorPosition(new Vector2(wb.xMin * k, wb.yMax * k));
         }
         catch (Exception ex)
