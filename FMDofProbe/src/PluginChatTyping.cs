@@ -321,12 +321,12 @@ public partial class Plugin : BasePlugin
             }
             if (enter)
             {
-                var onCommit1 = _typingCommit;
-                var draft1 = _chatDraft;
+                var onCommit = _typingCommit;
+                var draft = _chatDraft;
                 StopChatTyping();
                 // A setup-field commit returns here, so Enter in a field never also sends the chat
                 // question.
-                if (onCommit1 != null) { try { onCommit1(draft1); } catch (Exception ex) { Log.LogWarning($"SETUP: commit error: {ex.Message}"); } return; }
+                if (onCommit != null) { try { onCommit(draft); } catch (Exception ex) { Log.LogWarning($"SETUP: commit error: {ex.Message}"); } return; }
                 SendChatQuestion();
                 return;
             }
