@@ -395,25 +395,25 @@ public partial class Plugin : BasePlugin
             // Character input: the text events when they deliver, the polled UK key map as the
             // fallback.
             // characters delivered by the host text event (filled on another thread)
-            string g = null;
+            string eventText = null;
             // The text event fills _pendingText on another thread, so reading and clearing
             // must share the lock or characters could be lost between ToString and Clear.
             lock (_pendingLock)
             {
-                if (_pendingText.Length > 0) { g = _pendingText.ToString(); _pendingText.Clear(); }
+                if (_pendingText.Length > 0) { eventText = _pendingText.ToString(); _pendingText.Clear(); }
             }
             // The first delivery from the text path, while the key map is still active, is
             // discarded. The same press was already typed from the key map this frame, and keeping
             // it would double the character.
-            if (g != null && !ctrlHeld && !_textEventMode)
+            if (eventText != null && !ctrlHeld && !_textEventMode)
             {
                 _textEventMode = true; _textEventSeen = true; _textEventMissed = 0;
-                g = null;      // the triggering press was already typed from the key map
+                eventText = null;      // the triggering press was already typed from the key map
                 Log.LogInfo("CHATKB: the text event delivers after the fallback — the key map stands down");
             }
             // Pending text is dropped while a modifier is held and is also dropped, not
             // queued, when the draft is full.
-            if (g != null && !ctrlHeld)
+            if (eventText != null && !ctrlHeld)
             {
                 _textEventSeen = true; _textEventMissed = 0;
                 var room = _typingMax - _chatDraft.Length;
@@ -421,9 +421,9 @@ public partial class Plugin : BasePlugin
                 {
                     // The pending characters are clipped to what fits; any overflow beyond
                     // _typingMax is lost.
-                    if (g.Length > room) g = g.Substring(0, room);
-                    _chatDraft = _chatDraft.Insert(_chatCursor, g);
-                    _chatCursor += g.Length;
+                    if (eventText.Length > room) eventText = eventText.Substring(0, room);
+                    _chatDraft = _chatDraft.Insert(_chatCursor, eventText);
+                    _chatCursor += eventText.Length;
                     render = true;
                 }
                 if (!_chatKeyLogged)
@@ -443,7 +443,7 @@ public partial class Plugin : BasePlugin
                     {
                         // In event mode the key map types nothing; only three presses with no
                         // character behind them fall back to it.
-                        if (g != null || _textEventSeen || _imeSeen) continue;
+                        if (eventText != null || _textEventSeen || _imeSeen) continue;
                         // _textEventMissed counts only presses made while no character came
                         // through; it is reset whenever the text path delivers, so the fallback
                         // needs three misses with no delivery in between.
