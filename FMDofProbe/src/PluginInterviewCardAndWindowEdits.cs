@@ -8,8 +8,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UiElement = UnityEngine.UIElements.VisualElement;
-using UiLabel = UnityEngine.UIElements.Label;
 
 namespace FMDofProbe
 {
@@ -23,7 +21,7 @@ namespace FMDofProbe
             var host = new ButtonHost();
             try
             {
-                var card = new UiElement();
+                var card = new VisualElement();
                 StyleCard(card);
                 card.style.flexShrink = 0f;
                 card.style.borderLeftWidth = 4f;
@@ -53,12 +51,12 @@ namespace FMDofProbe
                 float size = style.Large ? 96f : 48f;
                 // The game's own portrait is used only when the director has an id and no picture
                 // file can be loaded. Otherwise the avatar is built from the picture path.
-                UiElement pic = _dofUid != null && LoadTexture(_dofPicPath) == null
+                VisualElement pic = _dofUid != null && LoadTexture(_dofPicPath) == null
                     ? FmPicture("person_" + _dofUid, name, size, true)
                     : Avatar(_dofPicPath, name, size, true);
                 pic.style.marginRight = style.Large ? 24f : 14f;
                 row.Add(pic);
-                host.col = new UiElement();
+                host.col = new VisualElement();
                 host.col.style.flexGrow = 1f;
                 host.col.style.flexShrink = 1f;
                 row.Add(host.col);
@@ -97,7 +95,7 @@ namespace FMDofProbe
                     }, null, ref host);
                     // The counter shows the step starting at 1 out of three questions, so step 0
                     // reads as "1 of 3".
-                    var progress = new UiLabel { text = Tr.T("interview.progress", ("n", _interviewStep + 1), ("of", 3)) };
+                    var progress = new Label { text = Tr.T("interview.progress", ("n", _interviewStep + 1), ("of", 3)) };
                     ZeroBox(progress.style);
                     progress.style.color = COL_DIM;
                     progress.style.fontSize = 11f;
@@ -186,7 +184,7 @@ namespace FMDofProbe
 
                 if (style.Large)
                 {
-                    var centre = new UiElement();
+                    var centre = new VisualElement();
                     centre.style.flexShrink = 0f;
                     centre.style.alignItems = Align.Center;
                     centre.Add(card);
@@ -308,9 +306,9 @@ namespace FMDofProbe
             e[key] is JsonArray arr && arr.Any(n => n?.GetValue<string>() == value);
 
         // Muted text link (EDIT / REMOVE / ADD); lights up on hover.
-        private static UiLabel EditLink(string text, Action act)
+        private static Label EditLink(string text, Action act)
         {
-            var b = new UiLabel { text = text };
+            var b = new Label { text = text };
             var s = b.style;
             ZeroBox(s);
             s.color = COL_DIM; s.fontSize = 12; s.marginRight = 14;
@@ -333,7 +331,7 @@ namespace FMDofProbe
         private static string WindowWord(string name) => PanelExport.WindowWord(name);
 
         // Status -> tag tile in the status color.
-        private static UiLabel StatusTag(string status)
+        private static Label StatusTag(string status)
         {
             switch (status)
             {
