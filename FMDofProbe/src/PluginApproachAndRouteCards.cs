@@ -9,8 +9,6 @@ using FMDofProbe.Pipeline;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Entry = FMDofProbe.Pipeline.Templates.Entry;
-using StyleCol = UnityEngine.UIElements.StyleColor;
-using StyleLen = UnityEngine.UIElements.StyleLength;
 namespace FMDofProbe;
 
 public partial class Plugin
@@ -24,7 +22,7 @@ public partial class Plugin
         state.startedFrom = startedFrom;
         var card = new VisualElement();
         StyleCard(card);
-        try { card.style.width = new StyleLen(new UnityEngine.UIElements.Length(100, UnityEngine.UIElements.LengthUnit.Percent)); } catch { }
+        try { card.style.width = new StyleLength(new UnityEngine.UIElements.Length(100, UnityEngine.UIElements.LengthUnit.Percent)); } catch { }
         AddPanelTitle(card, Tr.T("setup.approach.title"));
 
         var policy = SetupSectionNode("policy");
@@ -34,27 +32,27 @@ public partial class Plugin
         var head = TableLine();
         head.style.alignItems = UnityEngine.UIElements.Align.FlexStart;
         var left = new VisualElement();
-        left.style.flexGrow = 1; left.style.flexShrink = 1; left.style.flexBasis = new StyleLen(0);
-        left.style.marginRight = new StyleLen(24);
+        left.style.flexGrow = 1; left.style.flexShrink = 1; left.style.flexBasis = new StyleLength(0);
+        left.style.marginRight = new StyleLength(24);
         // A custom approach (startedFrom null) skips the template lookup; a template that is no
         // longer listed shows the raw startedFrom value as its name.
         var own = state.startedFrom != null ? SetupTemplates().FirstOrDefault(state.MatchesStartedFrom) : null;
         var from = new Label { text = state.startedFrom != null ? (TemplateName(own) ?? state.startedFrom) : Tr.T("setup.approach.own") };
         ZeroBox(from.style);
-        from.style.color = new StyleCol(COL_ACCENT); from.style.fontSize = new StyleLen(22);
+        from.style.color = new StyleColor(COL_ACCENT); from.style.fontSize = new StyleLength(22);
         from.style.unityFontStyleAndWeight = new StyleEnum<FontStyle>(FontStyle.Bold);
         left.Add(from);
         var fromWhat = new Label { text = Tr.T(state.startedFrom != null ? "setup.approach.from_template" : "setup.approach.no_template") };
         ZeroBox(fromWhat.style);
-        fromWhat.style.color = new StyleCol(COL_DIM); fromWhat.style.fontSize = new StyleLen(12);
+        fromWhat.style.color = new StyleColor(COL_DIM); fromWhat.style.fontSize = new StyleLength(12);
         left.Add(fromWhat);
         var creed = policy["philosophy"]?.ToString();
         if (!string.IsNullOrWhiteSpace(creed))
         {
             var credoLine = new Label { text = CreedShown(creed) };
             ZeroBox(credoLine.style);
-            credoLine.style.color = new StyleCol(COL_VOICE); credoLine.style.fontSize = new StyleLen(14);
-            credoLine.style.marginTop = new StyleLen(8);
+            credoLine.style.color = new StyleColor(COL_VOICE); credoLine.style.fontSize = new StyleLength(14);
+            credoLine.style.marginTop = new StyleLength(8);
             credoLine.style.whiteSpace = new StyleEnum<WhiteSpace>(WhiteSpace.Normal);
             left.Add(credoLine);
         }
@@ -66,7 +64,7 @@ public partial class Plugin
         var maxAge = policy["max_age"] != null ? NumText(policy["max_age"]) : null;
         var prefAge = policy["pref_max_age"] != null ? NumText(policy["pref_max_age"]) : null;
         state.stats = TableLine();
-        state.stats.style.marginTop = new StyleLen(12);
+        state.stats.style.marginTop = new StyleLength(12);
         state.stats.style.alignItems = UnityEngine.UIElements.Align.Stretch;
         state.AddStatCard(Tr.T("setup.stat.age"),
             maxAge != null ? Tr.T("setup.stat.age_value", ("age", maxAge)) : null,
@@ -90,21 +88,21 @@ public partial class Plugin
             Tr.Fm(((System.Text.Json.Nodes.JsonObject)kv.Value)["label"]?.ToString() ?? kv.Key)).ToList();
         var row = TableLine();
         row.style.flexWrap = new StyleEnum<Wrap>(Wrap.Wrap);
-        row.style.marginTop = new StyleLen(12);
+        row.style.marginTop = new StyleLength(12);
         var lead = new Label { text = Tr.T("setup.shortlisting_for") };
         ZeroBox(lead.style);
-        lead.style.color = new StyleCol(COL_DIM); lead.style.fontSize = new StyleLen(12);
-        lead.style.marginRight = new StyleLen(10);
+        lead.style.color = new StyleColor(COL_DIM); lead.style.fontSize = new StyleLength(12);
+        lead.style.marginRight = new StyleLength(10);
         row.Add(lead);
         foreach (var pname in shownProfs)
         {
             var tag = Tag(pname, COL_INTERACT, true);
-            tag.style.width = new StyleLen(StyleKeyword.Auto);
-            tag.style.color = new StyleCol(Color.white);
-            tag.style.fontSize = new StyleLen(11);
-            tag.style.paddingLeft = new StyleLen(8); tag.style.paddingRight = new StyleLen(8);
-            tag.style.paddingTop = new StyleLen(3); tag.style.paddingBottom = new StyleLen(3);
-            tag.style.marginRight = new StyleLen(6);
+            tag.style.width = new StyleLength(StyleKeyword.Auto);
+            tag.style.color = new StyleColor(Color.white);
+            tag.style.fontSize = new StyleLength(11);
+            tag.style.paddingLeft = new StyleLength(8); tag.style.paddingRight = new StyleLength(8);
+            tag.style.paddingTop = new StyleLength(3); tag.style.paddingBottom = new StyleLength(3);
+            tag.style.marginRight = new StyleLength(6);
             row.Add(tag);
         }
         card.Add(row);
@@ -116,15 +114,15 @@ public partial class Plugin
         if (philosophyEmpty)
         {
             var warn = AddPanelLine(card, Tr.T("setup.phil_empty"), wrap: true);
-            try { warn.style.color = new StyleCol(COL_STRETCH); warn.style.marginTop = new StyleLen(10); } catch { }
+            try { warn.style.color = new StyleColor(COL_STRETCH); warn.style.marginTop = new StyleLength(10); } catch { }
         }
 
         var routeTodo = AddPanelLine(card, routeLine ?? "", wrap: true);
-        try { if (!routeOk) routeTodo.style.color = new StyleCol(COL_STRETCH); } catch { }
+        try { if (!routeOk) routeTodo.style.color = new StyleColor(COL_STRETCH); } catch { }
 
         var buttons = TableLine();
         buttons.style.flexWrap = new StyleEnum<Wrap>(Wrap.Wrap);
-        buttons.style.marginTop = new StyleLen(6);
+        buttons.style.marginTop = new StyleLength(6);
         foreach (var (key, label) in new[] {
             ("templates", Tr.T("setup.btn.templates")), ("profiles", Tr.T("setup.btn.profiles")),
             ("rules", Tr.T("setup.btn.rules")),
@@ -136,11 +134,11 @@ public partial class Plugin
             ButtonLook(btn);
             try
             {
-                btn.style.marginRight = new StyleLen(8);
-                if (open) btn.style.backgroundColor = new StyleCol(COL_INTERACT);
+                btn.style.marginRight = new StyleLength(8);
+                if (open) btn.style.backgroundColor = new StyleColor(COL_INTERACT);
                 if ((key == "philosophy" && philosophyEmpty) || (key == "route" && !routeOk))
                     btn.style.borderTopColor = btn.style.borderBottomColor = btn.style.borderLeftColor =
-                        btn.style.borderRightColor = new StyleCol(COL_STRETCH);
+                        btn.style.borderRightColor = new StyleColor(COL_STRETCH);
             }
             catch { }
             var which = key;
@@ -160,12 +158,12 @@ public partial class Plugin
             // "Ruiz".
             var talk = new Label { text = Tr.T("setup.talk", ("name", _dofName != null ? _dofName.Split(' ').Last() : Tr.T("chip.the_dof"))) };
             ButtonLook(talk);
-            try { talk.style.backgroundColor = new StyleCol(COL_INTERACT); } catch { }
+            try { talk.style.backgroundColor = new StyleColor(COL_INTERACT); } catch { }
             OnClick(talk, () => InterviewRestart());
             // The talk button is inserted at index 0 after the section buttons are added, so it
             // always comes first in the row.
             buttons.Insert(0, talk);
-            try { talk.style.marginRight = new StyleLen(8); } catch { }
+            try { talk.style.marginRight = new StyleLength(8); } catch { }
             card.Add(buttons);
             body.Add(card);
         }
@@ -191,7 +189,7 @@ public partial class Plugin
         // Arming another section replaces the armed one, so only one can be armed at a time.
         var armed = _setupResetArmed == section;
         var line = AddPanelLine(card, "   " + Tr.T(armed ? "setup.reset.confirm" : "setup.reset"), wrap: true);
-        try { if (armed) line.style.color = new StyleCol(COL_RISK); } catch { }
+        try { if (armed) line.style.color = new StyleColor(COL_RISK); } catch { }
         OnClick(line, () =>
         {
             if (_setupResetArmed == section)
@@ -253,7 +251,7 @@ public partial class Plugin
         if (_setupNotice != null && _setupNoticeRoute)
         {
             var note = AddPanelLine(builder.card, _setupNotice, wrap: true);
-            try { note.style.color = new StyleCol(COL_STRETCH); } catch { }
+            try { note.style.color = new StyleColor(COL_STRETCH); } catch { }
         }
 
         builder.ConfigPath = ChatYmlPath;
