@@ -22,7 +22,7 @@ public partial class Plugin
         state.startedFrom = startedFrom;
         var card = new VisualElement();
         StyleCard(card);
-        try { card.style.width = new StyleLength(new UnityEngine.UIElements.Length(100, UnityEngine.UIElements.LengthUnit.Percent)); } catch { }
+        try { card.style.width = new StyleLength(new Length(100, LengthUnit.Percent)); } catch { }
         AddPanelTitle(card, Tr.T("setup.approach.title"));
 
         var policy = SetupSectionNode("policy");
@@ -30,7 +30,7 @@ public partial class Plugin
         var phil = SetupSectionNode("philosophy");
 
         var head = TableLine();
-        head.style.alignItems = UnityEngine.UIElements.Align.FlexStart;
+        head.style.alignItems = Align.FlexStart;
         var left = new VisualElement();
         left.style.flexGrow = 1; left.style.flexShrink = 1; left.style.flexBasis = new StyleLength(0);
         left.style.marginRight = new StyleLength(24);
@@ -65,7 +65,7 @@ public partial class Plugin
         var prefAge = policy["pref_max_age"] != null ? NumText(policy["pref_max_age"]) : null;
         state.stats = TableLine();
         state.stats.style.marginTop = new StyleLength(12);
-        state.stats.style.alignItems = UnityEngine.UIElements.Align.Stretch;
+        state.stats.style.alignItems = Align.Stretch;
         state.AddStatCard(Tr.T("setup.stat.age"),
             maxAge != null ? Tr.T("setup.stat.age_value", ("age", maxAge)) : null,
             prefAge != null ? Tr.T("setup.stat.age_note", ("age", prefAge)) : null);

@@ -401,7 +401,7 @@ namespace FMDofProbe
                         {
                             // Money boxes are shown in the display currency; convert back
                             // before storing.
-                            if (SETUP_MONEY_KEYS.Contains(key)) v = System.Math.Round(v / Pipeline.Values.Rate);
+                            if (SETUP_MONEY_KEYS.Contains(key)) v = Math.Round(v / Pipeline.Values.Rate);
                             if (!SetupInRange(key, v, out var rangeErr))
                             {
                                 _setupNoticeRoute = false;
