@@ -224,7 +224,7 @@ namespace FMDofProbe {
 				line = quota is null || !quota.Ok
 					? Tr.T("setup.route.hosted")
 					: Tr.T(quota.Lifetime ? "setup.route.hosted_trial" : "setup.route.hosted_month",
-						new (string, object)[] { ("n", quota.MonthLeft) });
+						("n", quota.MonthLeft));
 				return true;
 			}
 			case "api":
@@ -233,7 +233,7 @@ namespace FMDofProbe {
 			case "openai":
 				line = chat.OpenAiModel == null
 					? Tr.T("setup.route.openai")
-					: Tr.T("setup.route.openai_model", new (string, object)[] { ("model", chat.OpenAiModel) });
+					: Tr.T("setup.route.openai_model", ("model", chat.OpenAiModel));
 				// Readiness depends only on the base URL being set. The model only changes the
 				// wording of the status line.
 				return !string.IsNullOrEmpty(chat.OpenAiBaseUrl);
