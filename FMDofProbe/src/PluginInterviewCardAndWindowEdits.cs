@@ -225,7 +225,7 @@ namespace FMDofProbe
 
         private static void InterviewPoll()
         {
-            if (_interviewStep == 5 && SetupRouteOk(out var miRouteOk))
+            if (_interviewStep == 5 && SetupRouteOk(out _))
             {
                 _interviewStep = 4;
                 if (_panelVisible) { RebuildPanelBody(); }
@@ -320,7 +320,7 @@ namespace FMDofProbe
         /// <summary>
         /// The display date falls back to the raw ISO text, and to "?" when there is none.
         /// </summary>
-        private static string Squad_Pretty(string iso) => PanelExport.DisplayDate(iso) ?? iso ?? "?";
+        private static string PrettyDate(string iso) => PanelExport.DisplayDate(iso) ?? iso ?? "?";
         /// <summary>
         /// Only the first character is uppercased, using the translation culture. A null or empty
         /// string comes back unchanged.
