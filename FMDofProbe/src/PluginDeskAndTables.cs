@@ -25,13 +25,13 @@ public partial class Plugin : BasePlugin
         st.flexShrink = 0f;
         st.paddingTop = 1f; st.paddingBottom = 1f;
         Rounded(st, 3f);
-        if (solid) { st.backgroundColor = (StyleColor)c; st.color = (StyleColor)COL_INK; }
+        if (solid) { st.backgroundColor = c; st.color = COL_INK; }
         else
         {
-            st.color = (StyleColor)c;
+            st.color = c;
             // The outline uses the tag colour at 0.55 alpha so the border sits quieter than the
             // text.
-            StyleColor bd = (StyleColor)(new Color(c.r, c.g, c.b, 0.55f));
+            StyleColor bd = new Color(c.r, c.g, c.b, 0.55f);
             st.borderTopColor = bd; st.borderBottomColor = bd; st.borderLeftColor = bd; st.borderRightColor = bd;
             st.borderTopWidth = 1f; st.borderBottomWidth = 1f; st.borderLeftWidth = 1f; st.borderRightWidth = 1f;
         }
@@ -82,7 +82,7 @@ public partial class Plugin : BasePlugin
                 VisualElement rowWrap = new VisualElement();
                 // Every second row gets a faint stripe; the counter advances even when a row
                 // throws, so stripes follow list position.
-                if (i++ % 2 == 1) rowWrap.style.backgroundColor = (StyleColor)(new Color(1f, 1f, 1f, 0.035f));
+                if (i++ % 2 == 1) rowWrap.style.backgroundColor = new Color(1f, 1f, 1f, 0.035f);
                 Rounded(rowWrap.style, 4f);
                 VisualElement line = TableLine();
                 line.style.paddingTop = 5f; line.style.paddingBottom = 5f;
@@ -100,7 +100,7 @@ public partial class Plugin : BasePlugin
                 Label title = new Label();
                 title.text = en.title ?? "";
                 Label tl = title;
-                ZeroBox(tl.style); tl.style.color = (StyleColor)COL_TEXT; tl.style.fontSize = 13f;
+                ZeroBox(tl.style); tl.style.color = COL_TEXT; tl.style.fontSize = 13f;
                 tl.style.flexGrow = 1f; tl.style.flexShrink = 1f;
                 tl.style.whiteSpace = WhiteSpace.Normal; tl.pickingMode = PickingMode.Ignore;
                 line.Add(tl);
@@ -109,14 +109,14 @@ public partial class Plugin : BasePlugin
                 line.Add(why);
                 // the ask affordance: the log's logic, one click from the row.
                 Label ask = Tag("ask", COL_INTERACT, true, 44f);
-                ask.style.color = (StyleColor)Color.white;
-                ask.style.marginLeft = 6f; ask.style.visibility = (StyleEnum<Visibility>)Visibility.Hidden;
+                ask.style.color = Color.white;
+                ask.style.marginLeft = 6f; ask.style.visibility = Visibility.Hidden;
                 line.Add(ask);
                 string? askQuestion = en.ask;
-                OnHover(line, () => { line.style.backgroundColor = (StyleColor)COL_HOVER;
-                    ask.style.visibility = (StyleEnum<Visibility>)Visibility.Visible; },
-                    () => { line.style.backgroundColor = (StyleColor)new Color(0f, 0f, 0f, 0f);
-                    ask.style.visibility = (StyleEnum<Visibility>)Visibility.Hidden; });
+                OnHover(line, () => { line.style.backgroundColor = COL_HOVER;
+                    ask.style.visibility = Visibility.Visible; },
+                    () => { line.style.backgroundColor = new Color(0f, 0f, 0f, 0f);
+                    ask.style.visibility = Visibility.Hidden; });
                 // A row with no ask question still shows the hover ask tag but gets no click
                 // handler.
                 if (!string.IsNullOrEmpty(askQuestion))
@@ -191,11 +191,11 @@ public partial class Plugin : BasePlugin
             // A radius of half the size turns the square host into a circle, and overflow hidden
             // clips the photo to it.
             Rounded(s, size / 2f);
-            s.backgroundColor = (StyleColor)(new Color(COL_INTERACT.r, COL_INTERACT.g, COL_INTERACT.b, 0.3f));
+            s.backgroundColor = new Color(COL_INTERACT.r, COL_INTERACT.g, COL_INTERACT.b, 0.3f);
             // initials sit under the photo so an unsampled key stays a circle of
             // the person's letters rather than a hole in the table.
             Label initials = new Label { text = Initials(name) };
-            initials.style.color = (StyleColor)COL_DIM;
+            initials.style.color = COL_DIM;
             // Initials scale with the host; a 32-pixel face gives about 12-point letters.
             initials.style.fontSize = size * 0.38f;
             initials.style.unityFontStyleAndWeight = FontStyle.Bold;
@@ -292,7 +292,7 @@ public partial class Plugin : BasePlugin
         Label l = new Label();
         l.text = text ?? "";
         IStyle s = l.style;
-        s.color = (StyleColor)colour;
+        s.color = colour;
         s.fontSize = size;
         s.width = width;
         s.flexShrink = 0f;
@@ -341,8 +341,8 @@ public partial class Plugin : BasePlugin
             float h = m <= 0 ? 2f : 4f + 14f * Math.Min(1f, m / 90f);
             bar.style.width = 6f; bar.style.height = h;
             bar.style.marginLeft = 2f;
-            bar.style.backgroundColor = m <= 0 ? (StyleColor)COL_CARD_EDGE
-                : (StyleColor)(new Color(COL_TEXT.r, COL_TEXT.g, COL_TEXT.b, m >= 60 ? 0.8f : 0.45f));
+            bar.style.backgroundColor = m <= 0 ? COL_CARD_EDGE
+                : new Color(COL_TEXT.r, COL_TEXT.g, COL_TEXT.b, m >= 60 ? 0.8f : 0.45f);
             Rounded(bar.style, 1f);
             box.Add(bar);
         }
