@@ -97,9 +97,8 @@ public partial class Plugin : BasePlugin
                 Label rowTag = DeskTag(en.badge);
                 rowTag.style.marginRight = 12f;
                 line.Add(rowTag);
-                Label title = new Label();
-                title.text = en.title ?? "";
-                Label tl = title;
+                Label tl = new Label();
+                tl.text = en.title ?? "";
                 ZeroBox(tl.style); tl.style.color = COL_TEXT; tl.style.fontSize = 13f;
                 tl.style.flexGrow = 1f; tl.style.flexShrink = 1f;
                 tl.style.whiteSpace = WhiteSpace.Normal; tl.pickingMode = PickingMode.Ignore;
