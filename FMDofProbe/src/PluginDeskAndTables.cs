@@ -243,7 +243,7 @@ public partial class Plugin : BasePlugin
     // later pictures of that person load it directly.
     private static void PicturePoll()
     {
-        List<(SI.UI.Image img, DateTime due, UnityEngine.UIElements.VisualElement? frame, string? key)> due;
+        List<(SI.UI.Image img, DateTime due, VisualElement? frame, string? key)> due;
         lock (_picChecks)
         {
             // An empty queue returns before the clock is read, so the idle poll costs only the

@@ -159,7 +159,7 @@ public partial class Plugin
         // This sits inside the try so that a null list simply yields no summary.
         if (all == null) return null;
         // ---- Gather: the shortlist's targets and the stated budget figures. ----
-        var targets = new System.Collections.Generic.List<SummaryTarget>();
+        var targets = new List<SummaryTarget>();
         // Only sections whose title starts with "Shortlist" give targets. An entry needs a badge,
         // a target row and a title, and titles pending a drop are left out so they vanish at once.
         foreach (var s in all.Where(s => s.title != null && s.title.StartsWith("Shortlist")))
@@ -242,7 +242,7 @@ public partial class Plugin
             vetting = Tr.T("summary.empty_sub");
         else
         {
-            var bits = new System.Collections.Generic.List<string>();
+            var bits = new List<string>();
             if (signs.Count > 0) bits.Add(Tr.N("summary.part.sign", signs.Count));
             if (stretch.Count > 0) bits.Add(Tr.N("summary.part.stretch", stretch.Count));
             if (scouts.Count > 0) bits.Add(Tr.N("summary.part.scout", scouts.Count));
@@ -255,7 +255,7 @@ public partial class Plugin
             vetting = Tr.T(key, ("n", targets.Count), ("parts", NameList(bits)), ("why", dom));
         }
 
-        UnityEngine.UIElements.VisualElement x = new UnityEngine.UIElements.VisualElement();
+        VisualElement x = new VisualElement();
         x.name = "fmdof-targets-summary";
         StyleCard(x);
         var xs = x.style;
