@@ -276,11 +276,11 @@ public partial class Plugin
         conclusionLabel.style.unityFontStyleAndWeight = FontStyle.Bold;
         conclusionLabel.style.whiteSpace = WhiteSpace.Normal;
         ctop.Add(conclusionLabel);
-        var vd = new Label { text = vetting };
-        ZeroBox(vd.style); vd.style.color = COL_DIM;
-        vd.style.fontSize = 12; vd.style.marginTop = 3;
-        vd.style.whiteSpace = WhiteSpace.Normal;
-        ctop.Add(vd);
+        var vettingLabel = new Label { text = vetting };
+        ZeroBox(vettingLabel.style); vettingLabel.style.color = COL_DIM;
+        vettingLabel.style.fontSize = 12; vettingLabel.style.marginTop = 3;
+        vettingLabel.style.whiteSpace = WhiteSpace.Normal;
+        ctop.Add(vettingLabel);
         x.Add(ctop);
         budget.stats = new VisualElement();
         var sx = budget.stats.style;
@@ -303,8 +303,8 @@ public partial class Plugin
             btn.style.color = COL_TEXT;
             btn.style.fontSize = 12;
             btn.style.unityFontStyleAndWeight = FontStyle.Bold;
-            var bseq = new Color(1, 1, 1, 0.22f);
-            btn.style.borderTopColor = btn.style.borderBottomColor = btn.style.borderLeftColor = btn.style.borderRightColor = bseq;
+            var edge = new Color(1, 1, 1, 0.22f);
+            btn.style.borderTopColor = btn.style.borderBottomColor = btn.style.borderLeftColor = btn.style.borderRightColor = edge;
             btn.style.borderTopWidth = btn.style.borderBottomWidth = btn.style.borderLeftWidth = btn.style.borderRightWidth = 1;
             Rounded(btn.style, 3f);
             // The question asks how to sign a sign target, and asks about anyone else in general
