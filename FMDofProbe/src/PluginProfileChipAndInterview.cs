@@ -107,11 +107,11 @@ namespace FMDofProbe
             {
                 var title = root.ElementAt(i);
                 if (title.name != "MenuTitle") continue;
-                var tmp = FindByName(title, "PlayerName")?.TryCast<TextElement>();
+                var nameText = FindByName(title, "PlayerName")?.TryCast<TextElement>();
                 // A zero width means the heading text is not final yet, so the caller waits a
                 // frame rather than matching a stale name.
-                if (tmp == null || tmp.layout.width <= 0f) return null;
-                var s = Tags.Replace(tmp.text ?? "", "").Trim();
+                if (nameText == null || nameText.layout.width <= 0f) return null;
+                var s = Tags.Replace(nameText.text ?? "", "").Trim();
                 return s.Length > 0 ? s : null;
             }
             return null;
@@ -222,8 +222,8 @@ namespace FMDofProbe
                     badge.style.paddingTop = 2f; badge.style.paddingBottom = 2f;
                     Rounded(badge.style, 3f);
                     card.Add(badge);
-                    var rank = CreateLabel(v.Rank is int r2
-                            ? Tr.T("chip.rank_for", ("rank", r2), ("profile", Tr.Fm(v.Profile)))
+                    var rank = CreateLabel(v.Rank is int listRank
+                            ? Tr.T("chip.rank_for", ("rank", listRank), ("profile", Tr.Fm(v.Profile)))
                             : Tr.Fm(v.Profile),
                         COL_TEXT, true);
                     // never truncated
