@@ -21,8 +21,8 @@ public partial class Plugin : BasePlugin
     /// Tick stamps start negative so that the first toggle and position checks pass any "enough
     /// ticks since last" test straight away.
     /// </summary>
-    private static long _panelLastToggleTick = -30L;
-    private static long _panelKeyCheckedTick = -600L;
+    private static long _panelLastToggleTick = -PANEL_TOGGLE_DEBOUNCE_TICKS;
+    private static long _panelKeyCheckedTick = -PANEL_KEY_RECHECK_TICKS;
     private static string _panelTitle = "FM-DoF";
     private static readonly HashSet<string> _foldSeen = new HashSet<string>();
     /// <summary>
@@ -33,7 +33,7 @@ public partial class Plugin : BasePlugin
     private static float _panelWidthPct = 97f;
     private static float _panelHeightPct = -1f;
     private static float _panelBottom = 24f;
-    private static long _panelPosCheckedTick = -600L;
+    private static long _panelPosCheckedTick = -PANEL_KEY_RECHECK_TICKS;
     private static readonly HashSet<string> _foldedSections = new HashSet<string>();
     /// <summary>
     /// Holds strong references to the callbacks registered with UI elements so that they stay alive
@@ -110,7 +110,7 @@ public partial class Plugin : BasePlugin
     /// <summary>
     /// Upper bound on the chat draft length.
     /// </summary>
-    private static int _typingMax = 300;
+    private static int _typingMax = CHAT_MAX_DRAFT;
     private static readonly HashSet<string> _setupExpanded = new HashSet<string>();
 
     /// <summary>
