@@ -25,10 +25,10 @@ public sealed class OpenAiProvider : IChatProvider
     private static readonly string[] Efforts = ["none", "minimal", "low", null];
 
     /// <summary>
-    /// Keyed by endpoint plus model; What indexes Efforts and CompletionTokens picks the token
+    /// Keyed by endpoint plus model; Effort indexes Efforts and CompletionTokens picks the token
     /// field name. Shared across threads, so every access is locked.
     /// </summary>
-    private static readonly Dictionary<string, (int What, bool CompletionTokens)> Accepted = new();
+    private static readonly Dictionary<string, (int Effort, bool CompletionTokens)> Accepted = new();
 
     public static string Endpoint(string baseUrl)
     {
@@ -82,7 +82,7 @@ public sealed class OpenAiProvider : IChatProvider
         if (string.IsNullOrWhiteSpace(settings.OpenAiModel)) throw new InvalidOperationException("openai mode needs `openai_model:` in config/chat.yml (Setup tab, Talking to him)");
         string url = Endpoint(settings.OpenAiBaseUrl);
         string key = url + "|" + settings.OpenAiModel;
-        (int What, bool CompletionTokens) shape;
+        (int Effort, bool CompletionTokens) shape;
         lock (Accepted)
         {
             // An unknown key starts from the top rung with max_tokens.
@@ -107,7 +107,7 @@ public sealed class OpenAiProvider : IChatProvider
         }
     }
 
-    internal static (string Text, string Finish) Send(string url, string known, ref (int What, bool CompletionTokens) shape, string systemPack, IReadOnlyList<(string, string)> turns, string question, ChatSettings settings, int maxTokens, Dictionary<string, object> usage)
+    internal static (string Text, string Finish) Send(string url, string key, ref (int Effort, bool CompletionTokens) shape, string systemPack, IReadOnlyList<(string, string)> turns, string question, ChatSettings settings, int maxTokens, Dictionary<string, object> usage)
     {
         string text;
         while (true)
@@ -115,7 +115,7 @@ public sealed class OpenAiProvider : IChatProvider
             using var req = new HttpRequestMessage(HttpMethod.Post, url);
             if (!string.IsNullOrWhiteSpace(settings.OpenAiKey)) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", settings.OpenAiKey.Trim());
             // The body is rebuilt on every pass because shape may have changed after a 400.
-            req.Content = new StringContent(BuildBody(systemPack, turns, question, settings, shape.CompletionTokens, Efforts[shape.What], maxTokens), Encoding.UTF8, "application/json");
+            req.Content = new StringContent(BuildBody(systemPack, turns, question, settings, shape.CompletionTokens, Efforts[shape.Effort], maxTokens), Encoding.UTF8, "application/json");
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(settings.TimeoutSeconds));
             using var resp = Http.Send(req, HttpCompletionOption.ResponseContentRead, cts.Token);
             text = resp.Content.ReadAsStringAsync(cts.Token).GetAwaiter().GetResult();
@@ -128,14 +128,14 @@ public sealed class OpenAiProvider : IChatProvider
                 // Each 400 moves one rung down Efforts; the last rung is null, which sends no
                 // reasoning_effort at all, so a server that still refuses ends in the thrown error
                 // below.
-                if (shape.What < Efforts.Length - 1) { shape.What++; continue; }
+                if (shape.Effort < Efforts.Length - 1) { shape.Effort++; continue; }
             }
             throw new InvalidOperationException($"HTTP {(int)resp.StatusCode}: {ErrorMessage(text)}");
         }
         // Written only after a success, so a request that fails outright leaves the remembered
         // shape as it was.
-        lock (Accepted) Accepted[known] = shape;
-        usage["reasoning_effort"] = Efforts[shape.What] ?? "unset";
+        lock (Accepted) Accepted[key] = shape;
+        usage["reasoning_effort"] = Efforts[shape.Effort] ?? "unset";
         using var doc = JsonDocument.Parse(text);
         var root = doc.RootElement;
         if (root.TryGetProperty("usage", out var u) && u.ValueKind == JsonValueKind.Object)
