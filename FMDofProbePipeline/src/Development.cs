@@ -12,7 +12,7 @@ public sealed class Development
     public bool IsEmpty => PeakAge.Count == 0;
 
     /// <summary>The (peak age, years to peak, phase) for a player in this position; null if the window is off.</summary>
-    public (double Peak, double OverPeak, string Phase)? Window(double? age, string? position)
+    public (double Peak, double YearsToPeak, string Phase)? Window(double? age, string? position)
     {
         // An unknown age or an empty peak_age table disables the window rather than guessing.
         if (IsEmpty || age == null) return null;
