@@ -259,33 +259,33 @@ public static class Config
     {
         var st = new ChatSettings();
         if (!File.Exists(path)) return st;
-        // Declared outside the try so the local gq can read it; it is set before any gq call.
+        // Declared outside the try so the local Setting can read it; it is set before any Setting call.
         YamlMappingNode? body = null;
         try
         {
             body = Get(Root(path), "chat") as YamlMappingNode;
             if (body == null) return st;
-            st.Provider = gq("provider") ?? st.Provider;
-            st.Model = gq("model") ?? st.Model;
+            st.Provider = Setting("provider") ?? st.Provider;
+            st.Model = Setting("model") ?? st.Model;
             // Unlike provider, model and base_url, these keys have no default and become null when
             // omitted or blank.
-            st.ApiKey = gq("api_key");
-            st.BaseUrl = gq("base_url") ?? st.BaseUrl;
-            st.Token = gq("token");
-            st.ClaudePath = gq("claude_path");
-            st.OpenAiBaseUrl = gq("openai_base_url");
-            st.OpenAiModel = gq("openai_model");
-            st.OpenAiKey = gq("openai_key");
+            st.ApiKey = Setting("api_key");
+            st.BaseUrl = Setting("base_url") ?? st.BaseUrl;
+            st.Token = Setting("token");
+            st.ClaudePath = Setting("claude_path");
+            st.OpenAiBaseUrl = Setting("openai_base_url");
+            st.OpenAiModel = Setting("openai_model");
+            st.OpenAiKey = Setting("openai_key");
             // The cast truncates, e.g. 1024.9 becomes 1024.
             if (Dbl(Get(body, "max_tokens")) is { } mx) st.MaxTokens = (int)mx;
             if (Dbl(Get(body, "timeout_seconds")) is { } to) st.TimeoutSeconds = to;
-            if (gq("usage_log") is { } ul)
+            if (Setting("usage_log") is { } ul)
                 st.UsageLog = ul.ToLowerInvariant() is "true" or "yes" or "on" or "1";
         }
         catch (Exception e) { Log($"chat.yml: {e.Message}"); }
         return st;
 
-        string? gq(string k)
+        string? Setting(string k)
         {
             var v = Text(Get(body, k));
             return string.IsNullOrWhiteSpace(v) ? null : v!.Trim();
