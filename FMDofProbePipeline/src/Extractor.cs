@@ -260,8 +260,8 @@ public sealed class Extractor
             case "Psnt" when p.Personality is null:
                 p.Personality = CleanComposite(AsString(value)); break;
             case "ituc":
-                var iq = new Dictionary<string, int>(); WalkAttrs(value, iq);
-                if (iq.Count > p.Attrs.Count) p.Attrs = iq;
+                var attrs = new Dictionary<string, int>(); WalkAttrs(value, attrs);
+                if (attrs.Count > p.Attrs.Count) p.Attrs = attrs;
                 break;
             case "Pdob" when p.Dob is null:
                 p.Dob = FirstDate(value);
@@ -352,8 +352,8 @@ public sealed class Extractor
                     p.Assists = ast.GetInt32();
                 break;
             case "223 ": // squad status — ContractReference only
-                if (b.IsClass("ContractReference") && value.ValueKind == JsonValueKind.Object && value.TryGetProperty("qvJ6", out var q3b) && q3b.ValueKind == JsonValueKind.String)
-                    p.SquadStatus = q3b.GetString();
+                if (b.IsClass("ContractReference") && value.ValueKind == JsonValueKind.Object && value.TryGetProperty("qvJ6", out var squadStatus) && squadStatus.ValueKind == JsonValueKind.String)
+                    p.SquadStatus = squadStatus.GetString();
                 break;
             case "j4lq":
                 if (value.ValueKind == JsonValueKind.Object
@@ -376,8 +376,8 @@ public sealed class Extractor
                     if (value.TryGetProperty("Pced", out var le)) p.LoanEnd = FirstDate(le) ?? p.LoanEnd;
                     if (value.TryGetProperty("PcSd", out var ls)) p.LoanStart = FirstDate(ls) ?? p.LoanStart;
                     if (value.TryGetProperty("Pcww", out var lw) && lw.ValueKind == JsonValueKind.Object
-                        && lw.TryGetProperty("qvJ5", out var ln2))
-                        p.LoanWage = AsDouble(ln2) ?? p.LoanWage;
+                        && lw.TryGetProperty("qvJ5", out var loanWage))
+                        p.LoanWage = AsDouble(loanWage) ?? p.LoanWage;
                     if (value.TryGetProperty("QJql", out var lo) && lo.ValueKind == JsonValueKind.String && lo.GetString().Length > 0)
                         p.LoanRole = lo.GetString();
                     if (value.TryGetProperty("GSvD", out var po) && po.ValueKind == JsonValueKind.Object
@@ -443,8 +443,8 @@ public sealed class Extractor
                     && value.TryGetProperty("DfzE", out var attrBase) && attrBase.ValueKind == JsonValueKind.Number
                     && ColMap.TryGetValue(prop.Trim(), out var aName))
                 {
-                    if (value.TryGetProperty("1xM8", out var aArr) && aArr.ValueKind == JsonValueKind.Number)
-                        p.AttrRanges[aName] = (attrBase.GetInt32(), aArr.GetInt32());
+                    if (value.TryGetProperty("1xM8", out var attrUpper) && attrUpper.ValueKind == JsonValueKind.Number)
+                        p.AttrRanges[aName] = (attrBase.GetInt32(), attrUpper.GetInt32());
                 }
                 else
                 {
@@ -470,11 +470,11 @@ public sealed class Extractor
                         int? exact = sv.TryGetProperty("ptvl", out var ev) && ev.ValueKind == JsonValueKind.Number
                             ? ev.GetInt32() : null;
                         var label = sn.GetString();
-                        if (sv.TryGetProperty("Auey", out var caid) && caid.ValueKind == JsonValueKind.Number && StaffAttrNames.TryGetValue(caid.GetInt32(), out var seed))
+                        if (sv.TryGetProperty("Auey", out var attrId) && attrId.ValueKind == JsonValueKind.Number && StaffAttrNames.TryGetValue(attrId.GetInt32(), out var englishName))
                         {
-                            label = seed;
+                            label = englishName;
                             // the shown label of id 13 against its English name tells the UI language
-                            if (caid.GetInt32() == 13) NoteLanguage(sn.GetString() == seed);
+                            if (attrId.GetInt32() == 13) NoteLanguage(sn.GetString() == englishName);
                         }
                         p.StaffAttrs[label] = new StaffAttr { rating = rating, value = exact };
                     }
