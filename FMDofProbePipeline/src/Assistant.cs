@@ -206,11 +206,11 @@ namespace FMDofProbe.Pipeline
                         .Select(x => x.c)
                         .FirstOrDefault();
 
-                    string why2 = null;
+                    string inWhy = null;
                     if (best != null)
                     {
                         taken.Add(Str(best, "name"));
-                        why2 = (Num(best, "apps") ?? 0) >= 3 && (Num(best, "av_rating") ?? 0) > 0
+                        inWhy = (Num(best, "apps") ?? 0) >= 3 && (Num(best, "av_rating") ?? 0) > 0
                             ? PyRound.F(Num(best, "av_rating") ?? 0, 2) + " average in " + F0(Num(best, "apps") ?? 0) + " games"
                             : "short of games but he plays there";
                     }
@@ -221,7 +221,7 @@ namespace FMDofProbe.Pipeline
                         Out = pick.Name,
                         Why = why,
                         In = best != null ? Str(best, "name") : null,
-                        InWhy = why2,
+                        InWhy = inWhy,
                     });
                 }
             }
@@ -285,13 +285,13 @@ namespace FMDofProbe.Pipeline
                     i = j;
                 }
 
-                int fit = 0, started2 = 0, played = 0;
+                int fit = 0, starts = 0, played = 0;
                 for (int i = 0; i < dates.Count; i++)
                 {
                     if (absent[i] == null)
                     {
                         fit++;
-                        if (started[i]) { started2++; }
+                        if (started[i]) { starts++; }
                         if (minutes[i] > 0) { played++; }
                     }
                 }
@@ -305,7 +305,7 @@ namespace FMDofProbe.Pipeline
                 {
                     Name = name,
                     Status = status,
-                    Starts = started2,
+                    Starts = starts,
                     Apps = played,
                     Fit = fit,
                     Injured = dates.Count - fit,
@@ -321,7 +321,7 @@ namespace FMDofProbe.Pipeline
                     // starts, one start of slack.
                     p.Short = fit >= 3 && (status == "Squad Player"
                         ? played < Math.Round(want * fit, MidpointRounding.AwayFromZero)
-                        : started2 < Math.Round(want * fit, MidpointRounding.AwayFromZero) - 1);
+                        : starts < Math.Round(want * fit, MidpointRounding.AwayFromZero) - 1);
                 }
                 else if (status == "Impact Sub")
                 {
@@ -346,7 +346,7 @@ namespace FMDofProbe.Pipeline
                     ? "not available for any of our last " + dates.Count + " (" + string.Join(", ", kept) + "), so nothing's owed yet"
                     : (promised || status == "Squad Player" || status == "Impact Sub"
                         ? "played in " + played + " " + said
-                        : "started " + started2 + " " + said)
+                        : "started " + starts + " " + said)
                       + (kept.Count > 0 ? "; " + string.Join(", ", kept) : "");
                 p.Text = name + " (" + status.ToLowerInvariant() + "): " + p.Summary;
                 p.Ask = p.Short ? "Is " + Surname(name) + " going to kick up a fuss about his minutes?" : null;
