@@ -296,7 +296,7 @@ namespace FMDofProbe.Pipeline
                     }
                 }
                 int injured = absent.Count(x => x == "injured");
-                int theirs = absent.Count(x => x == "away");
+                int abroad = absent.Count(x => x == "away");
                 int missing = absent.Count(x => x == "missing");
 
                 // Injured here counts every game he was not available for, including away and
@@ -338,7 +338,7 @@ namespace FMDofProbe.Pipeline
 
                 List<string> kept = new List<string>();
                 if (injured > 0) { kept.Add("injured for " + injured); }
-                if (theirs > 0) { kept.Add("away with his country for " + theirs); }
+                if (abroad > 0) { kept.Add("away with his country for " + abroad); }
                 if (missing > 0) { kept.Add("out of the squad for " + missing + " with no reason I can see"); }
 
                 string said = p.Injured == 0 ? "of our last " + dates.Count : "of the " + fit + " he was available for";

@@ -244,12 +244,12 @@ public static partial class Assistant
             lines.Add("");
         }
 
-        var raw = Selection(staff, squad, gameDate);
-        if (raw.Count > 0)
+        var changes = Selection(staff, squad, gameDate);
+        if (changes.Count > 0)
         {
             lines.Add("## Your suggested changes to the eleven (on the manager's screen)");
             lines.Add("");
-            foreach (var change in raw)
+            foreach (var change in changes)
                 lines.Add($"- {change.Pos}: {(change.Out is null ? "nobody picked" : $"{change.Out}, {change.Why}")}{(change.In is null ? "; nobody obvious" : $"; you'd bring in {change.In} ({change.InWhy})")}");
 
             lines.Add("");
@@ -291,7 +291,7 @@ public static partial class Assistant
             lines.Add("");
         }
 
-        var promisesList = new List<string>();
+        var bullets = new List<string>();
         // Grouping by name keeps only the first promise per player, so a duplicate name cannot
         // make ToDictionary throw.
         var promises = Promises(staff, squad, gameDate).GroupBy(x => x.Name).ToDictionary(g => g.Key, g => g.First());
@@ -352,10 +352,10 @@ public static partial class Assistant
                 parts.Add(Lower1(wanted));
             }
 
-            promisesList.Add($"- {name}: {string.Join("; ", parts)}");
+            bullets.Add($"- {name}: {string.Join("; ", parts)}");
         }
 
-        if (promisesList.Count > 0)
+        if (bullets.Count > 0)
         {
             // If any player's save status carries a mood list, the moods are dated to the game
             // date; otherwise the date falls back to the latest "channel" snapshot, and with
@@ -368,7 +368,7 @@ public static partial class Assistant
             lines.Add("");
             lines.Add("A player's status is the playing time he was promised; set it against the starts he has had in the matches he was fit for. A man who was injured is owed nothing for those games, so never tell the manager he's been left out when he was injured. Only say a player is upset about his minutes when his own lines say so. The rest is what is on his mind and who he is siding with.");
             lines.Add("");
-            lines.AddRange(promisesList);
+            lines.AddRange(bullets);
             lines.Add("");
         }
 

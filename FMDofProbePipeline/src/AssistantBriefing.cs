@@ -101,11 +101,11 @@ public static partial class Assistant
         {
             /* The span behind the figures below: how many matches they cover, so
              * "Last 5" is read as what it is. */
-            if (store.GetMeta<List<object>>("recent_matches") is { Count: > 0 } picked)
+            if (store.GetMeta<List<object>>("recent_matches") is { Count: > 0 } recent)
             {
-                // The pattern guarantees at least one entry, so picked[^1] is safe; with five
-                // entries this reads "our last 5", then picked[0] back to picked[4].
-                lines.Add($"\"Last 5\" is minutes in our last {picked.Count} competitive matches, newest first ({picked[0]} back to {picked[^1]}).");
+                // The pattern guarantees at least one entry, so recent[^1] is safe; with five
+                // entries this reads "our last 5", then recent[0] back to recent[4].
+                lines.Add($"\"Last 5\" is minutes in our last {recent.Count} competitive matches, newest first ({recent[0]} back to {recent[^1]}).");
                 lines.Add("");
             }
 
@@ -271,7 +271,7 @@ public static partial class Assistant
             // A promise's status wins over the plain squad status, and only one of the two is
             // shown.
             if (promises.TryGetValue(name, out var p)) bits.Add($"status {p.Status}, {p.Summary}");
-            else if (SquadStatus(r) is { } cold) bits.Add($"status {cold}");
+            else if (SquadStatus(r) is { } status) bits.Add($"status {status}");
             foreach (var (label, text) in Flags(r, MoodFlags))
                 bits.Add(label switch
                 {
@@ -297,9 +297,9 @@ public static partial class Assistant
         {
             /* The mood flags date from the last save when it carried them, otherwise from
              * the newest squad snapshot. */
-            var human = squad.Any(r => SaveStatus(r)?.GetValueOrDefault("moods") is List<object>);
-            var last = human ? gameDate : store.LatestSnapshotInfo("channel")?.Item1;
-            lines.Add($"## The dressing room{(last != null ? (human ? $" (as of {Pretty(last)}, from the last save)" : $" (as of {Pretty(last)}, the last time the squad screens were read)") : "")}");
+            var fromSave = squad.Any(r => SaveStatus(r)?.GetValueOrDefault("moods") is List<object>);
+            var last = fromSave ? gameDate : store.LatestSnapshotInfo("channel")?.Item1;
+            lines.Add($"## The dressing room{(last != null ? (fromSave ? $" (as of {Pretty(last)}, from the last save)" : $" (as of {Pretty(last)}, the last time the squad screens were read)") : "")}");
             lines.Add("");
             lines.Add("A player's status is the playing time he was promised; set it against the starts he has had in the matches he was fit for. A man who was injured is owed nothing for those games, so never tell the manager he's been left out when he was injured. Only say a player is upset about his minutes when his own lines say so. The rest is what is on his mind and who he is siding with.");
             lines.Add("");

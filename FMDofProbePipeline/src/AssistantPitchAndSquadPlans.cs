@@ -232,8 +232,8 @@ public static partial class Assistant
             at = f.Date;
         }
         // Three games within ten days: after the next one, the lowest-placed opponent is the one to rest men against.
-        var resting = upcoming.Where(f => DaysBetween(gameDate, f.Date) is { } n && n <= 10).ToList() is { Count: >= 3 } home
-            ? home.Skip(1).OrderByDescending(f => LeaguePos(f.Standing) ?? 0).First() : null;
+        var resting = upcoming.Where(f => DaysBetween(gameDate, f.Date) is { } n && n <= 10).ToList() is { Count: >= 3 } week
+            ? week.Skip(1).OrderByDescending(f => LeaguePos(f.Standing) ?? 0).First() : null;
         var dates = data?.RecentDates ?? new List<string>();
         if (data?.RecentMinutes != null)
             foreach (var p in squad)
