@@ -18,7 +18,7 @@ namespace FMDofProbe.Pipeline
                 // Only entries whose key maps through SlotKey to the same family count, read
                 // culture-independently. For example, two matching entries of 300 and "120" give
                 // 420.0. A non-numeric string value throws, and an empty dictionary gives 0.0.
-                return System.Linq.Enumerable.Sum<System.Collections.Generic.KeyValuePair<string, object>>(System.Linq.Enumerable.Where<System.Collections.Generic.KeyValuePair<string, object>>((System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, object>>)d, (System.Collections.Generic.KeyValuePair<string, object> kv) => Assistant.SlotKey(kv.Key) == key), (System.Collections.Generic.KeyValuePair<string, object> kv) => System.Convert.ToDouble(kv.Value, (System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture));
+                return d.Where(kv => Assistant.SlotKey(kv.Key) == key).Sum(kv => System.Convert.ToDouble(kv.Value, System.Globalization.CultureInfo.InvariantCulture));
             }
 
             internal (System.Collections.Generic.Dictionary<string, object>, bool, double) ReadSlot(System.Collections.Generic.Dictionary<string, object> c) => (c, Assistant.Families(c).Contains(key), SumMinutes(c));
@@ -40,7 +40,7 @@ namespace FMDofProbe.Pipeline
                 string item = p.Name;
                 // Name match is exact, and the first duplicate wins. With no match the label has
                 // no unavailability note.
-                System.Collections.Generic.Dictionary<string, object> val = System.Linq.Enumerable.FirstOrDefault<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.IEnumerable<System.Collections.Generic.Dictionary<string, object>>)squad, (System.Collections.Generic.Dictionary<string, object> r) => Assistant.Str(r, "name") == p.Name);
+                System.Collections.Generic.Dictionary<string, object> val = squad.FirstOrDefault(r => Assistant.Str(r, "name") == p.Name);
                 return (item, (val != null) ? Assistant.Unavailable(val, gameDate) : null);
             }
         }
