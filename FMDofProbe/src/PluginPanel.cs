@@ -75,7 +75,7 @@ public partial class Plugin : BasePlugin
             scroll.Add(_panelBody);
             // A scroll asked for before the new page is laid out (ChatScrollToEnd) lands once
             // layout has run: each geometry pass puts it back until the count runs out.
-            TopChipCallback<GeometryChangedEvent>(_panelBody, () =>
+            HookEvent<GeometryChangedEvent>(_panelBody, () =>
             {
                 if (_panelScrollRestoreTicks <= 0) return;
                 _panelScrollRestoreTicks--;

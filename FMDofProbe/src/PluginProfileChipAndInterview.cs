@@ -263,16 +263,16 @@ namespace FMDofProbe
                 ask.style.backgroundColor = normal;
                 Rounded(ask.style, 12f);
                 ask.pickingMode = PickingMode.Position;
-                // These handlers go through TopChipCallback with the shared list, so the card's
+                // These handlers go through HookEvent with the shared list, so the card's
                 // callbacks can be released together.
                 void enter() => ask.style.backgroundColor = lit;
                 void leave() => ask.style.backgroundColor = normal;
                 // The question is captured when the card is built, so a card outliving a verdicts
                 // reload asks the old question.
                 void click() => AskFromProfile(question);
-                TopChipCallback<PointerEnterEvent>(ask, enter, _profileChipCallbacks);
-                TopChipCallback<PointerLeaveEvent>(ask, leave, _profileChipCallbacks);
-                TopChipCallback<ClickEvent>(ask, click, _profileChipCallbacks);
+                HookEvent<PointerEnterEvent>(ask, enter, _profileChipCallbacks);
+                HookEvent<PointerLeaveEvent>(ask, leave, _profileChipCallbacks);
+                HookEvent<ClickEvent>(ask, click, _profileChipCallbacks);
                 card.Add(ask);
                 return card;
             }

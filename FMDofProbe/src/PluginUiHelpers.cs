@@ -260,7 +260,7 @@ public partial class Plugin : BasePlugin
     // row's OnRowClick stand aside as the event bubbles up to it.
     private static void OnClick(VisualElement el, Action act)
     {
-        TopChipCallback<ClickEvent>(el, () =>
+        HookEvent<ClickEvent>(el, () =>
         {
             _rowClickSuppressUntil = DateTime.UtcNow.AddMilliseconds(250);
             act();
@@ -269,14 +269,14 @@ public partial class Plugin : BasePlugin
 
     private static void OnHover(VisualElement el, Action enter, Action leave)
     {
-        TopChipCallback<PointerEnterEvent>(el, enter, _panelCallbacks);
-        TopChipCallback<PointerLeaveEvent>(el, leave, _panelCallbacks);
+        HookEvent<PointerEnterEvent>(el, enter, _panelCallbacks);
+        HookEvent<PointerLeaveEvent>(el, leave, _panelCallbacks);
     }
 
     // A click on a whole row, unless a control inside it has just taken the click (OnClick).
     private static void OnRowClick(VisualElement el, Action act)
     {
-        TopChipCallback<ClickEvent>(el, () =>
+        HookEvent<ClickEvent>(el, () =>
         {
             if (DateTime.UtcNow < _rowClickSuppressUntil) return;
             act();
@@ -288,7 +288,7 @@ public partial class Plugin : BasePlugin
     /// callback both go into keepAlive, so neither is collected while the element holds it; a
     /// handler that throws is logged rather than passed back to the game's event loop.
     /// </summary>
-    private static void TopChipCallback<TEvent>(VisualElement el, Action handler, List<object> keepAlive)
+    private static void HookEvent<TEvent>(VisualElement el, Action handler, List<object> keepAlive)
         where TEvent : EventBase<TEvent>, new()
     {
         try
