@@ -255,16 +255,16 @@ public partial class Plugin
             vetting = Tr.T(key, ("n", targets.Count), ("parts", NameList(bits)), ("why", dom));
         }
 
-        VisualElement x = new VisualElement();
-        x.name = "fmdof-targets-summary";
-        StyleCard(x);
-        var xs = x.style;
-        xs.flexDirection = FlexDirection.Row;
-        xs.alignItems = Align.Center;
-        xs.flexWrap = Wrap.Wrap;
-        xs.paddingLeft = xs.paddingRight = 14;
-        xs.paddingTop = xs.paddingBottom = 10;
-        Rounded(xs, 4f);
+        VisualElement card = new VisualElement();
+        card.name = "fmdof-targets-summary";
+        StyleCard(card);
+        var st = card.style;
+        st.flexDirection = FlexDirection.Row;
+        st.alignItems = Align.Center;
+        st.flexWrap = Wrap.Wrap;
+        st.paddingLeft = st.paddingRight = 14;
+        st.paddingTop = st.paddingBottom = 10;
+        Rounded(st, 4f);
         var ctop = new VisualElement();
         ctop.style.flexGrow = 1;
         ctop.style.flexShrink = 1;
@@ -281,7 +281,7 @@ public partial class Plugin
         vettingLabel.style.fontSize = 12; vettingLabel.style.marginTop = 3;
         vettingLabel.style.whiteSpace = WhiteSpace.Normal;
         ctop.Add(vettingLabel);
-        x.Add(ctop);
+        card.Add(ctop);
         budget.stats = new VisualElement();
         var sx = budget.stats.style;
         sx.flexDirection = FlexDirection.Row;
@@ -292,7 +292,7 @@ public partial class Plugin
         budget.AddBigStat(feeVal, Tr.T("summary.fee_ceiling"));
         budget.AddBigStat(wageVal, Tr.T("summary.wage_ceiling_pw"));
         budget.AddBigStat(whenVal, whenLabel);
-        x.Add(budget.stats);
+        card.Add(budget.stats);
         if (committed != null)
         {
             var btn = new Label { text = Tr.T("summary.ask_about", ("name", committed.Name)) };
@@ -315,9 +315,9 @@ public partial class Plugin
             OnHover(btn, () => btn.style.backgroundColor = COL_HOVER,
                 () => btn.style.backgroundColor = new Color(0, 0, 0, 0));
             OnRowClick(btn, () => AskFromPanel(question));
-            x.Add(btn);
+            card.Add(btn);
         }
-        return x;
+        return card;
         }
         catch (Exception ex) { Log.LogWarning($"PANEL: targets summary failed: {ex.Message}"); return null; } // degrade to none
     }
