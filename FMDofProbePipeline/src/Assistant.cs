@@ -255,9 +255,9 @@ namespace FMDofProbe.Pipeline
                 string uid = Uid(player);
                 // With no minutes record, every game reads -1, so each counts as injured, away or
                 // missing.
-                List<long> minutes = uid != null && data.RecentMinutes.TryGetValue(uid, out List<long> ming) ? ming : Enumerable.Repeat(-1L, dates.Count).ToList();
-                List<bool> started = uid != null && data.RecentStarts != null && data.RecentStarts.TryGetValue(uid, out List<bool> startd) ? startd : Enumerable.Repeat(false, dates.Count).ToList();
-                List<bool> away = uid != null && data.RecentAway != null && data.RecentAway.TryGetValue(uid, out List<bool> awayd) ? awayd : null;
+                List<long> minutes = uid != null && data.RecentMinutes.TryGetValue(uid, out List<long> foundMinutes) ? foundMinutes : Enumerable.Repeat(-1L, dates.Count).ToList();
+                List<bool> started = uid != null && data.RecentStarts != null && data.RecentStarts.TryGetValue(uid, out List<bool> foundStarts) ? foundStarts : Enumerable.Repeat(false, dates.Count).ToList();
+                List<bool> away = uid != null && data.RecentAway != null && data.RecentAway.TryGetValue(uid, out List<bool> foundAway) ? foundAway : null;
 
                 string[] absent = new string[dates.Count];
                 for (int i = 0; i < dates.Count; i++)

@@ -149,7 +149,7 @@ public static partial class Assistant
             // With no minutes row he is treated as absent from every date (-1 each), so each date
             // becomes injured, away or missing rather than an unused appearance.
             var mins = uid != null && data.RecentMinutes.TryGetValue(uid, out var m) ? m : dates.Select(_ => -1L).ToList();
-            var starton = uid != null && data.RecentStarts != null && data.RecentStarts.TryGetValue(uid, out var s) ? s : dates.Select(_ => false).ToList();
+            var started = uid != null && data.RecentStarts != null && data.RecentStarts.TryGetValue(uid, out var s) ? s : dates.Select(_ => false).ToList();
             var awayCol = uid != null && data.RecentAway != null && data.RecentAway.TryGetValue(uid, out var away) ? away : null;
             var reasons = new string[dates.Count];
             // A zero- or negative-minute date on which he was injured reads "injured" first; a
@@ -171,7 +171,7 @@ public static partial class Assistant
                 if (reasons[i] == null)
                 {
                     fit++;
-                    if (starton[i]) starts++;
+                    if (started[i]) starts++;
                     if (mins[i] > 0) games++;
                 }
             int hurt = reasons.Count(r => r == "injured"), abroad = reasons.Count(r => r == "away"), gone = reasons.Count(r => r == "missing");
