@@ -11,10 +11,10 @@ public static partial class Assistant
     public static string Pack(Store store, string configDir)
     {
         var philosophyConfig = SaveConfig.LoadPhilosophy(store, Path.Combine(configDir, "philosophy.yml"));
-        var staff = store.GetMeta<SaveOpposition.Data>("assistant");
+        var opposition = store.GetMeta<SaveOpposition.Data>("assistant");
         // Stored in a static field, so this call leaves state behind for the other Assistant
         // helpers, and two overlapping Pack calls would share it.
-        _awayNow = staff?.AwayNow;
+        _awayNow = opposition?.AwayNow;
         var squad = Pools.SquadPool(store).Players;
         // Called before any helper that reads recent dates, such as LastFive, Selection and
         // Rotation.
@@ -89,7 +89,7 @@ public static partial class Assistant
         // philosophy config and the tactic, so it changes less often than the match-by-match
         // sections below.
         lines.Add("<!-- cache -->");
-        var tactic = staff?.Tactic;
+        var tactic = opposition?.Tactic;
         if (tactic is not null)
         {
             lines.Add("## Our tactic (as set in the save)");
@@ -186,24 +186,24 @@ public static partial class Assistant
             lines.Add("");
         }
 
-        var next = staff?.Next;
+        var next = opposition?.Next;
         if (next is not null)
         {
             lines.Add($"## Next match: {next.Opponent}, {VenueWord(next.Venue)}, {Pretty(next.Date)}{(next.Competition is null ? "" : $" ({next.Competition})")}");
             lines.Add("");
-            // The null-forgiving operator holds because next came from staff, so staff is non-null
+            // The null-forgiving operator holds because next came from opposition, so opposition is non-null
             // inside this block.
-            if (!string.IsNullOrEmpty(staff!.OpponentStanding))
+            if (!string.IsNullOrEmpty(opposition!.OpponentStanding))
             {
-                lines.Add($"- They are {staff.OpponentStanding} in their league.");
+                lines.Add($"- They are {opposition.OpponentStanding} in their league.");
             }
 
-            if (staff.OpponentResults is { Count: > 0 } theirResults)
+            if (opposition.OpponentResults is { Count: > 0 } theirResults)
             {
                 lines.Add($"- Their last five, newest first: {string.Join(", ", theirResults.Select(r => $"{Str(r, "result")} {(long)(Num(r, "gf") ?? 0)}-{(long)(Num(r, "ga") ?? 0)} {Str(r, "opponent")} ({Str(r, "venue")})"))}");
             }
 
-            if (staff.OpponentShape is { } shape)
+            if (opposition.OpponentShape is { } shape)
             {
                 lines.Add($"- How they are set up now: in possession {string.Join(" ", shape.In)}; out of possession {string.Join(" ", shape.Out)}.");
                 if (shape.Squad is { Count: > 0 })
@@ -212,7 +212,7 @@ public static partial class Assistant
                 }
             }
 
-            foreach (var line in staff.OpponentLineups ?? [])
+            foreach (var line in opposition.OpponentLineups ?? [])
             {
                 lines.Add($"- {line.Date} {line.Home} v {line.Away}{(line.Score is null ? "" : $" {line.Score}")}{(line.Competition is null ? "" : $" ({line.Competition})")}, {line.Formation}: {string.Join(", ", line.Eleven.Select(p => $"{p.Name} {p.Pos}{(p.Red is not null ? $" sent off {p.Red}'" : p.Off is not null ? $" off {p.Off}'" : "")}"))}");
             }
@@ -220,14 +220,14 @@ public static partial class Assistant
             lines.Add("");
             // Season numbers are taken only from the most recent opposition line-up, and players
             // with no appearances are left out; if none have any, the line is dropped.
-            if (staff.OpponentLineups?.FirstOrDefault()?.Eleven is { Count: > 0 } theirEleven
+            if (opposition.OpponentLineups?.FirstOrDefault()?.Eleven is { Count: > 0 } theirEleven
                 && theirEleven.Any(p => p.Apps is > 0))
             {
                 lines.Add($"Their last eleven's season numbers (competitive): {string.Join("; ", theirEleven.Where(p => p.Apps is > 0).Select(p => $"{p.Name} {Numbers(p)}"))}.");
                 lines.Add("");
             }
 
-            var pitch = BuildPitch(staff, squad, gameDate);
+            var pitch = BuildPitch(opposition, squad, gameDate);
             // Shown if either duels or text lines exist; the null-coalescing in the loops covers
             // whichever one is missing.
             if (pitch?.Duels is { Count: > 0 } || pitch?.Lines is { Count: > 0 })
@@ -244,7 +244,7 @@ public static partial class Assistant
             lines.Add("");
         }
 
-        var changes = Selection(staff, squad, gameDate);
+        var changes = Selection(opposition, squad, gameDate);
         if (changes.Count > 0)
         {
             lines.Add("## Your suggested changes to the eleven (on the manager's screen)");
@@ -257,7 +257,7 @@ public static partial class Assistant
             lines.Add("");
         }
 
-        var lastMatch = staff?.LastMatch;
+        var lastMatch = opposition?.LastMatch;
         if (lastMatch is not null)
         {
             // The squad's names let BracketRating tell our players from theirs in both elevens.
@@ -269,7 +269,7 @@ public static partial class Assistant
             lines.Add("");
         }
 
-        var upcoming = staff?.Upcoming;
+        var upcoming = opposition?.Upcoming;
         // A single upcoming match is already covered by the next-match section, so this list needs
         // at least two.
         if (upcoming is not null && upcoming.Count > 1)
@@ -280,7 +280,7 @@ public static partial class Assistant
                 lines.Add($"- {Pretty(match.Date)}: {match.Opponent} ({VenueWord(match.Venue)}{(match.Competition is null ? "" : $", {match.Competition}")}{(match.Standing is null ? "" : $", {match.Standing}")})");
 
             lines.Add("");
-            var (_, rotationLoad, _) = Rotation(staff, squad, gameDate);
+            var (_, rotationLoad, _) = Rotation(opposition, squad, gameDate);
             if (rotationLoad.Count > 0)
             {
                 lines.Add($"Carrying the most minutes in the last fortnight: {string.Join("; ", rotationLoad.Select(x => x.Text))}.");
@@ -294,7 +294,7 @@ public static partial class Assistant
         var bullets = new List<string>();
         // Grouping by name keeps only the first promise per player, so a duplicate name cannot
         // make ToDictionary throw.
-        var promises = Promises(staff, squad, gameDate).GroupBy(x => x.Name).ToDictionary(g => g.Key, g => g.First());
+        var promises = Promises(opposition, squad, gameDate).GroupBy(x => x.Name).ToDictionary(g => g.Key, g => g.First());
         // Players with the most mood flags come first, then those with the most minutes, so the
         // dressing-room list leads with the most troubled regulars.
         foreach (var r in squad.OrderByDescending(x => Flags(x, MoodFlags).Count).ThenByDescending(x => Num(x, "minutes") ?? 0))
@@ -372,7 +372,7 @@ public static partial class Assistant
             lines.Add("");
         }
 
-        var notes = Notes(staff, squad, gameDate);
+        var notes = Notes(opposition, squad, gameDate);
         if (notes.Count > 0)
         {
             lines.Add("## Things you have noticed");
